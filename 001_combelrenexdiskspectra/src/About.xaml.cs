@@ -208,7 +208,7 @@ namespace com.belrenex.diskspectra
             {
                 // Ultimate is the top registered edition, so no upgrade button is offered; every
                 // other registered level shows it.
-                if (FileSLink.LicenseLevel == AppLicenseLevel.Ultimate)
+                if (FileSLink.LicenseLevel == AppLicenseLevel.UltimateEdition)
                 {
                     this.EnterUpgradeLicense.Visibility = System.Windows.Visibility.Collapsed;
                     this.LicenseNoticeText.Text = string.Empty;
@@ -216,7 +216,7 @@ namespace com.belrenex.diskspectra
                 else
                 {
                     this.EnterUpgradeLicense.Visibility = System.Windows.Visibility.Visible;
-                    if (FileSLink.LicenseLevel == AppLicenseLevel.Free)
+                    if (FileSLink.LicenseLevel == AppLicenseLevel.FreeEdition)
                     {
                         this.EnterUpgradeLicense.Content = "Enter Product License";
                         this.LicenseNoticeText.Text = "This is the basic free edition of Disk Spectra.  To upgrade to the " +

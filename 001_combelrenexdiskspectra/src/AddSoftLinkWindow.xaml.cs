@@ -316,7 +316,7 @@ namespace com.belrenex.diskspectra
 										{
 											LinkError = "Unable to get volume information for Base Folder";
 										}
-										else if ((ConnectParentVolume.Flags & FileSystemFeature.SupportsReparsePoints) != FileSystemFeature.SupportsReparsePoints)
+										else if ((ConnectParentVolume.Flags & FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS) != FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS)
 										{
 											LinkError = "The selected Base Folder file system does not support linking to volume mount points";
 										}
@@ -450,7 +450,7 @@ namespace com.belrenex.diskspectra
 								{
 									LinkError = "Unable to get volume information for Base Folder";
 								}
-								else if ((LinkParentVolume.Flags & FileSystemFeature.SupportsReparsePoints) != FileSystemFeature.SupportsReparsePoints)
+								else if ((LinkParentVolume.Flags & FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS) != FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS)
 								{
 									LinkError = "The selected Base Folder file system does not support linking to volume mount points";
 								}
@@ -1240,7 +1240,7 @@ namespace com.belrenex.diskspectra
 					}
 				}
 
-				if (m_AddTypesAvailable.Contains(LinkType.VolumeMount))
+				if (m_AddTypesAvailable.Contains(LinkType.FolderMount))
 				{
 					LinkToVolumeGroup.Visibility = Visibility.Visible;
 

@@ -33,7 +33,7 @@ namespace com.belrenex.diskspectra
 
         // Default use calculation options
 
-        static SizeUseProcessType m_CalcVolumeUseProcessType = SizeUseProcessType.ContentsAsCurrent;
+        static SizeUseProcessType m_CalcVolumeUseProcessType = SizeUseProcessType.VolumeUse;
         static bool m_SortVolumeUseFolders = true;
 
         static DiskFolder m_VolumeUseRoot = null;

@@ -93,7 +93,7 @@ namespace com.belrenex.diskspectra
                 // Setup the draw rectangle
                 TypeRect.Fill = FSUtil.GetClusterTypeDrawBrush(ChkType);
                 // Free clusters get no outline, so their swatch is drawn without a black frame.
-                TypeRect.Stroke = (ChkType == ClusterType.ClusterIsFree) ? Brushes.Transparent : Brushes.Black;
+                TypeRect.Stroke = (ChkType == ClusterType.Free) ? Brushes.Transparent : Brushes.Black;
                 TypeRect.Height = 20.0;
                 TypeRect.Width = 40.0;
                 TypeRect.Margin = new Thickness(10, 10, 10, 10);

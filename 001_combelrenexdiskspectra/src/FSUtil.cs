@@ -1236,10 +1236,10 @@ namespace com.belrenex.diskspectra
 			{
 				switch (FLink.LicenseLevel)
 				{
-					case link.AppLicenseLevel.BasicFree:
-					case link.AppLicenseLevel.PremiumTrial:
-					case link.AppLicenseLevel.DefragTrial:
-					case link.AppLicenseLevel.UltimateTrial:
+					case link.AppLicenseLevel.DemoFree:
+					case link.AppLicenseLevel.DemoPremium:
+					case link.AppLicenseLevel.DemoPro:
+					case link.AppLicenseLevel.DemoUltimate:
 						return true;
 				}
 				return false;
@@ -1313,21 +1313,21 @@ namespace com.belrenex.diskspectra
 		{
 			switch (FLink.LicenseLevel)
 			{
-				case link.AppLicenseLevel.Basic:
+				case link.AppLicenseLevel.FreeEdition:
 					return "Basic";
-				case link.AppLicenseLevel.BasicFree:
+				case link.AppLicenseLevel.DemoFree:
 					return "Basic (Free) (** Trial **)";
-				case link.AppLicenseLevel.Ultimate:
+				case link.AppLicenseLevel.UltimateEdition:
 					return "Ultimate";
-				case link.AppLicenseLevel.UltimateTrial:
+				case link.AppLicenseLevel.DemoUltimate:
 					return "Ultimate (** Trial **)";
-				case link.AppLicenseLevel.Premium:
+				case link.AppLicenseLevel.PremiumEdition:
 					return "Premium";
-				case link.AppLicenseLevel.PremiumTrial:
+				case link.AppLicenseLevel.DemoPremium:
 					return "Premium (** Trial **)";
-				case link.AppLicenseLevel.Defrag:
+				case link.AppLicenseLevel.ProEdition:
 					return "Pro";
-				case link.AppLicenseLevel.DefragTrial:
+				case link.AppLicenseLevel.DemoPro:
 					return "Pro (** Trial **)";
 			}
 			return "Unlicensed";
@@ -1358,13 +1358,13 @@ namespace com.belrenex.diskspectra
 				// being unknown could be a delete/undelete problem.
 				if (DirObj.Exists)
 				{
-					Result.Add(link.LinkType.SymbolicLink);
+					Result.Add(link.LinkType.FolderSoftTo);
 				}
-				if (OnVolume.FileSystemFlagSet(link.FileSystemFlags.ReparsePointSupport))
+				if (OnVolume.FileSystemFlagSet(link.FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS))
 				{
 					if (!DirObj.Exists)
 					{
-						Result.Add(link.LinkType.HardLinkTarget);
+						Result.Add(link.LinkType.FolderSoftFrom);
 					}
 					else
 					{
@@ -1387,13 +1387,13 @@ namespace com.belrenex.diskspectra
 
 						if (ShowOnLinks)
 						{
-							Result.Add(link.LinkType.Junction);
+							Result.Add(link.LinkType.FolderSoft);
 							// Windows Vista or above?
 							if ((RunOSVersion.Platform == PlatformID.Win32NT)
 								&& (RunOSVersion.Version.Major >= 6)
-								&& OnVolume.FileSystemFlagSet(link.FileSystemFlags.ReparsePointSupport))
+								&& OnVolume.FileSystemFlagSet(link.FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS))
 							{
-								Result.Add(link.LinkType.Volume);
+								Result.Add(link.LinkType.FolderMount);
 							}
 
 							if ((!ForAddingOnly)
@@ -1406,7 +1406,7 @@ namespace com.belrenex.diskspectra
 									// Root volume directory cannot be an install folder
 									if (DirObj.Root.FullName != DirObj.FullName)
 									{
-										Result.Add(link.LinkType.HardLinkTarget);
+										Result.Add(link.LinkType.FolderSoftFrom);
 									}
 								}
 								else
@@ -1428,25 +1428,25 @@ namespace com.belrenex.diskspectra
 					// Windows Vista or above?
 					if ((RunOSVersion.Platform == PlatformID.Win32NT)
 						&& (RunOSVersion.Version.Major >= 6)
-						&& OnVolume.FileSystemFlagSet(link.FileSystemFlags.ReparsePointSupport)
+						&& OnVolume.FileSystemFlagSet(link.FileSystemFlags.FILE_SUPPORTS_REPARSE_POINTS)
 						&& ((!ForAddingOnly)
 							|| ((FileObj.Attributes & System.IO.FileAttributes.ReparsePoint) != System.IO.FileAttributes.ReparsePoint)))
 					{
-						Result.Add(link.LinkType.SymbolicLinkFile);
+						Result.Add(link.LinkType.FileSoft);
 					}
 				}
 				else
 				{
-					if (OnVolume.FileSystemFlagSet(link.FileSystemFlags.HardLinkSupport))
+					if (OnVolume.FileSystemFlagSet(link.FileSystemFlags.FILE_SUPPORTS_HARD_LINKS))
 					{
-						Result.Add(link.LinkType.HardLink);
+						Result.Add(link.LinkType.FileHard);
 					}
 
 					// Windows Vista or above?
 					if ((RunOSVersion.Platform == PlatformID.Win32NT)
 						&& (RunOSVersion.Version.Major >= 6))
 					{
-						Result.Add(link.LinkType.SymbolicLinkEdit);
+						Result.Add(link.LinkType.FileSoftTo);
 					}
 				}
 			}
@@ -1467,15 +1467,15 @@ namespace com.belrenex.diskspectra
 
 			switch (FLink.LicenseLevel)
 			{
-				case link.AppLicenseLevel.Basic:
+				case link.AppLicenseLevel.FreeEdition:
 					return "Basic";
-				case link.AppLicenseLevel.BasicFree:
+				case link.AppLicenseLevel.DemoFree:
 					return "Basic (Trial)";
-				case link.AppLicenseLevel.UltimateTrial:
+				case link.AppLicenseLevel.DemoUltimate:
 					return "Ultimate (Trial)";
-				case link.AppLicenseLevel.PremiumTrial:
+				case link.AppLicenseLevel.DemoPremium:
 					return "Premium (Trial)";
-				case link.AppLicenseLevel.DefragTrial:
+				case link.AppLicenseLevel.DemoPro:
 					return "Pro (Trial)";
 			}
 

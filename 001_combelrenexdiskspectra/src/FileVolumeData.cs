@@ -83,7 +83,7 @@ namespace com.belrenex.diskspectra
 
                     // The volume use tree option is cleared before the new volume is published, so
                     // no reader sees the new volume paired with the old tree setting.
-                    AppOptions.SetVolumeUseTreeOption(false, null, null, SizeUseProcessType.SIZEUSE_NONE, false, int.MaxValue);
+                    AppOptions.SetVolumeUseTreeOption(false, null, null, SizeUseProcessType.None, false, int.MaxValue);
                     
                     s_ActiveVolumeData = value;
                 }
@@ -766,7 +766,7 @@ namespace com.belrenex.diskspectra
             // the search mode and the minimum cluster use are all sent as their "none" values,
             // whatever the caller passed.
             return m_LinkInfo.GetFolderContentsObjs(FolderObj.FullName, MaxRetSize, GetDeleted, IncludeBaseFolder, ComputeFolderDirEntriesSize, IncludeSubDirs, 
-                (MinFragIndex > 0 ? (uint)MinFragIndex : 0), (MinFragIndex > 0 ? FilterSearchMode : FragmentSearchSubMode.FSS_NONE), (MinFragIndex > 0 ? (uint)MinFilterClusterUse : 0), 
+                (MinFragIndex > 0 ? (uint)MinFragIndex : 0), (MinFragIndex > 0 ? FilterSearchMode : FragmentSearchSubMode.Disable), (MinFragIndex > 0 ? (uint)MinFilterClusterUse : 0), 
                     MaxRunTime, ref ReadHandle, ref LastRead, ref ReadingBaseFolder);
         }
 
@@ -807,7 +807,7 @@ namespace com.belrenex.diskspectra
             else
                 Options |= ClusterSearchOptionFlags.SEARCH_FROM_END;
 
-            if (SearchMode == FreeSpaceSearchMode.FSM_BINARY && !string.IsNullOrEmpty(SearchText))
+            if (SearchMode == FreeSpaceSearchMode.TextString && !string.IsNullOrEmpty(SearchText))
             {
                 // Binary mode matches the text's ASCII bytes. Characters outside ASCII are encoded
                 // as '?', so they match a literal '?' byte.
@@ -834,7 +834,7 @@ namespace com.belrenex.diskspectra
             // free cluster is found. Cluster 0 wraps to the last cluster, e.g. 1000 clusters gives
             // a start of 999. This reads the link's live ClusterCount, not the cached
             // m_ClusterCount.
-            return FindFreeCluster((ClusterNumber == 0 ? m_LinkInfo.ClusterCount - 1 : ClusterNumber - 1), ClusterSearchOptionFlags.SEARCH_FOR_MATCHES, FreeSpaceSearchMode.FSM_NONE, String.Empty, 0, 0, UpdateEveryCount, out ClusterData, out MatchData);
+            return FindFreeCluster((ClusterNumber == 0 ? m_LinkInfo.ClusterCount - 1 : ClusterNumber - 1), ClusterSearchOptionFlags.SEARCH_FOR_MATCHES, FreeSpaceSearchMode.None, String.Empty, 0, 0, UpdateEveryCount, out ClusterData, out MatchData);
         }
 
         public Guid CreateFileObjID(FileSystemInfo FileObj)
@@ -907,7 +907,7 @@ namespace com.belrenex.diskspectra
         {
             switch (SetType)
             {
-                case LinkType.LINK_TYPE_FOLDER_JUNCTION:
+                case LinkType.FolderSoft:
                     DirectoryInfo TargetFolderObj = new DirectoryInfo(TargetName);
                     DirectoryInfo SourceFolderObj = new DirectoryInfo(SourceName);
 
@@ -926,7 +926,7 @@ namespace com.belrenex.diskspectra
                         throw new ApplicationException(String.Format("Source folder '{0}' exists but must be empty to create a junction", SourceFolderObj.FullName));
                     break;
 
-                case LinkType.LINK_TYPE_FOLDER_MOUNTPOINT:
+                case LinkType.FolderMount:
                     DirectoryInfo SourceMountObj = new DirectoryInfo(SourceName);
 
                     // Only the source folder is checked for a mount point. TargetName is passed on
@@ -935,7 +935,7 @@ namespace com.belrenex.diskspectra
                         throw new ApplicationException(String.Format("Source folder '{0}' exists but must be empty to mount to a volume", SourceMountObj.FullName));
                     break;
 
-                case LinkType.LINK_TYPE_FILE_SYMLINK:
+                case LinkType.FileSoft:
                     FileInfo TargetFileObj = new FileInfo(TargetName);
                     FileInfo SourceFileObj = new FileInfo(SourceName);
 

@@ -22,7 +22,7 @@ namespace com.belrenex.diskspectra
       // Control variables for current search parameters.
       private DirectoryInfo m_BaseFolder;
       private FileVolumeData m_SourceVolumeData;
-      private FragmentSearchSubMode m_SearchMode=FragmentSearchSubMode.ClusterFragmentIndex;
+      private FragmentSearchSubMode m_SearchMode=FragmentSearchSubMode.FragmentIndex;
       private bool UpdatingDisplayType { get; set; }
 
       private void F1HelpExecuted(object sender, ExecutedRoutedEventArgs e)
@@ -46,7 +46,7 @@ namespace com.belrenex.diskspectra
          {
          get
             {
-            if (m_SearchMode == FragmentSearchSubMode.ClusterSizeRatioMin)
+            if (m_SearchMode == FragmentSearchSubMode.MinSizeRatio)
                return 4;
             return 0;
             }
@@ -93,25 +93,25 @@ namespace com.belrenex.diskspectra
 
          switch(m_SearchMode)
             {
-            case FragmentSearchSubMode.ClusterFragmentIndex:
+            case FragmentSearchSubMode.FragmentIndex:
                return m_FragmentIndex;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMin:
+            case FragmentSearchSubMode.MinSizeRatio:
                return m_MinSizeRatio;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMax:
+            case FragmentSearchSubMode.MaxSizeRatio:
                return m_MaxSizeRatio;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMin:
+            case FragmentSearchSubMode.MinQuotaRatio:
                return m_MinQuotaRatio;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMax:
+            case FragmentSearchSubMode.MaxQuotaRatio:
                return m_MaxQuotaRatio;
 
-            case FragmentSearchSubMode.ClusterAltStreamCountMin:
+            case FragmentSearchSubMode.HasDataStreams:
                return m_AltDataStreams;
 
-            case FragmentSearchSubMode.ClusterLinkCountMin:
+            case FragmentSearchSubMode.HasHardLinks:
                return m_HardLinks;
             }
 
@@ -136,34 +136,34 @@ namespace com.belrenex.diskspectra
 
          switch(m_SearchMode)
             {
-            case FragmentSearchSubMode.ClusterFragmentIndex:
+            case FragmentSearchSubMode.FragmentIndex:
                m_FragmentIndex = UpdateValue;
                break;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMin:
+            case FragmentSearchSubMode.MinSizeRatio:
                m_MinSizeRatio = UpdateValue;
                break;
 
 
-            case FragmentSearchSubMode.ClusterSizeRatioMax:
+            case FragmentSearchSubMode.MaxSizeRatio:
                m_MaxSizeRatio = UpdateValue;
                break;
 
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMin:
+            case FragmentSearchSubMode.MinQuotaRatio:
                m_MinQuotaRatio = UpdateValue;
                break;
 
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMax:
+            case FragmentSearchSubMode.MaxQuotaRatio:
                m_MaxQuotaRatio = UpdateValue;
                break;
 
-            case FragmentSearchSubMode.ClusterAltStreamCountMin:
+            case FragmentSearchSubMode.HasDataStreams:
                m_AltDataStreams = UpdateValue;
                break;
 
-            case FragmentSearchSubMode.ClusterLinkCountMin:
+            case FragmentSearchSubMode.HasHardLinks:
                m_HardLinks = UpdateValue;
                break;
             }
@@ -193,7 +193,7 @@ namespace com.belrenex.diskspectra
 
          switch(m_SearchMode)
             {
-            case FragmentSearchSubMode.ClusterFragmentIndex:
+            case FragmentSearchSubMode.FragmentIndex:
                WindowPromptText.Text  = String.Format("The item selection list will contain only items " +
                                                       "from the current folder{0} with a fragment index " +
                                                       "greater than or equal to the selected value.", SubFolderStr);
@@ -207,7 +207,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 10;
                break;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMin:
+            case FragmentSearchSubMode.MinSizeRatio:
                WindowPromptText.Text  = String.Format("The item selection list will contain only items " +
                                                       "from the current folder{0} with a size ratio " +
                                                       "greater than the selected value.", SubFolderStr);
@@ -232,7 +232,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 10;
                break;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMax:
+            case FragmentSearchSubMode.MaxSizeRatio:
                WindowPromptText.Text  = String.Format("The item selection list will contain only items " +
                                                       "from the current folder{0} with a size ratio " +
                                                       "less than the selected value.", SubFolderStr);
@@ -245,7 +245,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 2;
                break;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMin:
+            case FragmentSearchSubMode.MinQuotaRatio:
                WindowPromptText.Text  = String.Format("The item selection list will contain only items " +
                                                       "from the current folder{0} with a quota ratio " +
                                                       "greater than the selected value.", SubFolderStr);
@@ -259,7 +259,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 10;
                break;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMax:
+            case FragmentSearchSubMode.MaxQuotaRatio:
                WindowPromptText.Text  = String.Format("The item selection list will contain only items " +
                                                       "from the current folder{0} with a quota ratio " +
                                                       "less than the selected value.", SubFolderStr);
@@ -272,7 +272,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 2;
                break;
 
-            case FragmentSearchSubMode.ClusterAltStreamCountMin:
+            case FragmentSearchSubMode.HasDataStreams:
                WindowPromptText.Text  = String.Format("The item selection list will contain only " +
                                                       "items from the current folder{0} with a " +
                                                       "number of alternate data streams " +
@@ -287,7 +287,7 @@ namespace com.belrenex.diskspectra
                FragmentIndexValueSlider.TickFrequency = 5;
                break;
 
-            case FragmentSearchSubMode.ClusterLinkCountMin:
+            case FragmentSearchSubMode.HasHardLinks:
                WindowPromptText.Text  = String.Format("The item selection list will contain only " +
                                                       "items from the current folder{0} with a " +
                                                       "number of hard links " +
@@ -325,8 +325,8 @@ namespace com.belrenex.diskspectra
 
          // Start out with the formatting used by all modes
          // except Alt Stream count and hard link count.
-         if (m_SearchMode == FragmentSearchSubMode.ClusterAltStreamCountMin ||
-             m_SearchMode == FragmentSearchSubMode.ClusterLinkCountMin)
+         if (m_SearchMode == FragmentSearchSubMode.HasDataStreams ||
+             m_SearchMode == FragmentSearchSubMode.HasHardLinks)
             {
             FragmentIndexText.Text = String.Format("{0}", CurValue);
             }
@@ -341,7 +341,7 @@ namespace com.belrenex.diskspectra
 
          switch(m_SearchMode)
             {
-            case FragmentSearchSubMode.ClusterFragmentIndex:
+            case FragmentSearchSubMode.FragmentIndex:
                FragmentIndexText.FontWeight = FSUtil.GetClusterFragmentIndexWeight(CurValue*10);
                FragmentIndexText.Background = FSUtil.GetClusterFragmentIndexBackgroundBrush(CurValue*10);
 
@@ -349,8 +349,8 @@ namespace com.belrenex.diskspectra
                OKButton.IsEnabled           = (FragmentIndexValue > 0);
                break;
 
-            case FragmentSearchSubMode.ClusterSizeRatioMin:
-            case FragmentSearchSubMode.ClusterSizeRatioMax:
+            case FragmentSearchSubMode.MinSizeRatio:
+            case FragmentSearchSubMode.MaxSizeRatio:
                FragmentIndexText.FontWeight = FontWeights.Normal;
                FragmentIndexText.Background = FSUtil.GetSizeRatioBackgroundBrush(CurValue, m_SourceVolumeData.ClusterSize * 4,false);
 
@@ -358,7 +358,7 @@ namespace com.belrenex.diskspectra
                OKButton.IsEnabled           = (FragmentIndexValue > 0);
                break;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMin:
+            case FragmentSearchSubMode.MinQuotaRatio:
                FragmentIndexText.FontWeight = FontWeights.Normal;
                if (CurValue <= 1)
                   {
@@ -372,7 +372,7 @@ namespace com.belrenex.diskspectra
                OKButton.IsEnabled           = (FragmentIndexValue > 0);
                break;
 
-            case FragmentSearchSubMode.ClusterQuotaRatioMax:
+            case FragmentSearchSubMode.MaxQuotaRatio:
                FragmentIndexText.FontWeight = FontWeights.Normal;
                if (CurValue >= 1)
                   {
@@ -386,7 +386,7 @@ namespace com.belrenex.diskspectra
                OKButton.IsEnabled           = (FragmentIndexValue > 0);
                break;
 
-            case FragmentSearchSubMode.ClusterAltStreamCountMin:
+            case FragmentSearchSubMode.HasDataStreams:
                FragmentIndexText.FontWeight = FontWeights.Normal;
                FragmentIndexText.Foreground = this.SliderPromptText.Foreground;
                FragmentIndexText.Background = null;
@@ -395,7 +395,7 @@ namespace com.belrenex.diskspectra
                OKButton.IsEnabled           = (FragmentIndexValue > 0);
                break;
 
-            case FragmentSearchSubMode.ClusterLinkCountMin:
+            case FragmentSearchSubMode.HasHardLinks:
                FragmentIndexText.FontWeight = FontWeights.Normal;
                FragmentIndexText.Foreground = this.SliderPromptText.Foreground;
                FragmentIndexText.Background = null;
@@ -416,7 +416,7 @@ namespace com.belrenex.diskspectra
          {
          CurrentFolderText.Text = m_BaseFolder.FullName;
 
-         if (FileSLink.AppFeatureSupported(AppFeature.DaedalusPlus))
+         if (FileSLink.AppFeatureSupported(AppFeature.AdvancedSizeFilter))
             {
             WindowTitleText.Text = "Index/Ratio Search";
             SearchTypeGroup.Visibility = System.Windows.Visibility.Visible;
@@ -461,7 +461,7 @@ namespace com.belrenex.diskspectra
          if (!IsLoaded)
             return;
 
-         m_SearchMode = FragmentSearchSubMode.ClusterFragmentIndex;
+         m_SearchMode = FragmentSearchSubMode.FragmentIndex;
 
          UpdateSelectedTypeDisplay();
          }
@@ -476,9 +476,9 @@ namespace com.belrenex.diskspectra
          SetElementEnable(SizeRatioMinButton, true);
 
          if ((SizeRatioMinButton.IsChecked == true))
-            m_SearchMode = FragmentSearchSubMode.ClusterSizeRatioMin;
+            m_SearchMode = FragmentSearchSubMode.MinSizeRatio;
          else if ((SizeRatioMaxButton.IsChecked == true))
-            m_SearchMode = FragmentSearchSubMode.ClusterSizeRatioMax;
+            m_SearchMode = FragmentSearchSubMode.MaxSizeRatio;
          else
             SizeRatioMinButton.IsChecked = true;
 
@@ -495,9 +495,9 @@ namespace com.belrenex.diskspectra
          SetElementEnable(QuotaRatioMinButton, true);
 
          if ((QuotaRatioMinButton.IsChecked == true))
-            m_SearchMode = FragmentSearchSubMode.ClusterQuotaRatioMin;
+            m_SearchMode = FragmentSearchSubMode.MinQuotaRatio;
          else if ((QuotaRatioMaxButton.IsChecked == true))
-            m_SearchMode = FragmentSearchSubMode.ClusterQuotaRatioMax;
+            m_SearchMode = FragmentSearchSubMode.MaxQuotaRatio;
          else
             QuotaRatioMinButton.IsChecked = true;
 
@@ -506,28 +506,28 @@ namespace com.belrenex.diskspectra
 
       private void SizeRatioMinButton_Checked(object sender, RoutedEventArgs e)
          {
-         m_SearchMode = FragmentSearchSubMode.ClusterSizeRatioMin;
+         m_SearchMode = FragmentSearchSubMode.MinSizeRatio;
 
          UpdateSelectedTypeDisplay();
          }
 
       private void SizeRatioMaxButton_Checked(object sender, RoutedEventArgs e)
          {
-         m_SearchMode = FragmentSearchSubMode.ClusterSizeRatioMax;
+         m_SearchMode = FragmentSearchSubMode.MaxSizeRatio;
 
          UpdateSelectedTypeDisplay();
          }
 
       private void QuotaRatioMinButton_Checked(object sender, RoutedEventArgs e)
          {
-         m_SearchMode = FragmentSearchSubMode.ClusterQuotaRatioMin;
+         m_SearchMode = FragmentSearchSubMode.MinQuotaRatio;
 
          UpdateSelectedTypeDisplay();
          }
 
       private void QuotaRatioMaxButton_Checked(object sender, RoutedEventArgs e)
          {
-         m_SearchMode = FragmentSearchSubMode.ClusterQuotaRatioMax;
+         m_SearchMode = FragmentSearchSubMode.MaxQuotaRatio;
 
          UpdateSelectedTypeDisplay();
          }
@@ -554,7 +554,7 @@ namespace com.belrenex.diskspectra
          if (!IsLoaded)
             return;
 
-         m_SearchMode = FragmentSearchSubMode.ClusterAltStreamCountMin;
+         m_SearchMode = FragmentSearchSubMode.HasDataStreams;
          UpdateSelectedTypeDisplay();
          }
 
@@ -564,7 +564,7 @@ namespace com.belrenex.diskspectra
          if (!IsLoaded)
             return;
 
-         m_SearchMode = FragmentSearchSubMode.ClusterLinkCountMin;
+         m_SearchMode = FragmentSearchSubMode.HasHardLinks;
          UpdateSelectedTypeDisplay();
          }
 

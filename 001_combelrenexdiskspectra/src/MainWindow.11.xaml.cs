@@ -94,7 +94,7 @@ namespace com.belrenex.diskspectra
             // and then by half the cluster map group size. For example, with 1,048,576 clusters,
             // ClusterCount >> 7 is 8192. With 4096 clusters per group the buffer cap is 2048, so
             // an integer search gets 2048 while a text search keeps 1024.
-            SearchSize = Math.Min(info.UseSearch == FreeSpaceSearchMode.SearchText ? 1024 : (info.UseSearch == FreeSpaceSearchMode.SearchFloat ? 2048 : 8192),
+            SearchSize = Math.Min(info.UseSearch == FreeSpaceSearchMode.TextString ? 1024 : (info.UseSearch == FreeSpaceSearchMode.Numeric ? 2048 : 8192),
                                     (int)Math.Min(Math.Max(8192, info.VolumeData.ClusterCount >> 7), FoundBufferSize));
 
             // This runs on the worker thread and may take a long time. It returns null for the
@@ -596,7 +596,7 @@ namespace com.belrenex.diskspectra
         {
 
             bool KeepButtonShown = false;
-            if (!object.ReferenceEquals(null, ActiveVolumeData) && ActiveVolumeData.FileSystemFlagSet(FileSystemFlags.VOL_SUPPORTS_OBJECT_ID_BIT) &&
+            if (!object.ReferenceEquals(null, ActiveVolumeData) && ActiveVolumeData.FileSystemFlagSet(FileSystemFlags.FILE_SUPPORTS_OBJECT_IDS) &&
                 FileSLink.AppFeatureSupported(AppFeature.CREATE_OBJECT_ID) && !object.ReferenceEquals(null, FileAttrInfo) && FileAttrInfo.ObjectID == Guid.Empty) {
                 KeepButtonShown = true;
             }
@@ -659,7 +659,7 @@ namespace com.belrenex.diskspectra
                 DelStreamButton.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            if (FileSLink.AppFeatureSupported(AppFeature.EXTRACT_FILE_STREAMS)) {
+            if (FileSLink.AppFeatureSupported(AppFeature.ExtractDataStream)) {
                 if (object.ReferenceEquals(null, ItemDetailStreamNameList.SelectedItem)) {
                     ExtractStreamButton.Visibility = System.Windows.Visibility.Collapsed;
                 }
@@ -697,7 +697,7 @@ namespace com.belrenex.diskspectra
         private void DelReparseButton_Click(object sender, RoutedEventArgs e)
         {
 
-            if (!FileSLink.AppFeatureSupported(AppFeature.DELETE_REPARSE_POINT)) {
+            if (!FileSLink.AppFeatureSupported(AppFeature.RemoveReparse)) {
                 return;
             }
 
@@ -814,7 +814,7 @@ namespace com.belrenex.diskspectra
         private void AddReparseButton_Click(object sender, RoutedEventArgs e)
         {
 
-            if (!FileSLink.AppFeatureSupported(AppFeature.ADD_REPARSE_POINT)) {
+            if (!FileSLink.AppFeatureSupported(AppFeature.CreateReparse)) {
                 return;
             }
 

@@ -205,7 +205,7 @@ namespace com.belrenex.diskspectra
             if (!object.ReferenceEquals(null, this.m_DefragItemWorker))
                 return;
 
-            if (!FileSLink.AppFeatureSupported(AppFeature.ItemDefragment))
+            if (!FileSLink.AppFeatureSupported(AppFeature.DefragFile))
                 return;
 
             if (!this.FileAttrInfo.Defragable)
@@ -384,7 +384,7 @@ namespace com.belrenex.diskspectra
 
                 // Only a result without the Complete flag keeps the panel open to show an error or
                 // notice. A Complete result closes the display through StopDefragment(true).
-                if ((dfrgResult.Results & DefragResults.DefragResult.Complete) != DefragResults.DefragResult.Complete)
+                if ((dfrgResult.Results & DefragResults.ResultType.SchedDefrag) != DefragResults.ResultType.SchedDefrag)
                 {
                     closeWorkerResult = false;
 
@@ -394,11 +394,11 @@ namespace com.belrenex.diskspectra
                     {
                         this.DefragOpErrorText.Visibility = Visibility.Visible;
 
-                        if ((dfrgResult.Results & DefragResults.DefragResult.FileInputFail) == DefragResults.DefragResult.FileInputFail)
+                        if ((dfrgResult.Results & DefragResults.ResultType.ErrorRead) == DefragResults.ResultType.ErrorRead)
                         {
                             this.DefragOpErrorText.Text = "Defragmenting encountered an error while reading file system item information";
                         }
-                        else if ((dfrgResult.Results & DefragResults.DefragResult.AppInUse) == DefragResults.DefragResult.AppInUse)
+                        else if ((dfrgResult.Results & DefragResults.ResultType.LockAlreadyExists) == DefragResults.ResultType.LockAlreadyExists)
                         {
                             this.DefragOpErrorText.Text = "Defragmenting operation could not run because another defragment operation is already running on this computer";
                         }
@@ -413,20 +413,20 @@ namespace com.belrenex.diskspectra
                         {
                             this.DefragOpNoticeText.Text = "Defragmenting operation was stopped before completing";
                         }
-                        else if ((dfrgResult.Results & DefragResults.DefragResult.NoneReplaced) == DefragResults.DefragResult.NoneReplaced)
+                        else if ((dfrgResult.Results & DefragResults.ResultType.NotMoved) == DefragResults.ResultType.NotMoved)
                         {
                             this.DefragOpNoticeText.Text = "Defragmenting operation completed but was unable to eliminate any fragments";
                             refreshDataResult = false;
                         }
-                        else if ((dfrgResult.Results & DefragResults.DefragResult.Partial) == DefragResults.DefragResult.Partial)
+                        else if ((dfrgResult.Results & DefragResults.ResultType.SomeMoved) == DefragResults.ResultType.SomeMoved)
                         {
                             this.DefragOpNoticeText.Text = "Defragmenting operation completed but was only able to eliminate some of the fragments";
                         }
-                        else if ((dfrgResult.Results & DefragResults.DefragResult.AppInUse) == DefragResults.DefragResult.AppInUse)
+                        else if ((dfrgResult.Results & DefragResults.ResultType.LockAlreadyExists) == DefragResults.ResultType.LockAlreadyExists)
                         {
                             this.DefragOpNoticeText.Text = "Defragmenting operation could not run because another defragment operation is already running on this computer";
                         }
-                        else if ((dfrgResult.Results & DefragResults.DefragResult.NoneFound) == DefragResults.DefragResult.NoneFound)
+                        else if ((dfrgResult.Results & DefragResults.ResultType.NotRequired) == DefragResults.ResultType.NotRequired)
                         {
                             this.DefragOpNoticeText.Text = "Defragmenting operation did not find any fragments that could be eliminated";
                             refreshDataResult = false;
@@ -616,8 +616,8 @@ namespace com.belrenex.diskspectra
 
             switch (this.IndexSearchMode)
             {
-                case FragmentSearchSubMode.SearchByLinkCounts:
-                case FragmentSearchSubMode.SearchByStreamCounts:
+                case FragmentSearchSubMode.HasHardLinks:
+                case FragmentSearchSubMode.HasDataStreams:
                     { // do nothing
                     }
                     break;
@@ -634,7 +634,7 @@ namespace com.belrenex.diskspectra
 
             switch (this.IndexSearchMode)
             {
-                case FragmentSearchSubMode.MinFragmentCounts:
+                case FragmentSearchSubMode.FragmentIndex:
                     {
                         indexDesc   = string.Format("Fragment Index {0:N1} and above", indexValue);
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyFindFragmentsCmdLine;
@@ -644,7 +644,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.MinSizeFilter:
+                case FragmentSearchSubMode.MinSizeRatio:
                     {
                         indexDesc   = string.Format("Size Ratio above {0:N1}", indexValue);
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyFindFragmentsCmdLine;
@@ -654,7 +654,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.MinQuotaFilter:
+                case FragmentSearchSubMode.MinQuotaRatio:
                     {
                         indexDesc   = string.Format("Quota Ratio above {0:N1}", indexValue);
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyMinQuotaCmdLine;
@@ -664,7 +664,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.MaxSizeFilter:
+                case FragmentSearchSubMode.MaxSizeRatio:
                     {
                         indexDesc   = string.Format("Size Ratio below {0:N1}", indexValue);
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyMaxSizeCmdLine;
@@ -674,7 +674,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.MaxQuotaFilter:
+                case FragmentSearchSubMode.MaxQuotaRatio:
                     {
                         indexDesc   = string.Format("Quota Ratio below {0:N1}", indexValue);
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyMaxQuotaCmdLine;
@@ -684,7 +684,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.SearchByStreamCounts:
+                case FragmentSearchSubMode.HasDataStreams:
                     {
                         // Stream and link counts are whole numbers, so N0 shows them without
                         // decimals. The plural "s" is left off only at exactly 1.
@@ -696,7 +696,7 @@ namespace com.belrenex.diskspectra
                     }
                     break;
 
-                case FragmentSearchSubMode.SearchByLinkCounts:
+                case FragmentSearchSubMode.HasHardLinks:
                     {
                         indexDesc = string.Format("At least {0:N0} Hard Link{1}", indexValue, (indexValue == 1) ? string.Empty : "s");
                         cmdLinePrompt = NoHelperMsgPrompts.NoNotifyLinksCmdLine;

@@ -17,7 +17,7 @@ namespace com.belrenex.diskspectra {
 		/// </summary>
 		private void DisplayFolderUseButton_Checked(Object sender, RoutedEventArgs e) {
 			com.belrenex.diskspectra.link.QuotaUserInfo selectedQuotaUser = null;
-			com.belrenex.diskspectra.link.SizeUseProcessType calculationType = com.belrenex.diskspectra.link.SizeUseProcessType.DirectorySize;
+			com.belrenex.diskspectra.link.SizeUseProcessType calculationType = com.belrenex.diskspectra.link.SizeUseProcessType.VolumeUse;
 			bool reorderActiveFolders = false;
 			int maxSubfolderCount = Int32.MaxValue;
 			// check if folder has been selected
@@ -50,10 +50,10 @@ namespace com.belrenex.diskspectra {
 			switch (calculationType) {
 				// Only these four calculation types show the volume use notice. Any other type
 				// goes straight to the break.
-				case com.belrenex.diskspectra.link.SizeUseProcessType.DirectorySize:
-				case com.belrenex.diskspectra.link.SizeUseProcessType.DirectoryRankingSize:
-				case com.belrenex.diskspectra.link.SizeUseProcessType.EntityBasedContentSize:
-				case com.belrenex.diskspectra.link.SizeUseProcessType.EntityBasedClusterOrderedContentSize:
+				case com.belrenex.diskspectra.link.SizeUseProcessType.VolumeUse:
+				case com.belrenex.diskspectra.link.SizeUseProcessType.SizeUseWithVolume:
+				case com.belrenex.diskspectra.link.SizeUseProcessType.SizeUseWithVolumeWithoutSharedLink:
+				case com.belrenex.diskspectra.link.SizeUseProcessType.QuotaUseWithVolumeUse:
 					if (!FSUtil.HelperOptionSet(NoHelperMsgPrompts.NoNotifyVolumeUseHighlight)) {
 						Boolean cancel = false;
 						MessagePrompt.Show(this, "Disk Spectra uses a proprietary method of displaying volume use that more accurately depicts " +
@@ -76,7 +76,7 @@ namespace com.belrenex.diskspectra {
 		/// </summary>
 		private void DisplayFolderUseButton_Unchecked(Object sender, RoutedEventArgs e) {
 			this.DisplayFolderUseButton.ToolTip = "Select to display folder items with usage highlighting";
-			AppOptions.SetVolumeUseTreeOption(false, null, null, com.belrenex.diskspectra.link.SizeUseProcessType.FolderContentsAndSize,
+			AppOptions.SetVolumeUseTreeOption(false, null, null, com.belrenex.diskspectra.link.SizeUseProcessType.None,
 				false, Int32.MaxValue);
 		}
 

@@ -363,7 +363,7 @@ namespace com.belrenex.diskspectra
              SearchText = FindText;
              // Numeric fields are filled only for RelatedValue searches; for other modes they stay
              // zero or false.
-             if(UseSearch == FreeSpaceSearchMode.RelatedValue)
+             if(UseSearch == FreeSpaceSearchMode.Numeric)
              {
                  double setFloat;
                  long setInt;

@@ -699,17 +699,17 @@ using com.belrenex.diskspectra.forms;
 			FreeSpaceSearchMode SearchType = CurrentFreeSpaceSearchMode;
 			switch (SearchType)
 			{
-				case FreeSpaceSearchMode.All:
+				case FreeSpaceSearchMode.NonZeroData:
 					CanSearch = true;
 					break;
-				case FreeSpaceSearchMode.Number:
+				case FreeSpaceSearchMode.Numeric:
 					// verify the entry is a valid number 
 					SearchNumber = FSUtil.GetTextNumber(FreeSpaceFindNumberInput.Text.Trim());
 					// Number mode is searchable only when the trimmed text parses as a number;
 					// Text mode needs any non-empty text, whitespace included.
 					CanSearch = !ReferenceEquals(null, SearchNumber);
 					break;
-				case FreeSpaceSearchMode.Text:
+				case FreeSpaceSearchMode.TextString:
 					CanSearch = !string.IsNullOrEmpty(FreeSpaceFindTextInput.Text);
 					break;
 			}
@@ -731,13 +731,13 @@ using com.belrenex.diskspectra.forms;
 			{
 				switch (CurrentFreeSpaceSearchMode)
 				{
-					case FreeSpaceSearchMode.All:
+					case FreeSpaceSearchMode.NonZeroData:
 						FreeSpaceContentDisplayMode = DisplayContentFormat.Byte;
 						break;
-					case FreeSpaceSearchMode.Number:
+					case FreeSpaceSearchMode.Numeric:
 						FreeSpaceContentDisplayMode = DisplayContentFormat.Byte;
 						break;
-					case FreeSpaceSearchMode.Text:
+					case FreeSpaceSearchMode.TextString:
 						FreeSpaceContentDisplayMode = DisplayContentFormat.AnsiChars;
 						break;
 				}

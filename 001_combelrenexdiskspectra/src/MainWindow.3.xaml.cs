@@ -406,7 +406,7 @@ namespace com.belrenex.diskspectra
                 {
                     CurrentFreeSpaceClusterSource = FreeSpaceClusterSource.None;
                 }
-                else if( m_FreeSpaceFindInfo.UseSearch == FreeSpaceSearchMode.NoSearch )
+                else if( m_FreeSpaceFindInfo.UseSearch == FreeSpaceSearchMode.None )
                 {
                     CurrentFreeSpaceClusterSource = FreeSpaceClusterSource.FreeSelect;
                 }
@@ -998,7 +998,7 @@ namespace com.belrenex.diskspectra
                     FreeSpaceSearchOptionsBorder.Visibility = Visibility.Visible;
                     SearchFreeSpaceToggle.ToolTip = "Click to close the free space search options";
 
-                    if( CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.NoSearch )
+                    if( CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.None )
                     {
                         FreeSpaceFindTextRadion.IsChecked = true;
                     }
@@ -1021,7 +1021,7 @@ namespace com.belrenex.diskspectra
         /// <summary>
         /// Data Member used by the CurrentFreeSpaceSearchMode Property
         /// </summary>
-        FreeSpaceSearchMode m_CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.NoSearch;
+        FreeSpaceSearchMode m_CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.None;
 
         /// <summary>
         /// Contains the current search mode
@@ -1030,7 +1030,7 @@ namespace com.belrenex.diskspectra
         {
             get
             {
-                return ( FreeSpaceSearchActive ? m_CurrentFreeSpaceSearchMode : FreeSpaceSearchMode.NoSearch );
+                return ( FreeSpaceSearchActive ? m_CurrentFreeSpaceSearchMode : FreeSpaceSearchMode.None );
             }
 
             set

@@ -97,7 +97,7 @@ namespace com.belrenex.diskspectra {
                // Streams are read only on volumes that report named-stream support. On other
                // volumes DataStreams keeps its previous value.
                if (ActiveVolumeData.FileSystemFlagSet(FileSystemFlags.FILE_NAMED_STREAMS)) {
-                  DataStreams = m_FileAttrInfo.GetAttrs(NTFSAttrType.__ATTRIBUTE_LIST_DATA);
+                  DataStreams = m_FileAttrInfo.GetAttrs(NTFSAttrType.ATTR_TYPE_DATA);
                }
                // The defrag button was hidden at the top of the setter, so it only comes back for
                // items flagged as defragmentable.

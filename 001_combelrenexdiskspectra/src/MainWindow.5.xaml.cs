@@ -198,7 +198,7 @@ namespace com.belrenex.diskspectra
         int bytesLeft = (int)MatchInfo.MatchLength;
         // In hex search mode the content pane shows the value tooltip for the match. Otherwise the
         // matched text is highlighted row by row in the content pane.
-        bool isHexMode = (CurrentFreeSpaceFindInfo.UseSearch == FreeSpaceSearchMode.Hexadecimal);
+        bool isHexMode = (CurrentFreeSpaceFindInfo.UseSearch == FreeSpaceSearchMode.Numeric);
         if (isHexMode)
         {
           LoadDetailContentFreeSpaceHighlightInfo(startByteOffset,bytesLeft,xContentOffset,yOffset,out contentList);
@@ -556,13 +556,13 @@ namespace com.belrenex.diskspectra
           SizeRatioText.Background = null;
           SizeRatioText.Padding = new System.Windows.Thickness(0);
         }
-        if (FileSLink.AppFeatureSupported(AppFeature.AppFeatureItemDetailSizeQuotaInfo) && ActiveVolumeData.FileSystemFlagSet(FileSystemFlags.Quotas))
+        if (FileSLink.AppFeatureSupported(AppFeature.QuotaUsageInfo) && ActiveVolumeData.FileSystemFlagSet(FileSystemFlags.FILE_VOLUME_QUOTAS))
         {
           // The quota rows are shown only if an ID or a charge is set. Otherwise all the quota
           // fields are emptied and hidden.
           if ((FileAttrInfo.ObjDetail.QuotaID > 0) || (FileAttrInfo.ObjDetail.QuotaCharge > 0))
           {
-            if (FileSLink.AppFeatureSupported(AppFeature.AppFeatureItemDetailSizeQuotaName) && (!string.IsNullOrEmpty(FileAttrInfo.ObjDetail.QuotaName)))
+            if (FileSLink.AppFeatureSupported(AppFeature.QuotaOwnerNotes) && (!string.IsNullOrEmpty(FileAttrInfo.ObjDetail.QuotaName)))
             {
               QuotaIDText.Text = FileAttrInfo.ObjDetail.QuotaName;
             }

@@ -334,8 +334,8 @@ namespace com.belrenex.diskspectra
                     return;
                 }
                 bool ObjIsDir = FileDetail.ObjDetail.IsDirectory;
-                Color SystemColor = FSUtil.GetClusterTypeDrawColor(ClusterType.RESSys);
-                Color UserColor = FSUtil.GetClusterTypeDrawColor(ObjIsDir ? ClusterType.NRFixed : ClusterType.NRMove);
+                Color SystemColor = FSUtil.GetClusterTypeDrawColor(ClusterType.System);
+                Color UserColor = FSUtil.GetClusterTypeDrawColor(ObjIsDir ? ClusterType.FolderData : ClusterType.FileData);
                 Color SparseColor = Colors.Gainsboro;
                 Color BorderColor = Color.FromRgb((byte)56, (byte)56, (byte)56);
                 int SystemFadeSize = 20;
@@ -799,7 +799,7 @@ namespace com.belrenex.diskspectra
                     // types it lists are drawn, each taking its length in pixels from the
                     // right-hand end. The lengths in a group must sum to 26 or less, or the fill
                     // runs into the row before it, or past the start of the buffer for group 0.
-                    if (GroupLengths == null && DistType == ClusterType.NONE || GroupLengths != null && GroupLengths.ContainsKey(DistType))
+                    if (GroupLengths == null && DistType == ClusterType.Type_Unknown || GroupLengths != null && GroupLengths.ContainsKey(DistType))
                     {
                         //
                         // in group without lengths, use full width for type none

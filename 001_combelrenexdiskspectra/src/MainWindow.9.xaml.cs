@@ -58,12 +58,12 @@ namespace com.belrenex.diskspectra
             {
                 // Cluster selection and highlight sets are emptied when their features are lost,
                 // so no leftover groups remain drawn or acted on.
-                if (FileSLink.AppFeatureSupported(AppFeature.DiskSpaceCluster) == false)
+                if (FileSLink.AppFeatureSupported(AppFeature.LocateSelectedItemClusters) == false)
                 {
                     this.SelectedItemClusterGroups = new HashSet<int>();
                 }
 
-                if (FileSLink.AppFeatureSupported(AppFeature.DiskHighlightCluster) == false)
+                if (FileSLink.AppFeatureSupported(AppFeature.LocateHighlightedItemClusters) == false)
                 {
                     this.HighlightedItemClusterGroups = new HashSet<int>();
                 }
@@ -132,10 +132,10 @@ namespace com.belrenex.diskspectra
                 this.VolumeListMainGrid.Visibility = System.Windows.Visibility.Visible;
             }
 
-            if (FileSLink.AppFeatureSupported(AppFeature.DiskSpaceCluster) == true)
+            if (FileSLink.AppFeatureSupported(AppFeature.LocateSelectedItemClusters) == true)
             {
                 this.ClusterLocateCanvas.Visibility = System.Windows.Visibility.Visible;
-                if (FileSLink.AppFeatureSupported(AppFeature.DiskHighlightCluster) == true)
+                if (FileSLink.AppFeatureSupported(AppFeature.LocateHighlightedItemClusters) == true)
                 {
                     this.ClusterLocateHighlightCanvas.Visibility = System.Windows.Visibility.Visible;
                 }
@@ -149,7 +149,7 @@ namespace com.belrenex.diskspectra
                 this.ClusterLocateCanvas.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            if (FileSLink.AppFeatureSupported(AppFeature.CreateHardLink) == true)
+            if (FileSLink.AppFeatureSupported(AppFeature.CreateHardLinks) == true)
             {
                 this.AddHardLinkButton.Visibility = System.Windows.Visibility.Visible;
             }
@@ -167,7 +167,7 @@ namespace com.belrenex.diskspectra
                 this.AddReparseButton.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            if (FileSLink.AppFeatureSupported(AppFeature.CreateStream) == true)
+            if (FileSLink.AppFeatureSupported(AppFeature.AddDataStream) == true)
             {
                 this.AddStreamButton.Visibility = System.Windows.Visibility.Visible;
             }
@@ -231,9 +231,9 @@ namespace com.belrenex.diskspectra
                 this.FragmentSearchSeparator.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            this.EraseFreeSpaceButton.Visibility = ((FileSLink.AppFeatureSupported(AppFeature.FreeSpaceErase) == true) ?
+            this.EraseFreeSpaceButton.Visibility = ((FileSLink.AppFeatureSupported(AppFeature.ClearFreeCluster) == true) ?
                System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
-            this.EraseAllFreeSpaceButton.Visibility = ((FileSLink.AppFeatureSupported(AppFeature.EraseAllFreeSpace) == true) ? 
+            this.EraseAllFreeSpaceButton.Visibility = ((FileSLink.AppFeatureSupported(AppFeature.ClearFreeAll) == true) ? 
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
 
             this.ItemDetailMapScroller.Visibility = ((FileSLink.AppFeatureSupported(AppFeature.VolumeMap) == true) ?
@@ -345,7 +345,7 @@ namespace com.belrenex.diskspectra
                     object.ReferenceEquals(ColumnInfo.Column, FolderContentsQuotaChargeColumn) == true)
                 {
                     ColumnInfo.IsLicenseEnabled = (FileSLink.AppFeatureSupported(AppFeature.ClusterCount) == true &&
-                        FileSLink.AppFeatureSupported(AppFeature.FolderQuota) == true);
+                        FileSLink.AppFeatureSupported(AppFeature.VolumeQuotaAnalysis) == true);
                     // Quota columns need a volume that reports quota support and also has quotas
                     // enabled. A volume that supports quotas with them turned off still disables
                     // these columns.

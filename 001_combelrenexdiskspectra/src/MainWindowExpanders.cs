@@ -977,7 +977,7 @@ namespace com.belrenex.diskspectra
 
       private void FreeSpaceFindTextRadion_Checked(object sender, RoutedEventArgs e)
       {
-         CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.SubString;
+         CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.TextString;
          FreeSpaceFindTextInput.IsEnabled = true;
          FreeSpaceCaseSensitiveTextCheck.IsEnabled = true;
          FreeSpaceStringStartTextCheck.IsEnabled = true;
@@ -1005,7 +1005,7 @@ namespace com.belrenex.diskspectra
 
          // The mode is reset only if it still belongs to this radio. When another radio's Checked
          // handler has already set its own mode, that mode is left alone.
-         if (CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.SubString)
+         if (CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.TextString)
          {
             CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.None;
          }
@@ -1013,7 +1013,7 @@ namespace com.belrenex.diskspectra
 
       private void FreeSpaceFindNumberRadio_Checked(object sender, RoutedEventArgs e)
       {
-         CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.SizeOnly;
+         CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.Numeric;
          FreeSpaceFindNumberInput.IsEnabled = true;
          FreeSpaceFindNumberInput.Opacity = 1;
          FreeSpaceFindNumberInput.Focus();
@@ -1027,7 +1027,7 @@ namespace com.belrenex.diskspectra
 
          // Same rule as the text radio: only SizeOnly is reset to None, so a mode set by another
          // radio survives.
-         if (CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.SizeOnly)
+         if (CurrentFreeSpaceSearchMode == FreeSpaceSearchMode.Numeric)
          {
             CurrentFreeSpaceSearchMode = FreeSpaceSearchMode.None;
          }

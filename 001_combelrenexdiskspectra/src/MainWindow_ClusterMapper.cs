@@ -431,7 +431,7 @@ namespace com.belrenex.diskspectra
         // 37 back.
         FI /= 10;
         DefragProgressFragIndexText.Text = string.Format("{0:N1}", FI);
-        if (FileSLink.AppFeatureSupported(AppFeature.FragmentIndexColors))
+        if (FileSLink.AppFeatureSupported(AppFeature.ClusterFragmentIndex))
           DefragProgressFragIndexText.Foreground = FSUtil.GetClusterFragmentIndexBrush(FI * 10);
         DefragFragmentIndexPanel.Visibility = Visibility.Visible;
         // If there are no fewer fragments than at the start, the count is shown without the

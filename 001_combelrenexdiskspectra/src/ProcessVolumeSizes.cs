@@ -49,7 +49,7 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private List<DiskFolder> m_PendingChildItemUpdates = new List<DiskFolder>();
         private QuotaUserInfo m_QuotaUser = null;
-        private SizeUseProcessType m_ProcessType = SizeUseProcessType.Standard;
+        private SizeUseProcessType m_ProcessType = SizeUseProcessType.VolumeUse;
         private int m_MaxSubfolders = int.MaxValue;
         /// <summary>
         /// True means the final root refresh has been issued and the space processor is idle.

@@ -72,7 +72,7 @@ namespace com.belrenex.diskspectra
             }
             else
             {
-                m_VolumeSupportsQuotas = ((VolumeData.VolumeFlags & FileSvcVolumeFlags.FILE_VOLUME_QUOTAS) != 0);
+                m_VolumeSupportsQuotas = ((VolumeData.VolumeFlags & FileSystemFlags.FILE_VOLUME_QUOTAS) != 0);
             }
             // Fields are set before InitializeComponent because XAML-declared handlers can fire
             // during it. The IsLoaded guards in the handlers cover calls that come in before load.
@@ -159,9 +159,9 @@ namespace com.belrenex.diskspectra
                 {
                     if (QuotaIncludeVolumeUseCheckBox.IsChecked == true)
                     {
-                        return (SizeUseProcessType.QuotaChargePlus);
+                        return (SizeUseProcessType.QuotaUseWithVolumeUse);
                     }
-                    return (SizeUseProcessType.QuotaCharge);
+                    return (SizeUseProcessType.QuotaUse);
                 }
 
                 ReturnVal = UseFileSizeUseRadio.IsChecked;
@@ -171,27 +171,27 @@ namespace com.belrenex.diskspectra
                     {
                         if (FileSizeIncludeVolumeUseCheckBox.IsChecked == true)
                         {
-                            return (SizeUseProcessType.FileLengthRoundedPlus);
+                            return (SizeUseProcessType.SizeUseWithVolumeWithoutSharedLink);
                         }
                         else
                         {
-                            return (SizeUseProcessType.FileLengthRounded);
+                            return (SizeUseProcessType.FileUseWithoutSharedLink);
                         }
                     }
                     else
                     {
                         if (FileSizeIncludeVolumeUseCheckBox.IsChecked == true)
                         {
-                            return (SizeUseProcessType.FileLengthPlus);
+                            return (SizeUseProcessType.SizeUseWithVolume);
                         }
                         else
                         {
-                            return (SizeUseProcessType.FileLength);
+                            return (SizeUseProcessType.FileUse);
                         }
                     }
                 }
 
-                return (SizeUseProcessType.Undefined);
+                return (SizeUseProcessType.None);
             }
         }
 

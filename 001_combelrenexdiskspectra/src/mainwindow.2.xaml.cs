@@ -701,7 +701,7 @@ namespace com.belrenex.diskspectra
                             // Each detail field is shown only when the file system reports the
                             // matching flag. Some fields also need the licensed feature for them
                             // to appear.
-                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.DFSHasAttributeFileRecordNumberInAttribute))
+                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.FILE_SUPPORTS_OBJECT_IDS))
                             {
                                 FileObjIDLabel.Visibility = System.Windows.Visibility.Visible;
                                 FileObjIDText.Visibility = System.Windows.Visibility.Visible;
@@ -712,14 +712,14 @@ namespace com.belrenex.diskspectra
                                 FileObjIDText.Visibility = System.Windows.Visibility.Collapsed;
                             }
 
-                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.DFSSupportsSecurityIDs))
+                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.FILE_PERSISTENT_ACLS))
                             {
                                 SecurityIDLabel.Visibility = System.Windows.Visibility.Visible;
 
                                 // With the security handling feature, the ID is shown as a button.
                                 // Without it, the ID is shown as plain text. Only one of the two
                                 // is visible at a time.
-                                if (link.FileSLink.AppFeatureSupported(link.AppFeature.VolumeSecurityHandling))
+                                if (link.FileSLink.AppFeatureSupported(link.AppFeature.SecurityAcl))
                                 {
                                     SecurityIDButton.Visibility = System.Windows.Visibility.Visible;
                                     SecurityIDText.Visibility = System.Windows.Visibility.Collapsed;
@@ -730,7 +730,7 @@ namespace com.belrenex.diskspectra
                                     SecurityIDButton.Visibility = System.Windows.Visibility.Collapsed;
                                 }
 
-                                if (link.FileSLink.AppFeatureSupported(link.AppFeature.VolumeSecurityIntegrityAnalysis))
+                                if (link.FileSLink.AppFeatureSupported(link.AppFeature.FileIntegrity))
                                 {
                                     SecurityIntegrityLabel.Visibility = System.Windows.Visibility.Visible;
                                     SecurityIntegrityText.Visibility = System.Windows.Visibility.Visible;
@@ -764,7 +764,7 @@ namespace com.belrenex.diskspectra
                             ItemDetailStreams.Visibility = System.Windows.Visibility.Collapsed;
                             ItemDetailStreamsNotice.Visibility = System.Windows.Visibility.Collapsed;
 
-                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.DFSSupportsStreams))
+                            if (ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.FILE_NAMED_STREAMS))
                             {
                                 StreamNamesLabel.Visibility = System.Windows.Visibility.Visible;
                             }
@@ -776,7 +776,7 @@ namespace com.belrenex.diskspectra
                             // The quota fields need both the licensed feature and file system
                             // support for quotas.
                             if (link.FileSLink.AppFeatureSupported(link.AppFeature.VolumeQuotaAnalysis) &&
-                                ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.DFSSupportsQuotas))
+                                ActiveVolumeData.FileSystemFlagSet(link.FileSystemFlags.FILE_VOLUME_QUOTAS))
                             {
                                 QuotaIDLabel.Visibility = QuotaChgLabel.Visibility = QuotaRatioLabel.Visibility = System.Windows.Visibility.Visible;
 

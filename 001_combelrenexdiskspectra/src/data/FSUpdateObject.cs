@@ -296,7 +296,7 @@ namespace com.belrenex.diskspectra.data
         {
             get
             {
-                return((m_VolumeFSFlags & FileSystemFlags.SecurityIDs) == FileSystemFlags.SecurityIDs);
+                return((m_VolumeFSFlags & FileSystemFlags.FILE_PERSISTENT_ACLS) == FileSystemFlags.FILE_PERSISTENT_ACLS);
             }
         }
 
@@ -313,7 +313,7 @@ namespace com.belrenex.diskspectra.data
         {
             get
             {
-                return ((m_VolumeFSFlags & FileSystemFlags.Quota) == FileSystemFlags.Quota);
+                return ((m_VolumeFSFlags & FileSystemFlags.FILE_VOLUME_QUOTAS) == FileSystemFlags.FILE_VOLUME_QUOTAS);
             }
         }
 

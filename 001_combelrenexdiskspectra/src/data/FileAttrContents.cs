@@ -147,7 +147,7 @@ namespace com.belrenex.diskspectra.data
 			{
 				// Needs both a fragmented file and the defrag feature enabled in this application;
 				// either one alone gives false.
-				return Fragmented && FileSLink.AppFeatureSupported(AppFeature.FileDefrag);
+				return Fragmented && FileSLink.AppFeatureSupported(AppFeature.DefragFile);
 			}
 		}
 
@@ -240,12 +240,12 @@ namespace com.belrenex.diskspectra.data
 				ReparseType flType = m_SourceDetail.ParseType;
 				// Only link and symbolic reparse types that carry at least one reparse name count
 				// as deletable; every other type gives false.
-				if ((flType == ReparseType.Link) && (m_SourceDetail.ReparseNames.Length > 0))
+				if ((flType == ReparseType.MountPoint) && (m_SourceDetail.ReparseNames.Length > 0))
 				{
 					return true;
 				}
 
-				if ((flType == ReparseType.Symbolic) && (m_SourceDetail.ReparseNames.Length > 0))
+				if ((flType == ReparseType.SymbolicLink) && (m_SourceDetail.ReparseNames.Length > 0))
 				{
 					return true;
 				}
@@ -518,19 +518,19 @@ namespace com.belrenex.diskspectra.data
 			{
 				return 0;
 			}
-			else if (Chk1 == NTFSAttrType.Data)
+			else if (Chk1 == NTFSAttrType.ATTR_TYPE_DATA)
 			{
 				return 1;
 			}
-			else if (Chk2 == NTFSAttrType.Data)
+			else if (Chk2 == NTFSAttrType.ATTR_TYPE_DATA)
 			{
 				return -1;
 			}
-			else if (Chk1 == NTFSAttrType.Name)
+			else if (Chk1 == NTFSAttrType.ATTR_TYPE_FILE_NAME)
 			{
 				return 1;
 			}
-			else if (Chk2 == NTFSAttrType.Name)
+			else if (Chk2 == NTFSAttrType.ATTR_TYPE_FILE_NAME)
 			{
 				return -1;
 			}

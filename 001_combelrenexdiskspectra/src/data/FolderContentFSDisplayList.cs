@@ -562,7 +562,7 @@ namespace com.belrenex.diskspectra.data
                             // Keeps items that have fragments and whose FragmentIndex times 10
                             // reaches the threshold. With a threshold of 25, an index of 2 (20) is
                             // removed and an index of 3 (30) is kept.
-                            case FragmentSearchSubMode.NonContiguousCount:
+                            case FragmentSearchSubMode.FragmentIndex:
                                 if (UpdateObj.FragmentCount == null || (UpdateObj.FragmentCount == 0))
                                     RemoveObj = true;
                                 else if ((UpdateObj.FragmentIndex * 10U) < m_SearchFragmentIndex)
@@ -571,31 +571,31 @@ namespace com.belrenex.diskspectra.data
                             // The scaled size ratio must exceed the threshold. With a threshold of
                             // 5, a ratio of 0.5 gives 5 and is removed, while 0.6 gives 6 and is
                             // kept.
-                            case FragmentSearchSubMode.FileSize:
+                            case FragmentSearchSubMode.MinSizeRatio:
                                 if (((double)UpdateObj.SizeRatio * 10) <= (double)m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
                             // This is the inverse of FileSize. A zero ratio is always removed, and
                             // a ratio of 0.3 against a threshold of 5 gives 3 and is kept.
-                            case FragmentSearchSubMode.SmallFileSize:
+                            case FragmentSearchSubMode.MaxSizeRatio:
                                 if ((UpdateObj.SizeRatio == 0) || ((double)UpdateObj.SizeRatio * 10) >= (double)m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
-                            case FragmentSearchSubMode.FileQuota:
+                            case FragmentSearchSubMode.MinQuotaRatio:
                                 if (((double)UpdateObj.QuotaRatio * 10) <= (double)m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
-                            case FragmentSearchSubMode.SmallFileQuota:
+                            case FragmentSearchSubMode.MaxQuotaRatio:
                                 if ((UpdateObj.QuotaRatio == 0) || ((double)UpdateObj.QuotaRatio * 10) >= (double)m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
-                            case FragmentSearchSubMode.Streams:
+                            case FragmentSearchSubMode.HasDataStreams:
                                 if (UpdateObj.AltStreamsCount < m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
                             // Counts links beyond the first. A LinkCount of 1 gives 0, so a
                             // threshold of 1 keeps only items with at least one extra link.
-                            case FragmentSearchSubMode.Link:
+                            case FragmentSearchSubMode.HasHardLinks:
                                 if ((UpdateObj.LinkCount - 1) < m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;

@@ -387,7 +387,7 @@ namespace com.belrenex.dscmd
 		{
 			// When the platform cannot enumerate folder contents the operation silently does
 			// nothing.
-			if (!FileSLink.AppFeatureSupported(AppFeature.EnumFolderContents))
+			if (!FileSLink.AppFeatureSupported(AppFeature.FragmentSearch))
 			{
 				return;
 			}
@@ -406,20 +406,20 @@ namespace com.belrenex.dscmd
 				case ProcCmdType.FindFragments:
 					Console.Title = string.Format("DSCmd:Find Fragments({0:N1})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 					Console.WriteLine("Finding fragment index items {0:N1} and above from {1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty);
-					SearchMode = FragmentSearchSubMode.Fragments;
+					SearchMode = FragmentSearchSubMode.FragmentIndex;
 					FragThreshold = (int)Math.Round((double)(FindOpVal * 10));
 					break;
 
 				case ProcCmdType.FindHardLinks:
 					Console.Title = string.Format("DSCmd:Find Links({0:N0})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 					Console.WriteLine("Finding items with at least {0:N0} link{3} from {1}{2}", FragThreshold, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty, (FragThreshold == 1 ? string.Empty : "s"));
-					SearchMode = FragmentSearchSubMode.Links;
+					SearchMode = FragmentSearchSubMode.HasHardLinks;
 					break;
 
 				case ProcCmdType.FindStreams:
 					Console.Title = string.Format("DSCmd:Find Streams({0:N0})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 					Console.WriteLine("Finding items with at least {0:N0} alt data stream{3} from {1}{2}", FragThreshold, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty, (FragThreshold == 1 ? string.Empty : "s"));
-					SearchMode = FragmentSearchSubMode.Streams;
+					SearchMode = FragmentSearchSubMode.HasDataStreams;
 					break;
 
 				case ProcCmdType.FindSizeRatio:
@@ -427,13 +427,13 @@ namespace com.belrenex.dscmd
 					{
 						Console.Title = string.Format("DSCmd:Find Max Size Ratio({0:N1})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 						Console.WriteLine("Finding items with size ratio below {0:N1} from {1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty);
-						SearchMode = FragmentSearchSubMode.Ratio;
+						SearchMode = FragmentSearchSubMode.MaxSizeRatio;
 					}
 					else
 					{
 						Console.Title = string.Format("DSCmd:Find Min Size Ratio({0:N1})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 						Console.WriteLine("Finding items with size ratio above {0:N1} from {1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty);
-						SearchMode = FragmentSearchSubMode.MinRatio;
+						SearchMode = FragmentSearchSubMode.MinSizeRatio;
 						// Only the minimum size ratio search passes a sub mode of 4; every other
 						// search passes 0.
 						FragSubMode = 4;		//  Min ratio
@@ -444,7 +444,7 @@ namespace com.belrenex.dscmd
 				case ProcCmdType.FindQuotaRatio:
 					// Quota searches need both persistent quota support on the volume and quotas
 					// currently enabled; either one missing aborts before enumeration.
-					if (!VolData.FileSystemFlagSet(FileSystemFlags.PersistentQuotas) || !VolData.QuotasEnabled)
+					if (!VolData.FileSystemFlagSet(FileSystemFlags.FILE_VOLUME_QUOTAS) || !VolData.QuotasEnabled)
 					{
 						throw (new DSCmdException("Find Quota Ratio searchs can only be done on volumes with quotas enabled"));
 					}
@@ -453,7 +453,7 @@ namespace com.belrenex.dscmd
 					{
 						Console.Title = string.Format("DSCmd:Find Max Quota Ratio({0:N1})-{1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " + Subdirs" : string.Empty);
 						Console.WriteLine("Finding items with quota ratio below {0:N1} from {1}{2}", FindOpVal, m_BaseFolder.FullName, m_Subfolders ? " and SubFolders" : string.Empty);
-						SearchMode = FragmentSearchSubMode.QuotaRatio;
+						SearchMode = FragmentSearchSubMode.MaxQuotaRatio;
 					}
 					else
 					{

@@ -307,14 +307,14 @@ namespace com.belrenex.dscmd
 					WriteOutput.WriteLine("         Owner: {0}", fod.OwnerName);
 					wasDisplayed = true;
 				}
-				if ((fvd.FileSystemFlagSet(FileSystemFlags.SecurityID) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[8]) == true) && (fod.SecurityID > 0))
+				if ((fvd.FileSystemFlagSet(FileSystemFlags.FILE_PERSISTENT_ACLS) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[8]) == true) && (fod.SecurityID > 0))
 				{
 					WriteOutput.WriteLine("   Security ID: {0:N0}", fod.SecurityID);
 					wasDisplayed = true;
 				}
 				// Integrity also depends on the volume's SecurityID flag, not only on the feature
 				// check.
-				if ((FileSLink.AppFeatureSupported(AppFeature.IntegrityString) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.SecurityID) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[9]) == true))
+				if ((FileSLink.AppFeatureSupported(AppFeature.FileIntegrity) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.FILE_PERSISTENT_ACLS) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[9]) == true))
 				{
 					WriteOutput.WriteLine("     Integrity: {0}", ((fod.SecurityIntegrity.HasValue == false) ? "<default>" : FSUtil.GetIntegrityString(fod.SecurityIntegrity.Value, fod.SecurityIntegrityPolicy ?? 0x0)));
 					wasDisplayed = true;
@@ -338,7 +338,7 @@ namespace com.belrenex.dscmd
 				WriteOutput.Flush();
 
 				// Quota information
-				if ((FileSLink.AppFeatureSupported(AppFeature.QuotaDetails) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.Quotas) == true))
+				if ((FileSLink.AppFeatureSupported(AppFeature.QuotaUsageInfo) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.FILE_VOLUME_QUOTAS) == true))
 				{
 					// Quota lines appear only when the item has a quota ID or a charge.
 					if ((fac.ObjDetail.QuotaID > 0) || (fac.ObjDetail.QuotaCharge > 0))
@@ -349,7 +349,7 @@ namespace com.belrenex.dscmd
 						numQuotaRatio /= fac.ObjDetail.QuotaCharge;
 						if (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[12]) == true)
 						{
-							if ((FileSLink.AppFeatureSupported(AppFeature.QuotaNames) == true) && (string.IsNullOrEmpty(fac.ObjDetail.QuotaName) == false))
+							if ((FileSLink.AppFeatureSupported(AppFeature.QuotaOwnerNotes) == true) && (string.IsNullOrEmpty(fac.ObjDetail.QuotaName) == false))
 								WriteOutput.WriteLine("      Quota ID: {0}", fac.ObjDetail.QuotaName);
 							else
 								WriteOutput.WriteLine("      Quota ID: #{0:N0}", fac.ObjDetail.QuotaID);
@@ -371,14 +371,14 @@ namespace com.belrenex.dscmd
 				}
 
 				// Display object ID
-				if ((fvd.FileSystemFlagSet(FileSystemFlags.ObjectID) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[15]) == true))
+				if ((fvd.FileSystemFlagSet(FileSystemFlags.FILE_SUPPORTS_OBJECT_IDS) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[15]) == true))
 				{
 					WriteOutput.WriteLine("     Object ID: {0}", ((fod.FileObjID == Guid.Empty) ? ("<not set>") : (fod.FileObjID.ToString())));
 					WriteOutput.WriteLine();
 				}
 
 				// Display hard and soft links
-				if ((fod.SupportsHardLinks == true) && (FileSLink.AppFeatureSupported(AppFeature.GetAllFileHardLinks) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.HardLinks) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[16]) == true))
+				if ((fod.SupportsHardLinks == true) && (FileSLink.AppFeatureSupported(AppFeature.GetAllFileHardLinks) == true) && (fvd.FileSystemFlagSet(FileSystemFlags.FILE_SUPPORTS_HARD_LINKS) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[16]) == true))
 				{
 					// A link count of 1 means the item has only its own name, so the names are not
 					// looked up.
@@ -410,9 +410,9 @@ namespace com.belrenex.dscmd
 				}
 
 				// Display data streams
-				if ((fvd.FileSystemFlagSet(FileSystemFlags.MultipleNamedData) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[18]) == true))
+				if ((fvd.FileSystemFlagSet(FileSystemFlags.FILE_NAMED_STREAMS) == true) && (displayItems.Contains(DSCmdOpItemDetail.ValidDetailFields[18]) == true))
 				{
-					List<FileAttributeInfo> dataAttrs = fac.GetAttrs(NTFSAttrType.Data);
+					List<FileAttributeInfo> dataAttrs = fac.GetAttrs(NTFSAttrType.ATTR_TYPE_DATA);
 					if ((object.ReferenceEquals(null, dataAttrs) == true) || (dataAttrs.Count == 0))
 						WriteOutput.WriteLine("  Data Streams: {0}", "<none>");
 					else if ((dataAttrs.Count == 1) && (string.IsNullOrEmpty(dataAttrs[0].Name) == true) && (isFile != false))

@@ -42,11 +42,11 @@ namespace com.belrenex.dscmd
             // search too, and quota finds need all three features.
             s_ValidCmds = new List<ProcCmdType>();
             s_ValidCmds.Add(ProcCmdType.FileDetail);
-            if (FileSLink.AppFeatureSupported(AppFeature.FreeSpaceClear))
+            if (FileSLink.AppFeatureSupported(AppFeature.ClearFreeAll))
             {
                 s_ValidCmds.Add(ProcCmdType.ClearAllSectors);
             }
-            if (FileSLink.AppFeatureSupported(AppFeature.ClusterClear))
+            if (FileSLink.AppFeatureSupported(AppFeature.ClearFreeCluster))
             {
                 s_ValidCmds.Add(ProcCmdType.ClearSector);
             }
@@ -54,7 +54,7 @@ namespace com.belrenex.dscmd
             {
                 s_ValidCmds.Add(ProcCmdType.DefragFile);
             }
-            if (FileSLink.AppFeatureSupported(AppFeature.FileSearch))
+            if (FileSLink.AppFeatureSupported(AppFeature.FragmentSearch))
             {
                 s_ValidCmds.Add(ProcCmdType.FindFragments);
                 if (FileSLink.AppFeatureSupported(AppFeature.LinkAndStreams))
@@ -139,7 +139,7 @@ namespace com.belrenex.dscmd
             DisplayHeaderLine();
             // With no license, the quick help stops after the notice and never points to the
             // syntax switch.
-            if (FileSLink.LicenseLevel == AppLicenseLevel.None)
+            if (FileSLink.LicenseLevel == AppLicenseLevel.NoLicense)
             {
                 Console.WriteLine("Disk Spectra is not licensed on this computer.");
                 Console.WriteLine("  Please acquire a trial license or register a license key.");
@@ -198,7 +198,7 @@ namespace com.belrenex.dscmd
             Console.WriteLine();
             // The license check comes after the blank line so the unlicensed notice lines up with
             // the header spacing.
-            if (FileSLink.LicenseLevel == AppLicenseLevel.None)
+            if (FileSLink.LicenseLevel == AppLicenseLevel.NoLicense)
             {
                 Console.WriteLine("Disk Spectra is not licensed on this computer.");
                 Console.WriteLine("  Please acquire a trial license or register a license key.");

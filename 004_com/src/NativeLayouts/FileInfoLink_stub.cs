@@ -777,6 +777,13 @@ namespace com.belrenex.diskspectra.link
 
         private long m_ClusterCount;
 
+        internal ClusterExtentInfo(ClusterType ClusterType, long VolumeLCN, long ClusterCount)
+        {
+            m_ClusterType = ClusterType;
+            m_VolumeLCN = VolumeLCN;
+            m_ClusterCount = ClusterCount;
+        }
+
         public long ClusterCount
         {
             get

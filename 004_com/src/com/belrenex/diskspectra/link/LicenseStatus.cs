@@ -15,6 +15,30 @@ namespace com.belrenex.diskspectra.link
         private string m_StatusMsg;
         private ValueType m_Expires;
         #endregion
+        #region Constructors
+        internal LicenseStatus()
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+        #region Registration
+        public bool ConfirmLicenseCode(string LicKey, ulong ConfirmID, string ProdRegActivation)
+        {
+            throw new NotImplementedException();
+        }
+        public uint RegisterLicKey(string LicKey, ulong ConfirmID, string ProdRegActivation, TimeSpan RegTime)
+        {
+            throw new NotImplementedException();
+        }
+        public bool AssignTrialKey()
+        {
+            throw new NotImplementedException();
+        }
+        public void RegisterActivationCode(string ActivationCode)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
         #region Private, Protected Functions
         private void DisposeLicense()
         {

@@ -643,8 +643,31 @@ namespace com.belrenex.diskspectra.link
             }
             return true;
         }
+        /// <summary>
+        /// Sizes this folder with the space processor; false while it is not finished.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool DoProcessing(QuotaUserInfo QuotaUser, SizeUseProcessType ProcessType)
+        {
+            throw new NotImplementedException();
+        }
         #endregion
         #region Public Properties
+        public VolumeSizeProcessingResult ProcessingResult
+        {
+            get
+            {
+                try
+                {
+                    Monitor.Enter(ObjLock);
+                    return m_CurrentResult;
+                }
+                finally
+                {
+                    Monitor.Exit(ObjLock);
+                }
+            }
+        }
         /// <summary>
         /// Every instance returns the same static object, so all items share one lock. Nested calls
         /// into parents or children on the same thread still work because Monitor is re-entrant.

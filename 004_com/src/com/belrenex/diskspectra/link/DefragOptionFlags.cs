@@ -1,0 +1,10 @@
+using System;
+
+namespace com.belrenex.diskspectra.link
+{
+    [Flags]
+    public enum DefragOptionFlags
+    {
+        None = 0
+    }
+}

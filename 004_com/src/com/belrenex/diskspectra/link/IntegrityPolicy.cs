@@ -1,0 +1,7 @@
+namespace com.belrenex.diskspectra.link
+{
+    public enum IntegrityPolicy
+    {
+        NORunDown = 0x40
+    }
+}
