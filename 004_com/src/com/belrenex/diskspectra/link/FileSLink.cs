@@ -68,9 +68,10 @@ namespace com.belrenex.diskspectra.link
             throw new NotImplementedException();
         }
 
+        /// <summary>Opens the volume whose root is VolumeName (such as "C:\\" or "/").</summary>
         public static FileVolumeLinkInfo GetVolumeLink(string VolumeName)
         {
-            throw new NotImplementedException();
+            return new FileVolumeLinkInfo(VolumeName);
         }
 
         public static List<VolumeInfo> Volumes { get { throw new NotImplementedException(); } }

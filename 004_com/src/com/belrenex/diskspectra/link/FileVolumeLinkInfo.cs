@@ -29,6 +29,11 @@ namespace com.belrenex.diskspectra.link
         public event DefragItemUpdateEventFunc DefragItemUpdate;
         public event EditSecApplyEventFunc EditSecApplyUpdate;
 
+        internal FileVolumeLinkInfo(string VolumeName)
+        {
+            throw new NotImplementedException();
+        }
+
         public bool IsActive
         {
             get { throw new NotImplementedException(); }
