@@ -14,29 +14,99 @@ namespace com.belrenex.diskspectra.link
         private AppLicenseLevel m_Level;
         private string m_StatusMsg;
         private ValueType m_Expires;
+        /// <summary>RegisterLicKey's errors: the key was not confirmed; it could not be stored.</summary>
+        private const uint c_ErrNotConfirmed = 0x80090006;
+        private const uint c_ErrNotStored = 0x80070005;
         #endregion
         #region Constructors
-        internal LicenseStatus()
+        /// <summary>
+        /// Works out the status of the licence in force: denied to a user who is not an
+        /// administrator, invalid when no licence is stored, a running trial, or a registered
+        /// edition or expired trial that can be upgraded.
+        /// </summary>
+        internal unsafe LicenseStatus()
         {
-            throw new NotImplementedException();
+            LicenseRecord Record = FileSLink.License;
+            DateTime Now = DateTime.Now;
+            m_LicInstInfo = null;
+            m_Expires = null;
+            m_Level = (Record == null) ? AppLicenseLevel.NoLicense : Record.LevelAt(Now);
+            if (!FileSLink.IsAdministrator)
+            {
+                m_Status = AppLicenseStatus.LicenseDenied;
+                m_StatusMsg = "Disk Spectra must be run by an administrator account.";
+                return;
+            }
+            if (Record == null)
+            {
+                m_Status = AppLicenseStatus.LicenseInvalid;
+                m_StatusMsg = "Disk Spectra is not licensed on this computer.";
+                return;
+            }
+            m_LicInstInfo = (FileInfoLicInfo*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(FileInfoLicInfo));
+            m_LicInstInfo->ActivationKind = Record.ActivationKind;
+            m_LicInstInfo->RevisionLevel = Record.RevisionLevel;
+            if (Record.IsTrial)
+                m_Expires = Record.Expires.Value;
+            if (Record.IsExpiredAt(Now))
+            {
+                m_Status = AppLicenseStatus.Upgradable;
+                m_StatusMsg = string.Format("The trial license expired on {0:d}.", Record.Expires.Value);
+            }
+            else
+            {
+                m_Status = Record.IsTrial ? AppLicenseStatus.TrialLicense : AppLicenseStatus.Upgradable;
+                m_StatusMsg = string.Empty;
+            }
+        }
+        ~LicenseStatus()
+        {
+            Dispose(false);
         }
         #endregion
         #region Registration
+        /// <summary>
+        /// Checks the licence service's confirmation of a key: its confirm id and activation data.
+        /// </summary>
         public bool ConfirmLicenseCode(string LicKey, ulong ConfirmID, string ProdRegActivation)
         {
-            throw new NotImplementedException();
+            return LicenseRecord.Confirm(LicKey, ConfirmID, ProdRegActivation, TimeSpan.Zero) != null;
         }
+        /// <summary>
+        /// Installs a key that the licence service confirmed: stores it and puts it in force.
+        /// Gives 0 when installed, else an error code.
+        /// </summary>
         public uint RegisterLicKey(string LicKey, ulong ConfirmID, string ProdRegActivation, TimeSpan RegTime)
         {
-            throw new NotImplementedException();
+            LicenseRecord Record = LicenseRecord.Confirm(LicKey, ConfirmID, ProdRegActivation, RegTime);
+            if (Record == null)
+                return c_ErrNotConfirmed;
+            try
+            {
+                Record.Save(LicKey, ConfirmID, ProdRegActivation, RegTime);
+            }
+            catch (Exception)
+            {
+                return c_ErrNotStored;
+            }
+            FileSLink.ApplyLicense(Record);
+            return 0;
         }
+        /// <summary>
+        /// A temporary trial key made on this computer when no trial could be fetched. No key is
+        /// made without the licence service, so none is assigned.
+        /// </summary>
         public bool AssignTrialKey()
         {
-            throw new NotImplementedException();
+            return false;
         }
+        /// <summary>
+        /// Activates a trial with a code entered by hand. The code is checked by the licence
+        /// service alone and cannot be verified here, so it is refused.
+        /// </summary>
         public void RegisterActivationCode(string ActivationCode)
         {
-            throw new NotImplementedException();
+            throw new ApplicationException("The activation code could not be verified.");
         }
         #endregion
         #region Private, Protected Functions
