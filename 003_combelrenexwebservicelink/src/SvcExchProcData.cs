@@ -827,5 +827,24 @@ namespace com.belrenex.web.service.link
         {
         }
 
+        /// <summary>The Init text that opens a session in the client's format.</summary>
+        public static string GetInitData(SvcClientFormatType FormatType)
+        {
+            return SvcExchProcData.Envelope(SvcExchgType.CexInit, null, null, FormatType);
+        }
+
+        /// <summary>
+        /// The session that the server's answer to Init opened; null when the answer opens none
+        /// in this format.
+        /// </summary>
+        public static unsafe SvcExchInitData SetInitData(SvcClientFormatType FormatType, string InitReply)
+        {
+            System.Xml.Linq.XElement Env = SvcExchProcData.ReadEnvelope(InitReply);
+            if (Env == null || SvcExchProcData.EnvelopeType(Env) != SvcExchgType.SexInit
+                || (string)Env.Attribute("Format") != FormatType.ToString() || string.IsNullOrEmpty((string)Env.Attribute("Session")))
+                return null;
+            return new SvcExchInitData(FormatType, (WebSvcExchgServerData*)WebSvcExchg.Create(SvcExchgType.SexInit, (string)Env.Attribute("Session"), DateTime.UtcNow));
+        }
+
     };
 }
