@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace com.belrenex.diskspectra.link
 {
@@ -76,6 +77,34 @@ namespace com.belrenex.diskspectra.link
                     Count += Extent.ClusterCount;
             }
             return (uint)Math.Min(Count, uint.MaxValue);
+        }
+
+        /// <summary>
+        /// Works out the fragmentation from the runs of every attribute: a run that does not start
+        /// where the one before it ends is a break. The fragment count is one more than the breaks
+        /// (none for an item with no clusters); the percent is the share of the steps from one
+        /// cluster to the next that break; the index rises by 1.0 each time the fragment count
+        /// doubles, up to 10.0 (2 fragments 1.0, 4 fragments 2.0, 1024 or more 10.0), kept in tenths.
+        /// </summary>
+        internal void SetFragmentation()
+        {
+            long Breaks = 0, Steps = 0;
+            bool AnyClusters = false;
+            foreach (FileObjDetailExtents Attr in DataExtentsList.Concat(SystemExtentsList))
+            {
+                FileObjDetailExtentInfo Last = null;
+                foreach (FileObjDetailExtentInfo Run in Attr.ExtentList.Where(r => r.Valid).OrderBy(r => r.FileVCN))
+                {
+                    AnyClusters = true;
+                    Steps += Run.ClusterCount - (Last == null ? 1 : 0);
+                    if (Last != null && Last.VolumeLCN + Last.ClusterCount != Run.VolumeLCN)
+                        Breaks++;
+                    Last = Run;
+                }
+            }
+            FragmentCount = AnyClusters ? (uint)(Breaks + 1) : 0;
+            FragmentPercent = Steps > 0 ? 100.0 * Breaks / Steps : 0;
+            FragmentIndex = FragmentCount > 1 ? (uint)Math.Min(100, Math.Round(10 * Math.Log(FragmentCount, 2))) : 0;
         }
 
         private static long CountExtentClusters(List<FileObjDetailExtents> AttrList)

@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using WindowsVolume;
 
 namespace com.belrenex.diskspectra.link
 {
@@ -29,55 +33,332 @@ namespace com.belrenex.diskspectra.link
         public event DefragItemUpdateEventFunc DefragItemUpdate;
         public event EditSecApplyEventFunc EditSecApplyUpdate;
 
+        private VolumeDevice m_Device;
+        private string m_DeviceName;
+        private ulong m_SerialNumber;
+        private FileSystemFlags m_Flags;
+        private NtfsVolumeData m_VolumeData;
+        private Dictionary<uint, FolderContentsRead> m_FolderReads = new Dictionary<uint, FolderContentsRead>();
+        private uint m_LastReadHandle;
+        private static long s_LastSecEditID;
+
         internal FileVolumeLinkInfo(string VolumeName)
         {
-            throw new NotImplementedException();
+            m_Device = VolumeDevice.CreateFile(VolumeName);
+            uint Flags;
+            m_Device.GetVolumeInformation(out m_DeviceName, out m_SerialNumber, out Flags);
+            m_Flags = (FileSystemFlags)Flags;
+            m_VolumeData = m_Device.GetNtfsVolumeData();
         }
 
-        public bool IsActive
+        public string DeviceName { get { return m_DeviceName; } }
+        public ulong SerialNumber { get { return m_SerialNumber; } }
+        public uint SectorSize { get { return m_VolumeData.BytesPerSector; } }
+        public uint ClusterSize { get { return m_VolumeData.BytesPerCluster; } }
+        public uint FileSystemRecordSize { get { return m_VolumeData.BytesPerFileRecordSegment; } }
+        public uint FileSystemDirEntrySize { get { return m_VolumeData.BytesPerIndexRecord; } }
+        public ulong SectorCount { get { return m_VolumeData.NumberSectors; } }
+        public ulong ClusterCount { get { return m_VolumeData.TotalClusters; } }
+        public ulong FreeClusters { get { return m_Device.GetNtfsVolumeData().FreeClusters; } }
+        public FileSystemFlags Flags { get { return m_Flags; } }
+        public bool QuotasEnabled { get { return (m_Flags & FileSystemFlags.FILE_VOLUME_QUOTAS) != 0; } }
+
+        public unsafe List<QuotaUserInfo> QuotaUsers
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get
+            {
+                List<QuotaUserInfo> Users = new List<QuotaUserInfo>();
+                foreach (KeyValuePair<uint, string> User in m_Device.QueryQuotaUsers())
+                {
+                    fixed (char* Name = User.Value)
+                        Users.Add(new QuotaUserInfo(Name, User.Key));
+                }
+                return Users;
+            }
         }
-        public long ActiveTickTime { get { throw new NotImplementedException(); } }
-        public string DeviceName { get { throw new NotImplementedException(); } }
-        public ulong SerialNumber { get { throw new NotImplementedException(); } }
-        public uint SectorSize { get { throw new NotImplementedException(); } }
-        public uint ClusterSize { get { throw new NotImplementedException(); } }
-        public uint FileSystemRecordSize { get { throw new NotImplementedException(); } }
-        public uint FileSystemDirEntrySize { get { throw new NotImplementedException(); } }
-        public ulong SectorCount { get { throw new NotImplementedException(); } }
-        public ulong ClusterCount { get { throw new NotImplementedException(); } }
-        public ulong FreeClusters { get { throw new NotImplementedException(); } }
-        public FileSystemFlags Flags { get { throw new NotImplementedException(); } }
-        public List<QuotaUserInfo> QuotaUsers { get { throw new NotImplementedException(); } }
-        public bool QuotasEnabled { get { throw new NotImplementedException(); } }
 
+        /// <summary>Reads the geometry and free clusters again, and restarts a running cluster-map read.</summary>
         public void RefreshSectorInformation()
         {
-            throw new NotImplementedException();
+            m_VolumeData = m_Device.GetNtfsVolumeData();
+            RestartMapRead();
+        }
+
+        private const int MapBatchSize = 1000;
+        private object m_MapLock = new object();
+        private bool m_IsActive;
+        private long m_ActiveTickTime;
+        private Thread m_MapThread;
+
+        /// <summary>Setting it starts the cluster-map read of the whole volume in the background; clearing it stops the read.</summary>
+        public bool IsActive
+        {
+            get { return m_IsActive; }
+            set
+            {
+                lock (m_MapLock)
+                {
+                    if (m_IsActive == value)
+                        return;
+                    m_IsActive = value;
+                }
+                if (value)
+                    RestartMapRead();
+                else
+                    StopMapRead();
+            }
+        }
+
+        /// <summary>The id of the current cluster-map read (the tick count it started at).</summary>
+        public long ActiveTickTime { get { return Interlocked.Read(ref m_ActiveTickTime); } }
+
+        private void RestartMapRead()
+        {
+            StopMapRead();
+            lock (m_MapLock)
+            {
+                if (!m_IsActive)
+                    return;
+                long Tick = Math.Max(Environment.TickCount & int.MaxValue, m_ActiveTickTime + 1);
+                Interlocked.Exchange(ref m_ActiveTickTime, Tick);
+                m_MapThread = new Thread(() => ReadClusterMap(Tick)) { IsBackground = true, Name = "Cluster map read" };
+                m_MapThread.Start();
+            }
+        }
+
+        private void StopMapRead()
+        {
+            Thread Running;
+            lock (m_MapLock)
+            {
+                Running = m_MapThread;
+                m_MapThread = null;
+                Interlocked.Increment(ref m_ActiveTickTime);
+            }
+            if (Running != null && Running != Thread.CurrentThread)
+                Running.Join(2000);
+        }
+
+        private bool MapReadGoesOn(long Tick)
+        {
+            return m_IsActive && Interlocked.Read(ref m_ActiveTickTime) == Tick;
+        }
+
+        /// <summary>
+        /// The cluster-map read: the used and free runs of the volume bitmap, then the runs of each
+        /// record in use (the $MFT as system clusters, folder indexes as folder data, the rest as
+        /// file data), in batches with the record reached and the highest record.
+        /// </summary>
+        private void ReadClusterMap(long Tick)
+        {
+            MapReadEventFunc Start = MappingStart;
+            if (Start != null)
+                Start(this, Tick);
+            ClusterBitmap Bitmap = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount);
+            ulong MaxRecord = m_Device.GetNtfsVolumeData().RecordCount - 1;
+            List<ClusterExtentInfo> Batch = new List<ClusterExtentInfo>();
+            foreach (bool Used in new[] { true, false })
+            {
+                foreach (KeyValuePair<long, long> Run in Bitmap.Runs(Used))
+                {
+                    if (!MapReadGoesOn(Tick))
+                        return;
+                    Batch.Add(new ClusterExtentInfo(Used ? ClusterType.Used : ClusterType.Free, Run.Key, Run.Value));
+                    if (Batch.Count >= MapBatchSize)
+                        Batch = SendMapBatch(Tick, Batch, 0, MaxRecord);
+                }
+            }
+            for (ulong RecordNumber = 0; RecordNumber <= MaxRecord; RecordNumber++)
+            {
+                if (!MapReadGoesOn(Tick))
+                    return;
+                FileRecord Record = m_Device.GetNtfsFileRecord(RecordNumber);
+                foreach (WindowsVolume.FileAttribute Attr in Record.InUse ? Record.Attributes : new List<WindowsVolume.FileAttribute>())
+                {
+                    ClusterType Type = Record.IsSystem ? ClusterType.System : (Attr.Type == WindowsVolume.FileAttribute.IndexAllocation ? ClusterType.FolderData : ClusterType.FileData);
+                    foreach (ClusterRun Run in Attr.Runs)
+                        Batch.Add(new ClusterExtentInfo(Type, Run.Lcn, Run.Count));
+                }
+                if (Batch.Count >= MapBatchSize)
+                    Batch = SendMapBatch(Tick, Batch, RecordNumber, MaxRecord);
+            }
+            SendMapBatch(Tick, Batch, MaxRecord, MaxRecord);
+            MapReadEventFunc End = MappingEnd;
+            if (End != null && MapReadGoesOn(Tick))
+                End(this, Tick);
+        }
+
+        private List<ClusterExtentInfo> SendMapBatch(long Tick, List<ClusterExtentInfo> Batch, ulong LastRecord, ulong MaxRecord)
+        {
+            MapReadUpdateEventFunc Update = MappingUpdate;
+            if (Update != null && Batch.Count > 0 && MapReadGoesOn(Tick))
+                Update(this, Tick, Batch, LastRecord, MaxRecord);
+            return new List<ClusterExtentInfo>();
         }
 
         public FileObjDetail GetFSDetailObj(string FullName, bool IsDirectory)
         {
-            throw new NotImplementedException();
+            return GetDetail(FullName, true);
         }
 
+        /// <summary>
+        /// The detail of one item from its file record: its attributes and their runs, the
+        /// clusters of its record, sizes and ratios, owner, quota, reparse data and fragmentation.
+        /// </summary>
+        private FileObjDetail GetDetail(string FullName, bool ComputeDirEntriesSize)
+        {
+            string ItemName = Path.GetFullPath(FullName);
+            if (ItemName.Length > 1)
+                ItemName = ItemName.TrimEnd(Path.DirectorySeparatorChar);
+            FileRecord Record = m_Device.GetNtfsFileRecord(ItemName);
+            SecurityInfo Security = m_Device.GetSecurityInfo(ItemName);
+            ReparsePoint Reparse = m_Device.GetReparsePoint(ItemName);
+            FileObjDetail Detail = new FileObjDetail();
+            Detail.FullName = ItemName;
+            Detail.Name = Path.GetFileName(ItemName).Length > 0 ? Path.GetFileName(ItemName) : ItemName;
+            Detail.IsDirectory = Record.IsDirectory;
+            FileAttributes Attrs = Record.IsDirectory ? FileAttributes.Directory : FileAttributes.Archive;
+            try
+            {
+                Attrs = File.GetAttributes(ItemName);
+            }
+            catch (IOException) { }
+            if (Reparse != null)
+                Attrs |= FileAttributes.ReparsePoint;
+            Detail.AttrFlags = (ulong)Attrs;
+            Detail.IsHidden = (Attrs & FileAttributes.Hidden) != 0;
+            Detail.IsSystem = (Attrs & FileAttributes.System) != 0;
+            Detail.RecordNumber = Record.RecordNumber;
+            Detail.LinkCount = Record.LinkCount;
+            Detail.SupportsHardLinks = !Record.IsDirectory && (m_Flags & FileSystemFlags.FILE_SUPPORTS_HARD_LINKS) != 0;
+            Detail.FileObjID = Record.ObjectId;
+            Detail.OwnerName = Security.OwnerName;
+            Detail.SecurityID = Record.SecurityId;
+            Detail.QuotaID = Record.OwnerId;
+            Detail.QuotaName = Security.OwnerName;
+            if (Reparse != null)
+            {
+                Detail.ParseType = (ReparseType)Reparse.Tag;
+                Detail.ReparseNames = new string[] { Reparse.PrintName, Reparse.SubstituteName };
+            }
+            Detail.FileRecordClusterExtentsList = GetRecordClusters(Record.RecordNumber);
+            ulong DataBytes = 0, Clusters = 0;
+            foreach (WindowsVolume.FileAttribute Attr in Record.Attributes)
+            {
+                List<FileObjDetailExtentInfo> Runs = Attr.Runs.ConvertAll(r => new FileObjDetailExtentInfo(true, r.Vcn, r.Lcn, r.Count));
+                FileObjDetailExtents Extents = new FileObjDetailExtents((NTFSAttrType)Attr.Type, Attr.Name, Record.RecordNumber, Attr.Size,
+                    Runs.Count == 0 ? (uint)Attr.Size : 0, Runs, Detail.FileRecordClusterExtentsList);
+                Clusters += (ulong)Attr.ClusterCount;
+                if (Attr.Type == WindowsVolume.FileAttribute.Data)
+                {
+                    Detail.DataExtentsList.Add(Extents);
+                    DataBytes += Attr.Size;
+                    if (Attr.Name.Length == 0)
+                        Detail.FileSize = Attr.Size;
+                }
+                else
+                {
+                    Detail.SystemExtentsList.Add(Extents);
+                    if (Attr.Type == WindowsVolume.FileAttribute.IndexAllocation && ComputeDirEntriesSize)
+                        Detail.DirEntriesSize = Attr.Size;
+                }
+            }
+            Detail.VolumeUsed = Clusters * ClusterSize + FileSystemRecordSize;
+            Detail.QuotaCharge = DataBytes;
+            Detail.SizeRatio = (DataBytes + Detail.DirEntriesSize) > 0 ? (double)Detail.VolumeUsed / (DataBytes + Detail.DirEntriesSize) : 0;
+            Detail.QuotaRatio = DataBytes > 0 ? (double)Detail.VolumeUsed / DataBytes : 0;
+            Detail.SetFragmentation();
+            return Detail;
+        }
+
+        /// <summary>The cluster that holds a record, found through the runs of the $MFT (record 0).</summary>
+        private List<ClusterExtentInfo> GetRecordClusters(ulong RecordNumber)
+        {
+            List<ClusterExtentInfo> Clusters = new List<ClusterExtentInfo>();
+            long Vcn = (long)(RecordNumber * FileSystemRecordSize / ClusterSize);
+            foreach (WindowsVolume.FileAttribute Attr in m_Device.GetNtfsFileRecord(0).Attributes)
+            {
+                foreach (ClusterRun Run in Attr.Runs)
+                {
+                    if (Attr.Type == WindowsVolume.FileAttribute.Data && Vcn >= Run.Vcn && Vcn < Run.Vcn + Run.Count)
+                        Clusters.Add(new ClusterExtentInfo(ClusterType.System, Run.Lcn + Vcn - Run.Vcn, 1));
+                }
+            }
+            return Clusters;
+        }
+
+        /// <summary>
+        /// The next page of a folder read. A ReadHandle of 0 starts a read and hands back its
+        /// handle; later calls carry on where the last one stopped, until MaxRetSize matching
+        /// items are found or MaxRunTime ms have passed. When the read is done the handle is
+        /// closed and ReadHandle set to 0. Only the items that pass the filter come back.
+        /// </summary>
         public List<FileObjDetail> GetFolderContentsObjs(string FolderName, uint MaxRetSize, bool GetDeleted, bool IncludeBaseFolder,
             bool ComputeFolderDirEntriesSize, bool IncludeSubDirs, uint MinFragIndex, FragmentSearchSubMode FilterMode,
             uint MinFilterClusterUse, int MaxRunTime, ref uint ReadHandle, ref string LastRead, ref bool ReadingBaseFolder)
         {
-            throw new NotImplementedException();
+            FolderContentsRead Read;
+            lock (m_FolderReads)
+            {
+                if (ReadHandle == 0)
+                {
+                    string Folder = Path.GetFullPath(FolderName);
+                    if (Folder.Length > 1)
+                        Folder = Folder.TrimEnd(Path.DirectorySeparatorChar);
+                    if (!Directory.Exists(Folder))
+                        throw new DirectoryNotFoundException(string.Format("Folder '{0}' can not be found", Folder));
+                    Read = new FolderContentsRead(Folder, IncludeBaseFolder, ComputeFolderDirEntriesSize, IncludeSubDirs, MinFragIndex, FilterMode, MinFilterClusterUse);
+                    ReadHandle = ++m_LastReadHandle;
+                    m_FolderReads.Add(ReadHandle, Read);
+                }
+                else if (!m_FolderReads.TryGetValue(ReadHandle, out Read))
+                {
+                    ReadHandle = 0;
+                    return null;
+                }
+            }
+            List<FileObjDetail> Found = new List<FileObjDetail>();
+            Stopwatch RunTime = Stopwatch.StartNew();
+            while (Found.Count < Math.Max(1, MaxRetSize))
+            {
+                string ItemName = Read.NextItem(IsSubFolder);
+                if (ItemName == null)
+                {
+                    CloseGetFolderContentsHandle(ReadHandle);
+                    ReadHandle = 0;
+                    break;
+                }
+                LastRead = ItemName;
+                ReadingBaseFolder = Read.ReadingBaseFolder;
+                try
+                {
+                    FileObjDetail Detail = GetDetail(ItemName, Read.ComputeFolderDirEntriesSize);
+                    if (Read.Matches(Detail))
+                        Found.Add(Detail);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                if (RunTime.ElapsedMilliseconds >= MaxRunTime)
+                    break;
+            }
+            return Found;
+        }
+
+        private bool IsSubFolder(string ItemName)
+        {
+            return Directory.Exists(ItemName) && m_Device.GetReparsePoint(ItemName) == null;
         }
 
         public void CloseGetFolderContentsHandle(uint ReadHandle)
         {
-            throw new NotImplementedException();
+            lock (m_FolderReads)
+                m_FolderReads.Remove(ReadHandle);
         }
 
+        /// <summary>Every name of the file (its hard links).</summary>
         public List<string> GetFileLinkNames(FileObjDetail Detail)
         {
-            throw new NotImplementedException();
+            return m_Device.FindFileNames(Detail.FullName);
         }
 
         public bool FindFreeSpace(ref ulong StartCluster, ClusterSearchOptionFlags Options, FreeSpaceSearchMode SearchMode, string SearchText,
@@ -93,22 +374,26 @@ namespace com.belrenex.diskspectra.link
 
         public Guid CreateFileObjID(string FullName)
         {
-            throw new NotImplementedException();
+            return m_Device.CreateOrGetObjectId(Path.GetFullPath(FullName));
         }
 
         public bool CreateFileDataStream(string FullName, string StreamName, string SourceFileName)
         {
-            throw new NotImplementedException();
+            return m_Device.CreateStream(Path.GetFullPath(FullName), StreamName, SourceFileName);
         }
 
         public bool ExtractFileDataStream(string FullName, string StreamName, string DestFileName, bool OpenDestFile)
         {
-            throw new NotImplementedException();
+            if (!m_Device.ReadStream(Path.GetFullPath(FullName), StreamName, DestFileName))
+                return false;
+            if (OpenDestFile)
+                VolumeDevice.ShellExecute(DestFileName);
+            return true;
         }
 
         public bool DeleteFileDataStream(string FullName, string StreamName)
         {
-            throw new NotImplementedException();
+            return m_Device.DeleteStream(Path.GetFullPath(FullName), StreamName);
         }
 
         public DefragResults DefragmentItem(DefragItemHandle Item, uint UpdateInterval, DefragOptionFlags Options)
@@ -118,37 +403,65 @@ namespace com.belrenex.diskspectra.link
 
         public bool EditSecurity(IntPtr OwnerWindow, string ItemName, bool IsFolder, uint OrigItemSecID)
         {
-            throw new NotImplementedException();
+            SecurityInfo Edited = m_Device.EditSecurity(OwnerWindow, ItemName, IsFolder);
+            if (Edited == null)
+                return false;
+            // The edit is applied to the item itself: POSIX permissions have no inheritance that
+            // would carry it on to a folder's contents.
+            ulong SecEditID = (ulong)Interlocked.Increment(ref s_LastSecEditID);
+            List<string> Status = new List<string>();
+            EditSecApplyEventFunc Handler = EditSecApplyUpdate;
+            if (Handler == null || Handler(this, new ApplyEditSecResults(SecEditID, ApplySecUpdateType.itemProcessing, 0, ItemName)))
+            {
+                if (!m_Device.SetSecurityInfo(ItemName, Edited))
+                    Status.Add(string.Format("The security of '{0}' could not be set", ItemName));
+            }
+            else
+                Status.Add("Stopped");
+            if (Handler != null)
+                Handler(this, new ApplyEditSecResults(SecEditID, ApplySecUpdateType.operationComplete, Status.Count == 0 ? 1ul : 0ul, ItemName, Status));
+            return Status.Count == 0;
         }
 
         public bool CreateSoftLink(string SourceName, string TargetName, LinkType SetType)
         {
-            throw new NotImplementedException();
+            switch (SetType)
+            {
+                case LinkType.FolderSoft:
+                case LinkType.FolderMount:
+                    return m_Device.CreateSymbolicLink(Path.GetFullPath(SourceName), TargetName, true);
+                case LinkType.FileSoft:
+                    return m_Device.CreateSymbolicLink(Path.GetFullPath(SourceName), TargetName, false);
+                default:
+                    return false;
+            }
         }
 
         public bool CreateFileLink(string ExistingFileName, string NewFileName)
         {
-            throw new NotImplementedException();
+            return m_Device.CreateHardLink(Path.GetFullPath(NewFileName), Path.GetFullPath(ExistingFileName));
         }
 
         public bool DeleteFileLink(string LinkName, bool RecycleLink)
         {
-            throw new NotImplementedException();
+            return RecycleLink ? RecycleItem(LinkName) : m_Device.DeleteFile(Path.GetFullPath(LinkName));
         }
 
         public bool DeleteSoftLink(string SourceName, string LinkedToName, ReparseType Type)
         {
-            throw new NotImplementedException();
+            if (Type == ReparseType.NoReparse || m_Device.GetReparsePoint(SourceName) == null)
+                return false;
+            return m_Device.DeleteReparsePoint(SourceName.Length > 1 ? SourceName.TrimEnd(Path.DirectorySeparatorChar) : SourceName);
         }
 
         public bool FileInRecycler(string FileName)
         {
-            throw new NotImplementedException();
+            return Path.GetFullPath(FileName).StartsWith(VolumeDevice.RecyclerFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
         public bool RecycleItem(string FullName)
         {
-            throw new NotImplementedException();
+            return m_Device.RecycleItem(Path.GetFullPath(FullName));
         }
 
         public VolumeSpaceProcessor GetSpaceProcessor(bool ForQuotaUser)
@@ -158,7 +471,10 @@ namespace com.belrenex.diskspectra.link
 
         public void Dispose()
         {
-            throw new NotImplementedException();
+            IsActive = false;
+            lock (m_FolderReads)
+                m_FolderReads.Clear();
+            m_Device.Dispose();
         }
     }
 }

@@ -1,0 +1,122 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using com.belrenex.diskspectra.link;
+using Xunit;
+
+namespace DiskSpectra.Tests
+{
+    /// <summary>Volumes and items through the link (issue 4).</summary>
+    public class VolumeItemTests : VolumeTestBase
+    {
+        [Fact]
+        public void DetailOfAFileInTheHoleOfADeletedOneHasTwoFragments()
+        {
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                string Name = MakeFragmentedFile(Volume);
+                FileObjDetail Detail = Volume.GetFSDetailObj(Name, false);
+                FileObjDetail Neighbour = Volume.GetFSDetailObj(Path.Combine(Data, "c"), false);
+
+                List<FileObjDetailExtentInfo> Runs = Detail.DataExtentsList.Single(x => x.AttrName == "").ExtentList;
+                Assert.Equal(new long[] { 2, 1 }, Runs.Select(r => r.ClusterCount));
+                Assert.Equal(Neighbour.DataExtentsList[0].ExtentList[0].VolumeLCN - 2, Runs[0].VolumeLCN);
+                Assert.Equal(Neighbour.DataExtentsList[0].ExtentList[0].VolumeLCN + 2, Runs[1].VolumeLCN);
+                Assert.True(Detail.IsFragmented);
+                Assert.Equal(2u, Detail.FragmentCount);
+                Assert.Equal(10u, Detail.FragmentIndex);
+                Assert.Equal(50.0, Detail.FragmentPercent);
+                Assert.Equal(3 * Volume.ClusterSize + Volume.FileSystemRecordSize, Detail.VolumeUsed);
+                Assert.Equal(3 * Volume.ClusterSize, Detail.FileSize);
+                Assert.Single(Detail.FileRecordClusterExtentsList);
+                Assert.False(Neighbour.IsFragmented);
+            }
+        }
+
+        // The index rises by one (ten tenths) for each doubling of the fragments; the size ratio
+        // is the bytes in use for each byte of data.
+        [Fact]
+        public void FragmentIndexAndSizeRatioFollowTheirRules()
+        {
+            FileObjDetail Detail = new FileObjDetail();
+            Detail.DataExtentsList.Add(new FileObjDetailExtents(NTFSAttrType.ATTR_TYPE_DATA, "", 5, 0, 0,
+                new List<FileObjDetailExtentInfo> { new FileObjDetailExtentInfo(true, 2, 50, 2), new FileObjDetailExtentInfo(true, 0, 10, 2),
+                    new FileObjDetailExtentInfo(true, 4, 90, 1), new FileObjDetailExtentInfo(true, 5, 91, 3) }, null));
+            Detail.SetFragmentation();
+            Assert.Equal(3u, Detail.FragmentCount);
+            Assert.Equal(16u, Detail.FragmentIndex);
+            Assert.Equal(100.0 * 2 / 7, Detail.FragmentPercent);
+
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                FileObjDetail Small = Volume.GetFSDetailObj(WriteFile("small", 512), false);
+                Assert.Equal((double)(Volume.ClusterSize + Volume.FileSystemRecordSize) / 512, Small.SizeRatio);
+                Assert.Equal(0u, Small.FragmentIndex);
+                Assert.Equal(0.0, Volume.GetFSDetailObj(WriteFile("empty", 0), false).SizeRatio);
+            }
+        }
+
+        private static List<List<FileObjDetail>> ReadPages(FileVolumeLinkInfo Volume, string Folder, FragmentSearchSubMode Mode, uint Threshold)
+        {
+            List<List<FileObjDetail>> Pages = new List<List<FileObjDetail>>();
+            uint Handle = 0;
+            string LastRead = string.Empty;
+            bool BaseFolder = true;
+            do
+            {
+                Pages.Add(Volume.GetFolderContentsObjs(Folder, 1, false, Handle == 0, true, true, Threshold, Mode, 0, 3000, ref Handle, ref LastRead, ref BaseFolder));
+            }
+            while (Handle != 0);
+            return Pages;
+        }
+
+        [Fact]
+        public void FolderReadWithAFragmentOrALinkFilterReturnsOnlyMatchesPageByPage()
+        {
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                MakeFragmentedFile(Volume);
+                Directory.CreateDirectory(Path.Combine(Data, "sub"));
+                string Linked = WriteFile(Path.Combine("sub", "e"), 10);
+                Assert.True(Volume.CreateFileLink(Linked, Path.Combine(Data, "f")));
+
+                List<List<FileObjDetail>> Fragmented = ReadPages(Volume, Data, FragmentSearchSubMode.FragmentIndex, 10);
+                Assert.All(Fragmented, p => Assert.True(p.Count <= 1));
+                Assert.Equal(new[] { "d" }, Fragmented.SelectMany(p => p).Select(d => d.Name));
+
+                List<List<FileObjDetail>> Links = ReadPages(Volume, Data, FragmentSearchSubMode.HasHardLinks, 1);
+                Assert.Equal(new[] { Path.Combine(Data, "f"), Linked }, Links.SelectMany(p => p).Select(d => d.FullName));
+
+                // Every item and folder once, the base folder first, each page carrying on from the last.
+                List<string> All = ReadPages(Volume, Data, FragmentSearchSubMode.Disable, 0).SelectMany(p => p).Select(d => d.FullName).ToList();
+                Assert.Equal(new[] { Data }.Concat(new[] { "a", "c", "d", "f", "sub", "sub/e" }.Select(n => Path.Combine(Data, n))), All);
+            }
+        }
+
+        [Fact]
+        public void HardLinksAndStreamsAreCreatedListedAndDeleted()
+        {
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                string Name = WriteFile("item", 100), Link = Path.Combine(Data, "item2"), Source = WriteFile("source", 5000, 's');
+                Assert.True(Volume.CreateFileLink(Name, Link));
+                FileObjDetail Detail = Volume.GetFSDetailObj(Name, false);
+                Assert.Equal(2, Detail.LinkCount);
+                Assert.Equal(new[] { Name, Link }, Volume.GetFileLinkNames(Detail));
+                Assert.True(Volume.DeleteFileLink(Link, false));
+                Assert.Equal(new[] { Name }, Volume.GetFileLinkNames(Volume.GetFSDetailObj(Name, false)));
+
+                Assert.True(Volume.CreateFileDataStream(Name, "notes", Source));
+                FileObjDetailExtents Stream = Volume.GetFSDetailObj(Name, false).DataExtentsList.Single(x => x.AttrName == "notes");
+                Assert.Equal(5000ul, Stream.FileSize);
+                Assert.Equal(2, Stream.ExtentList.Sum(r => r.ClusterCount));
+                string Copy = Path.Combine(Data, "copy");
+                Assert.True(Volume.ExtractFileDataStream(Name, "notes", Copy, false));
+                Assert.Equal(File.ReadAllText(Source), File.ReadAllText(Copy));
+                Assert.True(Volume.DeleteFileDataStream(Name, "notes"));
+                Assert.DoesNotContain(Volume.GetFSDetailObj(Name, false).DataExtentsList, x => x.AttrName == "notes");
+                Assert.False(Volume.DeleteFileDataStream(Name, "notes"));
+            }
+        }
+    }
+}
