@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using WindowsVolume;
 
@@ -41,6 +42,7 @@ namespace com.belrenex.diskspectra.link
         private Dictionary<uint, FolderContentsRead> m_FolderReads = new Dictionary<uint, FolderContentsRead>();
         private uint m_LastReadHandle;
         private static long s_LastSecEditID;
+        private static object s_DefragLock = new object();
 
         internal FileVolumeLinkInfo(string VolumeName)
         {
@@ -361,15 +363,107 @@ namespace com.belrenex.diskspectra.link
             return m_Device.FindFileNames(Detail.FullName);
         }
 
+        /// <summary>
+        /// Searches the free clusters for the first one whose bytes match (see FreeSpaceSearch),
+        /// going once round the whole volume from the cluster after (or before) StartCluster and
+        /// wrapping at the end. It goes forward with CLUSTER_SEARCH_FORWARD or SEARCH_FOR_MATCHES
+        /// (the check that follows a clear), else backward. SEARCH_FROM_END starts it from the end
+        /// of the volume: forward it begins at cluster 0, backward at the last cluster. Clusters
+        /// that no bytes were ever written to read as zeros without being read. ClusterSearchUpdate
+        /// is raised every UpdateEveryCount clusters checked; false from it ends the search. On a
+        /// hit StartCluster is moved to it and its bytes and matches come back.
+        /// </summary>
         public bool FindFreeSpace(ref ulong StartCluster, ClusterSearchOptionFlags Options, FreeSpaceSearchMode SearchMode, string SearchText,
             byte[] SearchBinary, double SearchFloat, long SearchInt, uint UpdateEveryCount, out byte[] ClusterData, out List<FreeSpaceMatch> MatchData)
         {
-            throw new NotImplementedException();
+            ClusterData = null;
+            MatchData = new List<FreeSpaceMatch>();
+            FreeSpaceSearch Search = new FreeSpaceSearch(Options, SearchMode, SearchText, SearchBinary, SearchFloat, SearchInt);
+            bool Forward = (Options & (ClusterSearchOptionFlags.CLUSTER_SEARCH_FORWARD | ClusterSearchOptionFlags.SEARCH_FOR_MATCHES)) != 0;
+            long Count = (long)ClusterCount;
+            long Split = (Options & ClusterSearchOptionFlags.SEARCH_FROM_END) != 0 ? Count : (long)Math.Min(StartCluster, (ulong)Count - 1) + (Forward ? 1 : 0);
+            List<ClusterRun> Stored = m_Device.QueryAllocatedRanges();
+            bool ZeroMatches = Search.Match(new byte[ClusterSize]) != null;
+            List<KeyValuePair<long, long>> Candidates = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList();
+            if (!ZeroMatches)
+                Candidates = Intersect(Candidates, Stored);
+            // The candidate runs before and after the split, in the order the search meets them.
+            List<KeyValuePair<long, long>> Low = Intersect(Candidates, new List<ClusterRun> { new ClusterRun(0, 0, Split) });
+            List<KeyValuePair<long, long>> High = Intersect(Candidates, new List<ClusterRun> { new ClusterRun(0, Split, Count - Split) });
+            if (!Forward)
+            {
+                Low.Reverse();
+                High.Reverse();
+            }
+            List<KeyValuePair<long, long>> Order = Forward ? High.Concat(Low).ToList() : Low.Concat(High).ToList();
+            long Checked = 0;
+            foreach (KeyValuePair<long, long> Run in Order)
+            {
+                for (long i = 0; i < Run.Value; i++)
+                {
+                    long Lcn = Forward ? Run.Key + i : Run.Key + Run.Value - 1 - i;
+                    ClusterSearchUpdateEventFunc Update = ClusterSearchUpdate;
+                    if (UpdateEveryCount > 0 && ++Checked % UpdateEveryCount == 0 && Update != null && !Update(this, (ulong)Lcn))
+                        return false;
+                    bool HasBytes = Stored.Exists(r => Lcn >= r.Lcn && Lcn < r.Lcn + r.Count);
+                    byte[] Data = HasBytes ? m_Device.ReadClusters(Lcn, 1) : new byte[ClusterSize];
+                    List<FreeSpaceMatch> Matches = Search.Match(Data);
+                    if (Matches != null)
+                    {
+                        StartCluster = (ulong)Lcn;
+                        ClusterData = Data;
+                        MatchData = Matches;
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
+        /// <summary>The parts of the runs A that lie in the runs B (both in cluster order).</summary>
+        private static List<KeyValuePair<long, long>> Intersect(List<KeyValuePair<long, long>> A, List<ClusterRun> B)
+        {
+            List<KeyValuePair<long, long>> Both = new List<KeyValuePair<long, long>>();
+            int j = 0;
+            foreach (KeyValuePair<long, long> Run in A)
+            {
+                while (j < B.Count && B[j].Lcn + B[j].Count <= Run.Key)
+                    j++;
+                for (int k = j; k < B.Count && B[k].Lcn < Run.Key + Run.Value; k++)
+                {
+                    long From = Math.Max(Run.Key, B[k].Lcn), To = Math.Min(Run.Key + Run.Value, B[k].Lcn + B[k].Count);
+                    Both.Add(new KeyValuePair<long, long>(From, To - From));
+                }
+            }
+            return Both;
+        }
+
+        /// <summary>
+        /// Writes zeros over the free clusters from ClusterNumber on: NumberOfClusters of them, or
+        /// to the end of the volume when it is negative. A used cluster is never written, and a
+        /// cluster that no bytes were ever written to already reads as zeros. ClusterClearUpdate is
+        /// raised every UpdateEveryCount clusters; false from it stops the clear.
+        /// </summary>
         public void ClearFreeSpace(ulong ClusterNumber, long NumberOfClusters, uint UpdateEveryCount)
         {
-            throw new NotImplementedException();
+            long From = (long)ClusterNumber;
+            long To = NumberOfClusters < 0 ? (long)ClusterCount : Math.Min((long)ClusterCount, From + NumberOfClusters);
+            List<KeyValuePair<long, long>> Free = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList();
+            long LastUpdate = From - UpdateEveryCount;
+            foreach (KeyValuePair<long, long> Run in Intersect(Free, m_Device.QueryAllocatedRanges()))
+            {
+                for (long Lcn = Math.Max(Run.Key, From); Lcn < Math.Min(Run.Key + Run.Value, To); Lcn++)
+                {
+                    ClusterClearUpdateEventFunc Update = ClusterClearUpdate;
+                    if (UpdateEveryCount > 0 && Lcn - LastUpdate >= UpdateEveryCount && Update != null)
+                    {
+                        LastUpdate = Lcn;
+                        if (!Update(this, (ulong)Lcn))
+                            return;
+                    }
+                    m_Device.WriteClusters(Lcn, new byte[ClusterSize]);
+                }
+            }
         }
 
         public Guid CreateFileObjID(string FullName)
@@ -396,9 +490,93 @@ namespace com.belrenex.diskspectra.link
             return m_Device.DeleteStream(Path.GetFullPath(FullName), StreamName);
         }
 
+        /// <summary>
+        /// Defragments one file: each attribute in more than one run is moved, run by run, into
+        /// the first free run that holds it whole. DefragItemUpdate is raised at the start and then
+        /// whenever UpdateInterval ms have passed; false from it, or the item's stop event, stops
+        /// the work. The result is Complete (0x1, SchedDefrag) when every attribute was made whole,
+        /// SomeMoved or NotMoved when some or none could be, NotRequired for an item in one piece;
+        /// ErrorRead or LockAlreadyExists (another defragment running) come with HasError.
+        /// </summary>
         public DefragResults DefragmentItem(DefragItemHandle Item, uint UpdateInterval, DefragOptionFlags Options)
         {
-            throw new NotImplementedException();
+            string ItemName = Item.DefragItem.FullName;
+            if (!Monitor.TryEnter(s_DefragLock))
+                return new DefragResults(ItemName, null) { Results = DefragResults.ResultType.LockAlreadyExists, HasError = true };
+            try
+            {
+                Stopwatch Timer = Stopwatch.StartNew();
+                FileObjDetail Detail;
+                try
+                {
+                    Detail = GetDetail(ItemName, true);
+                }
+                catch (Exception)
+                {
+                    return new DefragResults(ItemName, null) { Results = DefragResults.ResultType.ErrorRead, HasError = true };
+                }
+                DefragResults Result = new DefragResults(ItemName, Detail);
+                if (!Detail.IsFragmented)
+                {
+                    Result.Results = DefragResults.ResultType.NotRequired;
+                    return Result;
+                }
+                uint Interval = UpdateInterval;
+                bool Stopped = !SendDefragUpdate(Result, Detail, Timer, ref Interval);
+                ClusterBitmap Bitmap = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount);
+                bool AnyMoved = false, AnyLeft = false;
+                foreach (FileObjDetailExtents Attr in Detail.DataExtentsList.Concat(Detail.SystemExtentsList).ToList())
+                {
+                    List<FileObjDetailExtentInfo> Runs = Attr.ExtentList.Where(r => r.Valid).OrderBy(r => r.FileVCN).ToList();
+                    if (Stopped || Runs.Count < 2)
+                        continue;
+                    long Target = Bitmap.FindFreeRun(Runs.Sum(r => r.ClusterCount));
+                    bool Whole = Target >= 0;
+                    foreach (FileObjDetailExtentInfo Run in Whole ? Runs : new List<FileObjDetailExtentInfo>())
+                    {
+                        if (Item.StopRequested || !m_Device.MoveFile(Detail.RecordNumber, (uint)Attr.AttrType, Attr.AttrName, Run.FileVCN, Target + Run.FileVCN, Run.ClusterCount))
+                        {
+                            Stopped = Item.StopRequested;
+                            Whole = false;
+                            break;
+                        }
+                        AnyMoved = true;
+                        Bitmap.Set(Target + Run.FileVCN, Run.ClusterCount, true);
+                        if (Timer.ElapsedMilliseconds >= Interval && !SendDefragUpdate(Result, GetDetail(ItemName, true), Timer, ref Interval))
+                        {
+                            Stopped = true;
+                            Whole = false;
+                            break;
+                        }
+                    }
+                    AnyLeft |= !Whole;
+                }
+                Result.FileObj = GetDetail(ItemName, true);
+                Result.NewFragmentCount = Result.FileObj.FragmentCount;
+                Result.WasStopped = Stopped;
+                Result.Results = !AnyMoved ? DefragResults.ResultType.NotMoved : (AnyLeft ? DefragResults.ResultType.SomeMoved : DefragResults.ResultType.SchedDefrag);
+                return Result;
+            }
+            finally
+            {
+                Monitor.Exit(s_DefragLock);
+            }
+        }
+
+        /// <summary>Raises DefragItemUpdate with a fresh copy of the results; false when the handler stops the work.</summary>
+        private bool SendDefragUpdate(DefragResults Result, FileObjDetail Detail, Stopwatch Timer, ref uint Interval)
+        {
+            DefragItemUpdateEventFunc Update = DefragItemUpdate;
+            uint ProcessingTime = (uint)Timer.ElapsedMilliseconds;
+            Timer.Restart();
+            if (Update == null)
+                return true;
+            DefragResults Progress = new DefragResults(Result.FileName, Detail) { OriginalFragmentCount = Result.OriginalFragmentCount };
+            uint NewInterval = uint.MaxValue;
+            bool GoOn = Update(this, Progress, ProcessingTime, ref NewInterval);
+            if (NewInterval != uint.MaxValue)
+                Interval = NewInterval;
+            return GoOn;
         }
 
         public bool EditSecurity(IntPtr OwnerWindow, string ItemName, bool IsFolder, uint OrigItemSecID)
@@ -466,7 +644,7 @@ namespace com.belrenex.diskspectra.link
 
         public VolumeSpaceProcessor GetSpaceProcessor(bool ForQuotaUser)
         {
-            throw new NotImplementedException();
+            return new VolumeSpaceProcessor(this, ForQuotaUser);
         }
 
         public void Dispose()

@@ -644,12 +644,107 @@ namespace com.belrenex.diskspectra.link
             return true;
         }
         /// <summary>
-        /// Sizes this folder with the space processor; false while it is not finished.
+        /// Sizes this folder with the space processor (with its sub-folders when their sizes are
+        /// folded in), then sends the change of its own size up to its parents. False while it
+        /// is not finished: already running elsewhere, or the processor stopped.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
         public bool DoProcessing(QuotaUserInfo QuotaUser, SizeUseProcessType ProcessType)
         {
-            throw new NotImplementedException();
+            VolumeSpaceProcessor SpaceProcessor;
+            ProcessVolumeSizeProcessItem ParentItem;
+            bool IncludeChildren;
+            try
+            {
+                Monitor.Enter(ObjLock);
+                if (m_Disposed || m_ThisDoneProcessing || m_ProcessingThread != 0 || object.ReferenceEquals(null, m_SpaceProcessor))
+                {
+                    return m_ThisDoneProcessing;
+                }
+                m_ProcessingThread = Thread.CurrentThread.ManagedThreadId;
+                m_CurrentProcessingTime = Environment.TickCount;
+                SpaceProcessor = m_SpaceProcessor;
+                ParentItem = m_ParentItem;
+                IncludeChildren = m_IncludeChildFolderSizes;
+            }
+            finally
+            {
+                Monitor.Exit(ObjLock);
+            }
+            if (!object.ReferenceEquals(null, ParentItem))
+            {
+                ParentItem.SetChildIsProcessing(true);
+            }
+            ulong Usage = 0;
+            ulong? AltUsage = null;
+            bool Done = false;
+            long AddSpace = 0, AddAltSpace = 0;
+            try
+            {
+                // A folder that is gone or can not be read counts as done with nothing in it.
+                try
+                {
+                    Done = SpaceProcessor.SizeFolder(m_DirInfo, IncludeChildren, QuotaUser, ProcessType, out Usage, out AltUsage);
+                }
+                catch (IOException)
+                {
+                    Done = true;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    Done = true;
+                }
+            }
+            finally
+            {
+                try
+                {
+                    Monitor.Enter(ObjLock);
+                    m_ProcessingThread = 0;
+                    if (Done && !m_Disposed)
+                    {
+                        AddSpace = (long)Usage - (long)m_ThisSpaceUsed;
+                        AddAltSpace = (long)(AltUsage ?? 0) - (long)m_ThisAltSpaceUsed;
+                        m_ThisSpaceUsed = Usage;
+                        m_ThisAltSpaceUsed = AltUsage ?? 0;
+                        m_AltSpaceSet |= AltUsage.HasValue;
+                        m_TotalSpaceUsed = 0;
+                        m_TotalAltSpaceUsed = 0;
+                        m_ThisDoneProcessing = true;
+                        m_Updated = Environment.TickCount;
+                        ResetResults(false, false, false);
+                    }
+                    ParentItem = m_ParentItem;
+                }
+                finally
+                {
+                    Monitor.Exit(ObjLock);
+                }
+                if (!object.ReferenceEquals(null, ParentItem))
+                {
+                    ParentItem.SetChildIsProcessing(false);
+                    ParentItem.UpdateChildSpaceUsed(AddSpace, AddAltSpace, AltUsage.HasValue);
+                }
+            }
+            return Done;
+        }
+        /// <summary>
+        /// The result of this folder: its full usage, the alternative usage when one is counted,
+        /// its share of its parent and where that share lies between the smallest and largest of
+        /// its siblings (double.MinValue when they are all alike or there is no parent).
+        /// </summary>
+        private VolumeSizeProcessingResult MakeResult()
+        {
+            ulong ItemSpaceUsed, AltItemSpaceUsed;
+            bool AltSpaceSet;
+            double PercentUsed = 0, HighPercentUsed, LowPercentUsed, UsageOffset = double.MinValue;
+            if (!object.ReferenceEquals(null, m_ParentItem) &&
+                m_ParentItem.GetHighLowPercentSpace(this, out ItemSpaceUsed, out AltItemSpaceUsed, out AltSpaceSet, out PercentUsed, out HighPercentUsed, out LowPercentUsed) &&
+                HighPercentUsed > LowPercentUsed)
+            {
+                UsageOffset = (PercentUsed - LowPercentUsed) / (HighPercentUsed - LowPercentUsed);
+            }
+            return new VolumeSizeProcessingResult(FullSpaceUsed, m_AltSpaceSet ? FullAltSpaceUsed : (ulong?)null, PercentUsed, UsageOffset);
         }
         #endregion
         #region Public Properties
@@ -660,6 +755,10 @@ namespace com.belrenex.diskspectra.link
                 try
                 {
                     Monitor.Enter(ObjLock);
+                    if (object.ReferenceEquals(null, m_CurrentResult) && !m_Disposed)
+                    {
+                        m_CurrentResult = MakeResult();
+                    }
                     return m_CurrentResult;
                 }
                 finally
