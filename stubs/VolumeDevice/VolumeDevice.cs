@@ -169,6 +169,7 @@ namespace WindowsVolume
             lock (m_State)
             {
                 VolumeEntry Entry = m_State.Lookup(FullName);
+                Entry.Names.RemoveAll(n => !VolumeState.Alive(n, Entry.Inode));
                 foreach (string Folder in Entry.Names.Select(Path.GetDirectoryName).Distinct().ToList())
                 {
                     foreach (string Name in Directory.GetFileSystemEntries(Folder))
@@ -331,10 +332,11 @@ namespace WindowsVolume
             }
         }
 
-        /// <summary>SetSecurityInfo: owner, group and permissions.</summary>
+        /// <summary>SetSecurityInfo: owner, group and permissions (a symbolic link has no permissions of its own).</summary>
         public bool SetSecurityInfo(string FullName, SecurityInfo Info)
         {
-            return Syscall.chmod(FullName, (FilePermissions)Info.Mode) == 0 && Syscall.lchown(FullName, (int)Info.OwnerId, (int)Info.GroupId) == 0;
+            bool IsLink = GetReparsePoint(FullName) is ReparsePoint Link && Link.Tag == ReparsePoint.IO_REPARSE_TAG_SYMLINK;
+            return (IsLink || Syscall.chmod(FullName, (FilePermissions)Info.Mode) == 0) && Syscall.lchown(FullName, (int)Info.OwnerId, (int)Info.GroupId) == 0;
         }
 
         /// <summary>

@@ -270,7 +270,7 @@ namespace WindowsVolume
             return Record < (ulong)Records.Count ? Records[(int)Record] : null;
         }
 
-        private static bool Alive(string Name, long Inode)
+        internal static bool Alive(string Name, long Inode)
         {
             Stat St;
             return Syscall.lstat(Name, out St) == 0 && (long)St.st_ino == Inode;

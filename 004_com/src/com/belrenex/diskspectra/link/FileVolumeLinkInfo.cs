@@ -405,7 +405,7 @@ namespace com.belrenex.diskspectra.link
                     ClusterSearchUpdateEventFunc Update = ClusterSearchUpdate;
                     if (UpdateEveryCount > 0 && ++Checked % UpdateEveryCount == 0 && Update != null && !Update(this, (ulong)Lcn))
                         return false;
-                    bool HasBytes = Stored.Exists(r => Lcn >= r.Lcn && Lcn < r.Lcn + r.Count);
+                    bool HasBytes = !ZeroMatches || Stored.Exists(r => Lcn >= r.Lcn && Lcn < r.Lcn + r.Count);
                     byte[] Data = HasBytes ? m_Device.ReadClusters(Lcn, 1) : new byte[ClusterSize];
                     List<FreeSpaceMatch> Matches = Search.Match(Data);
                     if (Matches != null)
