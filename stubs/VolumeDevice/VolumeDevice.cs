@@ -46,11 +46,20 @@ namespace WindowsVolume
             m_State = null;
         }
 
-        /// <summary>GetVolumeInformation: the device, serial number and file-system flags.</summary>
-        public void GetVolumeInformation(out string DeviceName, out ulong SerialNumber, out uint FileSystemFlags)
+        /// <summary>GetVolumeInformation of the volume whose root is RootPath: the device, serial number and file-system flags.</summary>
+        public static void GetVolumeInformation(string RootPath, out string DeviceName, out ulong SerialNumber, out uint FileSystemFlags)
         {
-            DeviceName = m_State.DeviceName;
-            SerialNumber = m_State.SerialNumber;
+            Statvfs Info;
+            if (Syscall.statvfs(RootPath, out Info) != 0)
+                throw new IOException(string.Format("Volume '{0}' can not be opened", RootPath));
+            SerialNumber = Info.f_fsid;
+            DeviceName = RootPath;
+            foreach (string Line in File.ReadAllLines("/proc/self/mounts"))
+            {
+                string[] Parts = Line.Split(' ');
+                if (Parts.Length > 1 && Parts[1] == RootPath.TrimEnd('/').PadRight(1, '/'))
+                    DeviceName = Parts[0];
+            }
             FileSystemFlags = FILE_CASE_SENSITIVE_SEARCH | FILE_CASE_PRESERVED_NAMES | FILE_UNICODE_ON_DISK | FILE_PERSISTENT_ACLS | FILE_VOLUME_QUOTAS
                 | FILE_SUPPORTS_REPARSE_POINTS | FILE_SUPPORTS_OBJECT_IDS | FILE_NAMED_STREAMS | FILE_SUPPORTS_HARD_LINKS;
         }
@@ -221,7 +230,7 @@ namespace WindowsVolume
         }
 
         /// <summary>FSCTL_GET_REPARSE_POINT: a symbolic link, or a folder another file system is mounted on; null for neither.</summary>
-        public ReparsePoint GetReparsePoint(string FullName)
+        public static ReparsePoint GetReparsePoint(string FullName)
         {
             Stat St, ParentSt;
             if (Syscall.lstat(FullName, out St) != 0)

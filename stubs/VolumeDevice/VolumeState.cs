@@ -41,8 +41,6 @@ namespace WindowsVolume
         public readonly string Folder;
         public uint ClusterSize;
         public ulong ClusterCount;
-        public ulong SerialNumber;
-        public string DeviceName;
         private byte[] m_Bitmap;
         private byte[] m_Stored;
         private long m_FirstFree;
@@ -107,14 +105,6 @@ namespace WindowsVolume
                 throw new IOException(string.Format("Volume '{0}' can not be opened", Root));
             ClusterSize = 4096;
             ClusterCount = Info.f_blocks * Info.f_frsize / ClusterSize;
-            SerialNumber = Info.f_fsid;
-            DeviceName = Root;
-            foreach (string Line in File.ReadAllLines("/proc/self/mounts"))
-            {
-                string[] Parts = Line.Split(' ');
-                if (Parts.Length > 1 && Parts[1] == Root.TrimEnd('/').PadRight(1, '/'))
-                    DeviceName = Parts[0];
-            }
             m_Bitmap = new byte[(ClusterCount + 7) / 8];
             m_Stored = new byte[m_Bitmap.Length];
             Directory.CreateDirectory(Folder);

@@ -60,6 +60,7 @@ namespace DiskSpectra.Tests
             Assert.Contains(Root.Path, Root.MountPoints);
 
             string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string MountName, JunctionName;
             Assert.False(FileSLink.FolderHasAnyChildObj(Folder));
             Directory.CreateDirectory(Folder);
             try
@@ -67,6 +68,17 @@ namespace DiskSpectra.Tests
                 Assert.False(FileSLink.FolderHasAnyChildObj(Folder));
                 File.WriteAllText(Path.Combine(Folder, "a.txt"), "a");
                 Assert.True(FileSLink.FolderHasAnyChildObj(Folder));
+                Assert.False(FileSLink.FolderHasChildObj(Folder, out MountName, out JunctionName));
+                Assert.Equal(string.Empty, MountName + JunctionName);
+
+                // A folder link is a junction to its target; a volume mounted on a folder is a mount point.
+                Directory.CreateDirectory(Path.Combine(Folder, "sub", "inner"));
+                System.Diagnostics.Process.Start("ln", string.Format("-s \"{0}\" \"{1}\"", Path.Combine(Folder, "sub"), Path.Combine(Folder, "link"))).WaitForExit();
+                Assert.True(FileSLink.FolderHasChildObj(Path.Combine(Folder, "link"), out MountName, out JunctionName));
+                Assert.Equal(Path.Combine(Folder, "sub"), JunctionName);
+                Assert.Equal(string.Empty, MountName);
+                FileSLink.FolderHasChildObj("/proc", out MountName, out JunctionName);
+                Assert.Equal("/proc", MountName);
             }
             finally
             {

@@ -240,7 +240,7 @@ namespace com.belrenex.diskspectra.link
         #endregion
 
         #region Volumes and folders
-        /// <summary>The mounted volumes that are ready.</summary>
+        /// <summary>The mounted volumes that are ready: device name, label, mount path, file system, serial number and flags.</summary>
         public static unsafe List<VolumeInfo> Volumes
         {
             get
@@ -248,15 +248,26 @@ namespace com.belrenex.diskspectra.link
                 List<VolumeInfo> Result = new List<VolumeInfo>();
                 foreach (DriveInfo Drive in DriveInfo.GetDrives())
                 {
-                    if (!Drive.IsReady)
+                    string DeviceName, MountPath = Drive.RootDirectory.FullName;
+                    ulong SerialNumber;
+                    uint Flags;
+                    try
+                    {
+                        if (!Drive.IsReady)
+                            continue;
+                        WindowsVolume.VolumeDevice.GetVolumeInformation(MountPath, out DeviceName, out SerialNumber, out Flags);
+                    }
+                    catch (IOException)
+                    {
                         continue;
-                    char* MountPoint = (char*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Drive.RootDirectory.FullName);
+                    }
+                    char* MountPoint = (char*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(MountPath);
                     try
                     {
                         NativeLayouts.ed MountPoints = new NativeLayouts.ed { Items = &MountPoint, Count = 1 };
-                        fixed (char* Name = Drive.Name, Label = Drive.VolumeLabel, Path = Drive.RootDirectory.FullName, FileSys = Drive.DriveFormat)
+                        fixed (char* Name = DeviceName, Label = Drive.VolumeLabel, Path = MountPath, FileSys = Drive.DriveFormat)
                         {
-                            Result.Add(new VolumeInfo(Name, Label, Path, FileSys, &MountPoints, 0, 0));
+                            Result.Add(new VolumeInfo(Name, Label, Path, FileSys, &MountPoints, (uint)SerialNumber, Flags));
                         }
                     }
                     finally
@@ -279,14 +290,35 @@ namespace com.belrenex.diskspectra.link
             }
         }
 
+        /// <summary>
+        /// True when the folder holds folders. A folder that another volume is mounted on gives
+        /// that volume's name, and a junction gives the folder it leads to.
+        /// </summary>
         public static bool FolderHasChildObj(string FolderName, out string MountPointName, out string JunctionName)
         {
-            throw new NotImplementedException();
+            GetReparseNames(FolderName, out MountPointName, out JunctionName);
+            if (!Directory.Exists(FolderName))
+                return false;
+            using (IEnumerator<string> Entries = Directory.EnumerateDirectories(FolderName).GetEnumerator())
+            {
+                return Entries.MoveNext();
+            }
         }
 
+        /// <summary>
+        /// The names a reparse point holds: the volume mounted on it (PrintName), or the item a
+        /// link leads to (SubstituteName); empty for an item that is neither.
+        /// </summary>
         public static void GetReparseNames(string ItemName, out string PrintName, out string SubstituteName)
         {
-            throw new NotImplementedException();
+            WindowsVolume.ReparsePoint Reparse = WindowsVolume.VolumeDevice.GetReparsePoint(ItemName);
+            PrintName = SubstituteName = string.Empty;
+            if (Reparse == null)
+                return;
+            if (Reparse.Tag == WindowsVolume.ReparsePoint.IO_REPARSE_TAG_MOUNT_POINT)
+                PrintName = Reparse.PrintName;
+            else
+                SubstituteName = Reparse.PrintName;
         }
 
         /// <summary>Opens the volume whose root is VolumeName (such as "C:\\" or "/").</summary>

@@ -48,7 +48,7 @@ namespace com.belrenex.diskspectra.link
         {
             m_Device = VolumeDevice.CreateFile(VolumeName);
             uint Flags;
-            m_Device.GetVolumeInformation(out m_DeviceName, out m_SerialNumber, out Flags);
+            VolumeDevice.GetVolumeInformation(VolumeName, out m_DeviceName, out m_SerialNumber, out Flags);
             m_Flags = (FileSystemFlags)Flags;
             m_VolumeData = m_Device.GetNtfsVolumeData();
         }
@@ -214,7 +214,7 @@ namespace com.belrenex.diskspectra.link
                 ItemName = ItemName.TrimEnd(Path.DirectorySeparatorChar);
             FileRecord Record = m_Device.GetNtfsFileRecord(ItemName);
             SecurityInfo Security = m_Device.GetSecurityInfo(ItemName);
-            ReparsePoint Reparse = m_Device.GetReparsePoint(ItemName);
+            ReparsePoint Reparse = VolumeDevice.GetReparsePoint(ItemName);
             FileObjDetail Detail = new FileObjDetail();
             Detail.FullName = ItemName;
             Detail.Name = Path.GetFileName(ItemName).Length > 0 ? Path.GetFileName(ItemName) : ItemName;
@@ -348,7 +348,7 @@ namespace com.belrenex.diskspectra.link
 
         private bool IsSubFolder(string ItemName)
         {
-            return Directory.Exists(ItemName) && m_Device.GetReparsePoint(ItemName) == null;
+            return Directory.Exists(ItemName) && VolumeDevice.GetReparsePoint(ItemName) == null;
         }
 
         public void CloseGetFolderContentsHandle(uint ReadHandle)
@@ -627,7 +627,7 @@ namespace com.belrenex.diskspectra.link
 
         public bool DeleteSoftLink(string SourceName, string LinkedToName, ReparseType Type)
         {
-            if (Type == ReparseType.NoReparse || m_Device.GetReparsePoint(SourceName) == null)
+            if (Type == ReparseType.NoReparse || VolumeDevice.GetReparsePoint(SourceName) == null)
                 return false;
             return m_Device.DeleteReparsePoint(SourceName.Length > 1 ? SourceName.TrimEnd(Path.DirectorySeparatorChar) : SourceName);
         }
