@@ -384,7 +384,7 @@ namespace com.belrenex.diskspectra
 
                 // Only a result without the Complete flag keeps the panel open to show an error or
                 // notice. A Complete result closes the display through StopDefragment(true).
-                if ((dfrgResult.Results & DefragResults.ResultType.SchedDefrag) != DefragResults.ResultType.SchedDefrag)
+                if ((dfrgResult.Results & DefragResults.ResultType.Complete) != DefragResults.ResultType.Complete)
                 {
                     closeWorkerResult = false;
 

@@ -37,7 +37,7 @@ namespace DiskSpectra.Tests
                 Volume.DefragItemUpdate -= Stop;
 
                 DefragResults Result = Volume.DefragmentItem(Item, 3000, DefragOptionFlags.None);
-                Assert.Equal(DefragResults.ResultType.SchedDefrag, Result.Results);
+                Assert.Equal(DefragResults.ResultType.Complete, Result.Results);
                 Assert.False(Result.HasError || Result.WasStopped);
                 Assert.Equal(2u, Result.OriginalFragmentCount);
                 Assert.Equal(1u, Result.NewFragmentCount);

@@ -15,7 +15,9 @@ namespace com.belrenex.diskspectra.link
             LockAlreadyExists = 0x4,
             NotMoved = 0x8,
             SomeMoved = 0x10,
-            NotRequired = 0x20
+            NotRequired = 0x20,
+            /// <summary>Every fragment was eliminated.</summary>
+            Complete = 0x40
         }
 
         internal DefragResults(string FileName, FileObjDetail FileObj)

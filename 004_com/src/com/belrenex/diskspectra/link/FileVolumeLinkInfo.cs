@@ -494,7 +494,7 @@ namespace com.belrenex.diskspectra.link
         /// Defragments one file: each attribute in more than one run is moved, run by run, into
         /// the first free run that holds it whole. DefragItemUpdate is raised at the start and then
         /// whenever UpdateInterval ms have passed; false from it, or the item's stop event, stops
-        /// the work. The result is Complete (0x1, SchedDefrag) when every attribute was made whole,
+        /// the work. The result is Complete when every attribute was made whole,
         /// SomeMoved or NotMoved when some or none could be, NotRequired for an item in one piece;
         /// ErrorRead or LockAlreadyExists (another defragment running) come with HasError.
         /// </summary>
@@ -554,7 +554,7 @@ namespace com.belrenex.diskspectra.link
                 Result.FileObj = GetDetail(ItemName, true);
                 Result.NewFragmentCount = Result.FileObj.FragmentCount;
                 Result.WasStopped = Stopped;
-                Result.Results = !AnyMoved ? DefragResults.ResultType.NotMoved : (AnyLeft ? DefragResults.ResultType.SomeMoved : DefragResults.ResultType.SchedDefrag);
+                Result.Results = !AnyMoved ? DefragResults.ResultType.NotMoved : (AnyLeft ? DefragResults.ResultType.SomeMoved : DefragResults.ResultType.Complete);
                 return Result;
             }
             finally
