@@ -6,8 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-using VZSvcLink;
-using FileInfoLink;
 
 using com.belrenex.diskspectra.link;
 using com.belrenex.diskspectra.forms;

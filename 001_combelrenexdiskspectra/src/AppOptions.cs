@@ -400,7 +400,7 @@ namespace com.belrenex.diskspectra
                     Constants.MessageReceivedUpdateTimeSpan : Constants.MessageUpdateTimeSpan);
                 // After messages arrive the next allowed check is immediate. Otherwise it waits
                 // MessagesAllowedTimeSpan.
-                m_NextAllowedMessageCheck = MessagesReturned ? UTCnow : Constants.MessagesAllowedTimeSpan + UTCnow;
+                m_NextAllowedMessageCheck = MessagesReturned ? UTCnow : UTCnow + Constants.MessagesAllowedTimeSpan;
             }
             Properties.Settings.Default.Save();
         }
@@ -634,7 +634,7 @@ namespace com.belrenex.diskspectra
             string HexFormatStr = DisplayHexClusterCounts ? AppOptions.GetHexFormatString(HexPadSize) : "{{{0}:N0}}";
             return AppOptions.GetDisplayValueFormatString(BaseFormatStr, HexFormatStr, OffsetList);
         }
-        public static string GetDisplaySizesFormatString(string BaseFormatStr, int[] OffsetList, int? HexPadSize)
+        public static string GetDisplaySizesFormatString(string BaseFormatStr, int[] OffsetList, int? HexPadSize = null)
         {
             string HexFormatStr = DisplayHexSizes ? AppOptions.GetHexFormatString(HexPadSize) : "{{{0}:N0}}";
             return AppOptions.GetDisplayValueFormatString(BaseFormatStr, HexFormatStr, OffsetList);

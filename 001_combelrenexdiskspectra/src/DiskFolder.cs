@@ -2078,16 +2078,16 @@ namespace com.belrenex.diskspectra
                 if (Expanded)
                 {
                     if (IsCompressed)
-                        return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.OpenCompressedFolder);
+                        return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.CompressOpenFolder);
                     if (IsEncrypted)
-                        return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.OpenEncryptedFolder);
+                        return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.EncryptOpenFolder);
                     return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.OpenFolder);
                 }
                 if (IsCompressed)
-                    return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.ClosedCompressedFolder);
+                    return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.CompressFolder);
                 if (IsEncrypted)
-                    return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.ClosedEncryptedFolder);
-                return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.ClosedFolder);
+                    return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.EncryptFolder);
+                return FSUtil.GetItemTypeImageInstance(ItemImageInstanceType.Folder);
             }
         }
 

@@ -430,14 +430,14 @@ namespace com.belrenex.diskspectra
 
             // Hard link stuff only visible if
             // the current volume type supports it.
-            if ((m_SourceVolumeData.VolumeFlags & 0x00400000) == 0x00400000)
+            if (((uint)m_SourceVolumeData.VolumeFlags & 0x00400000) == 0x00400000)
                LinkCountButton.Visibility = System.Windows.Visibility.Visible;
             else
                LinkCountButton.Visibility = System.Windows.Visibility.Collapsed;
 
             // Alt stream stuff only visible if
             // the current volume type supports it.
-            if ((m_SourceVolumeData.VolumeFlags & 0x00040000) == 0x00040000)
+            if (((uint)m_SourceVolumeData.VolumeFlags & 0x00040000) == 0x00040000)
                AltStreamCountButton.Visibility = System.Windows.Visibility.Visible;
             else
                AltStreamCountButton.Visibility = System.Windows.Visibility.Collapsed;

@@ -324,7 +324,7 @@ namespace com.belrenex.diskspectra
             {
                 System.Windows.MessageBox.Show("Folder use highlighting can not be enabled.  Volume information is not available.", 
                     "Usage Highlighting Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                AppOptions.SetVolumeUseTreeOption(false);
+                AppOptions.SetVolumeUseTreeOption(false, null, null, SizeUseProcessType.None, false, int.MaxValue);
                 return;
             }
 

@@ -571,7 +571,7 @@ namespace com.belrenex.diskspectra
                                 LocalLicInfo.LicProdReqInstID,
                                 LocalDLLVersInfo.FileVersion,
                                 LicResp.ConfirmID);
-                        TimeSpan LocTime = LicResp.ProdRegTime;
+                        TimeSpan LocTime = LicResp.ProdRegTime - DateTime.MinValue;
                         // RegisterLicKey returns zero on success and any other value as an error
                         // code. The code is sent back to the server through SetResult before it is
                         // checked here, so the server learns of a local install failure even
@@ -674,7 +674,7 @@ namespace com.belrenex.diskspectra
                                 LocalLicInfo.LicProdReqInstID,
                                 LocalDLLVersInfo.FileVersion,
                                 LicResp.ConfirmID);
-                        TimeSpan LocTime = LicResp.ProdRegTime;
+                        TimeSpan LocTime = LicResp.ProdRegTime - DateTime.MinValue;
                         RegKeyError = LocLicStat.RegisterLicKey(LocLicRequest.InputText, LicResp.ConfirmID,
                             LicResp.ProdRegActivation, LocTime);
                         RequestRegConfirm.SetResult(RegKeyError);

@@ -1,13 +1,5 @@
 using com.belrenex;
 using com.belrenex.diskspectra.link;
-using com.belrenex.DSLinkDevice;
-using SvcLink = com.belrenex.diskspectra.svclink;
-using com.belrenex.DSLinkService;
-using com.belrenex.DSRemoteSvc;
-using com.belrenex.DSRemCallWpf;
-using com.belrenex.FSCommon;
-using com.belrenex.VZSvcCommon;
-using com.belrenex.VZSvcLink;
 using Microsoft.Win32;
 using System;
 using System.IO;

@@ -18,7 +18,6 @@ using WinFormDialogResult = System.Windows.Forms.DialogResult;
 using System.Windows.Markup;
 using System.Windows.Media.Effects;
 
-using com.belrenex.VZService;
 using com.belrenex.diskspectra.link;
 using com.belrenex.diskspectra.data;
 
@@ -616,7 +615,7 @@ namespace com.belrenex.diskspectra
                 DelReparseButton.Visibility = System.Windows.Visibility.Visible;
                 // Mount points and other links get different tooltips depending on the reparse
                 // tag.
-                if ((int)FileAttrInfo.ObjDetail.ParseType == NativeFileMethods.IO_REPARSE_TAG_MOUNT_POINT) {
+                if (FileAttrInfo.ObjDetail.ParseType == ReparseType.MountPoint) {
                     DelReparseButton.ToolTip = "Delete the selected mount point";
                 }
                 else {

@@ -14,9 +14,6 @@ using System.Security;
 using System.ServiceModel;
 
 using com.belrenex;
-using com.belrenex.WinApp;
-using com.belrenex.dscommon;
-using com.belrenex.vzsvc;
 using com.belrenex.diskspectra.link;
 using com.belrenex.diskspectra.forms;
 using com.belrenex.diskspectra.data;

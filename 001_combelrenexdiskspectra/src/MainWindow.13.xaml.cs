@@ -60,7 +60,7 @@ namespace com.belrenex.diskspectra {
 							"how volume space is actually being used which is often not the same as displayed file sizes." + Environment.NewLine +
 							Environment.NewLine + "This operation requires a more thorough examination of the structure of every file and folder " +
 							"and can take some time." + Environment.NewLine + Environment.NewLine + "Please refer to the help " +
-							"information for more details.", "Volume Use Notice", new MessagePromptButton[] { MessagePromptButton.Ok }, 
+							"information for more details.", "Volume Use Notice", new MessagePromptButton[] { MessagePromptButton.OK }, 
 							MsgIconType.Info, String.Empty, ref cancel, "Volume_Use_Highlight_Note");
 						// When the prompt hands back cancel as true, the notice is switched off
 						// and is not shown again on later checks.

@@ -20,11 +20,9 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using System.ServiceModel.Channels;
-using com.belrenex.diskspectra.about;
 using com.belrenex.diskspectra.data;
 using com.belrenex.diskspectra.forms;
 using com.belrenex.diskspectra.link;
-using DiskSpectra.Properties;
 using Microsoft.Win32;
 
 namespace com.belrenex.diskspectra

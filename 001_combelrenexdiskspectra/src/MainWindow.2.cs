@@ -11,10 +11,7 @@ namespace com.belrenex.diskspectra
 	using System.Windows.Threading;
 	using System.Windows.Media.TextFormatting;
 	using System.Threading;
-	using VZSvcLink;
 	using System.Windows.Media.Animation;
-	using FileInfoLink;
-	using ClusterStats = FileInfoLink.FSUtil.ClusterStats;
 	using System.Windows.Shapes;
 	using System.ServiceModel;
 	using System.Windows.Interop;
@@ -684,7 +681,7 @@ using com.belrenex.diskspectra.forms;
 		{
 			// Item detail mode turns into fragment info mode while the fragment search toggle is
 			// checked.
-			int WorkModeValue = ((FragmentSearchToggle.IsChecked.HasValue) && FragmentSearchToggle.IsChecked.Value) ? (int)WorkAreaMode.FragmentInfo : (int)WorkAreaMode.ItemDetail;
+			int WorkModeValue = ((FragmentSearchToggle.IsChecked.HasValue) && FragmentSearchToggle.IsChecked.Value) ? (int)WorkAreaMode.FragmentSearch : (int)WorkAreaMode.ItemDetail;
 			WorkMode = (WorkAreaMode)WorkModeValue;
 			DisplayItemDetailToggle.ToolTip = "Item Detail mode is active";
 			DisplayFreeSpaceToggle.ToolTip = "Select to manage volume free space";
@@ -727,7 +724,7 @@ using com.belrenex.diskspectra.forms;
 		{
 			// When a searched cluster was on display, leaving search picks a content format to
 			// match the search kind: characters for text, bytes for the other kinds.
-			if ((FreeSpaceDataDisplayMode != DisplayContentFormat.None) && (CurrentFreeSpaceClusterSource == FreeSpaceClusterSource.Searched))
+			if ((CurrentFreeSpaceClusterSource == FreeSpaceClusterSource.Searched))
 			{
 				switch (CurrentFreeSpaceSearchMode)
 				{

@@ -920,6 +920,8 @@ namespace com.belrenex.diskspectra
             WorkModeLabel = new Label();
             ClusterMapScanStatus = new TextBlock();
         }
+
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) { }
         #endregion
     }
 }

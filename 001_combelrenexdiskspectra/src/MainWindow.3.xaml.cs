@@ -17,12 +17,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.ServiceModel;
-using com.telvito.svc;
 using com.belrenex.diskspectra.data;
 using com.belrenex.diskspectra.link;
-using com.belrenex.diskspectra.ui;
-using com.belrenex.diskspectra.startup;
-using DataProcess = com.belrenex.diskspectra.process;
 
 namespace com.belrenex.diskspectra
 {
@@ -445,7 +441,7 @@ namespace com.belrenex.diskspectra
         /// <summary>
         /// Data Member used by the ClusterSearchMatchData Property
         /// </summary>
-        List<FreeSpaceMatch> m_FreeSpaceFindMatchInfo = null;
+        List<FreeSpaceMatch> m_FreeSpaceFindMatchInfo = new List<FreeSpaceMatch>();
 
         List<FreeSpaceMatch> ClusterSearchMatchData
         {

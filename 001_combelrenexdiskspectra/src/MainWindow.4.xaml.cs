@@ -13,7 +13,6 @@ namespace com.belrenex.diskspectra {
    using com.belrenex;
    using com.belrenex.diskspectra.data;
    using com.belrenex.diskspectra.link;
-   using com.belrenex.link;
    using _MessageBox = System.Windows.MessageBox;
    using _Clipboard = System.Windows.Clipboard;
    using _Cursors = System.Windows.Input.Cursors;
@@ -21,7 +20,6 @@ namespace com.belrenex.diskspectra {
    using _MessageBoxImage = System.Windows.MessageBoxImage;
    using _MessageBoxResult = System.Windows.MessageBoxResult;
    using _IOFileInfo = System.IO.FileInfo;
-   using _VictoryMarksInfo = com.belrenex.diskspectra.data.VictoryMarksInfo;
 
    public partial class MainWindow : Window {
       #region Private Properties
@@ -137,7 +135,7 @@ namespace com.belrenex.diskspectra {
                         _NameText = "<no name>";
                      }
                   }
-                  _Item.Content = string.Format("{0}  [{1}]", _NameText, FSUtil.GetLargeByteNonDecimalString(_DataStreamInfo.DataSize, AppOptions.GetDisplaySizesFormatString("{0} B", new int[] { 0 })));
+                  _Item.Content = string.Format("{0}  [{1}]", _NameText, FSUtil.GetLargeByteNonDecimalString(_DataStreamInfo.DataSize, AppOptions.GetDisplaySizesFormatString("{0} B", new int[] { 0 }), false));
                   _Item.Tag = _DataStreamInfo;
                   ItemDetailStreamNameList.Items.Add(_Item);
                }

@@ -104,7 +104,7 @@ namespace com.belrenex.diskspectra
         // The extra 1 moves every highlight row down one unit from the row's top edge. The data
         // and content panes share this y value.
         double yOffset = (CurrentFreeSpaceDisplayMetrics.YOffsetInc * rowCount) + 1d;
-        if (CurrentFreeSpaceDisplayMetrics.DataDisplayMode == DisplayDataFormat.Byte)
+        if (CurrentFreeSpaceDisplayMetrics.DataDisplayMode == DisplayDataWidthMode.One)
         {
           int firstLineBytes = CurrentFreeSpaceDisplayMetrics.BytesPerLine - lineOffset;
           double rowYOffset = yOffset;
@@ -166,7 +166,7 @@ namespace com.belrenex.diskspectra
         string msg = String.Format("Highlighting free space data @ offset {0} in cluster {1}",
           String.Format(AppOptions.GetDisplaySizesFormatString("{0}",new int[] { 0 },4),startByteOffset),
           String.Format(AppOptions.GetDisplayClustersFormatString("{0}",new int[] { 0 },10),ActiveFreeSpaceCluster.Value));
-        SetStatusText(StatusMsgType.FreeSpaceFind,msg);
+        SetStatusText(StatusMsgType.FreeSpaceCurrent,msg);
       }
       else
       {
@@ -242,7 +242,7 @@ namespace com.belrenex.diskspectra
               ClusterSearchMatchData.Count,
               String.Format(AppOptions.GetDisplaySizesFormatString("{0}",new int[] { 0 },4),ClusterSearchMatchData[CurrentFreeSpaceMatchIndex].MatchOffset),
               String.Format(AppOptions.GetDisplayClustersFormatString("{0}",new int[] { 0 },10),ActiveFreeSpaceCluster.Value));
-            SetStatusText(StatusMsgType.FreeSpaceSearch,msg);
+            SetStatusText(StatusMsgType.FreeSpaceCurrent,msg);
             return;
           }
         }

@@ -14,7 +14,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using com.belrenex.diskspectra.data;
 using com.belrenex.diskspectra.link;
-using com.belrenex.VZSvcLink;
 
 namespace com.belrenex.diskspectra
 {

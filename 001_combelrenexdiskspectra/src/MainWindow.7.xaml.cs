@@ -11,10 +11,8 @@ namespace com.belrenex.diskspectra
     using com.belrenex.diskspectra.link;
     using System.IO;
     using System.ServiceModel;
-    using VZSvcLink;
     using System.Windows.Media.Imaging;
     using System.Threading;
-    using FileInfoLink;
     using com.belrenex.diskspectra.data;
 
     public partial class MainWindow : Window

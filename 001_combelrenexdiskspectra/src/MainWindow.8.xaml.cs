@@ -506,9 +506,9 @@ namespace com.belrenex.diskspectra
 
         private void F1HelpExecuted(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
-            // The help topic follows the current work mode. Any mode other than Normal or
+            // The help topic follows the current work mode. Any mode other than None or
             // FreeSpace opens the item detail topic.
-            if (WorkMode == WorkAreaMode.Normal)
+            if (WorkMode == WorkAreaMode.None)
             {
                 HelpHelper.ShowHelpContextTopic("DiskSpectraHelp.chm", "Application_Window_Layout");
             }

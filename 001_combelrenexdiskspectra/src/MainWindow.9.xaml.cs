@@ -18,22 +18,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Xml.XPath;
 
-using VZService;
-using VZService.Library;
-using VZService.Library.Forms;
-using VZService.Library.SoftwareLicense;
 
 
-using FileInfoLinkApp.SubsystemMgmt;
-using VZSvcLink;
-using VZSvcLink.SubsystemMgmt;
 using com.belrenex.diskspectra.data;
-using com.belrenex.diskspectra.adapters;
-using com.belrenex.diskspectra.convert;
 using com.belrenex.diskspectra.link;
 using com.belrenex.diskspectra.forms;
-using com.belrenex.fileinfo;
-using com.belrenex.fileinfo.webapp.view;
 
 namespace com.belrenex.diskspectra
 {
@@ -538,7 +527,7 @@ namespace com.belrenex.diskspectra
 
             FSUtil.FileSendErrNotify += new FSUtil.ProcessingErrorNotify(FSUtil_FileSendErrNotify);
             FileSLink.LicenseChanged += new EventHandler(FileSLink_LicenseChanged);
-            this.FolderExpander.ExpandersStateChanged += VolumeTreeView_ActiveExpandersStateChanged;
+            FolderExpander.ExpandersStateChanged += VolumeTreeView_ActiveExpandersStateChanged;
 
             AppOptions.ShowHexClusterCountsChanged += AppOptions_ShowHexClusterCountsChanged;
             AppOptions.ShowHexClustersChanged += AppOptions_ShowHexClustersChanged;

@@ -14,11 +14,8 @@ using System.Threading;
 using System.Security.Principal;
 using System.ServiceModel;
 
-using Interop.FileInfoLink;
 using com.belrenex;
-using com.belrenex.VZSvcLink;
 using com.belrenex.diskspectra.data;
-using com.belrenex.diskspectra.util;
 using com.belrenex.diskspectra.link;
 
 namespace com.belrenex.diskspectra {
@@ -76,17 +73,11 @@ namespace com.belrenex.diskspectra {
         private Dictionary<com.belrenex.diskspectra.data.FileAttributeInfo, ClusterLayoutCanvasInfo> m_ClusterLayoutDisplayInfo;
         private Exception m_ClusterLayoutSetupError;
         private com.belrenex.diskspectra.data.FileAttrContents m_FileAttrInfo;
-        private byte[] m_FreeSpaceData;
-        private FreeSpaceSearchMode m_CurrentFreeSpaceSearchMode;
         private bool m_FreeSpaceClearAllOperation;
-        private bool m_FreeSpaceSearchActive;
         private BackgroundWorker m_FreeSpaceFindWorker;
         private BackgroundWorker m_FreeSpaceClearWorker;
         private DisplayDataWidthMode m_FreeSpaceDisplayWidthMode;
         private bool m_UpdatingFreeSpaceDisplay;
-        private FreeSpaceFindInfo m_FreeSpaceFindInfo;
-        private FreeSpaceDisplayMetrics m_CurrentFreeSpaceDisplayMetrics;
-        private FreeSpaceClusterSource m_FreeSpaceClusterSource;
 
 
         #region FileNameSort

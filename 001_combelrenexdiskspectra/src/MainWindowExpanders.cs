@@ -14,10 +14,6 @@ using System.Windows.Threading;
 using System.Runtime;
 using System.Xml.Serialization;
 
-using com.belrenex.Comparers;
-using com.belrenex.VZService;
-using com.belrenex.WINFileNative;
-using com.belrenex.VZFileSystemNative;
 using com.belrenex.diskspectra;
 using com.belrenex.diskspectra.data;
 using com.belrenex.diskspectra.link;
@@ -26,12 +22,10 @@ using System.Windows.Media.Effects;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using VZSvcLink;
 using System.ServiceModel;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using System.ServiceModel.Description;
-using DiskSpectraServiceTypes;
 using System.Threading;
 using com.belrenex;
 

@@ -13,13 +13,9 @@ using System.Windows.Media.Animation;
 using System.Linq.Expressions;
 using System.Windows.Media.Media3D;
 using System.Threading;
-using com.belrenex.VZPackLink;
 using com.belrenex.diskspectra.data;
 using com.belrenex.diskspectra.link;
-using com.belrenex.diskspectra.ui;
-using com.belrenex.diskspectra.util;
 using com.belrenex.diskspectra.forms;
-using ResourceLib;
 
 namespace com.belrenex.diskspectra
   {

@@ -1569,12 +1569,12 @@ namespace com.belrenex.diskspectra
 
                         try
                         {
-                            // Priority is Immediate once all work is done, High when a forced push
+                            // Priority is Immediate once all work is done, ImmediateNormal when a forced push
                             // is due, and Normal otherwise.
                             GUIUpdateFolder.UpdateDataProcessorStatus(true, false, true,
                                                 (this.ItemsPendingOrProcessing) ?
                                                     ((this.GUIUpdateDue) ?
-                                                        ItemListData.ProcessingPriority.High :
+                                                        ItemListData.ProcessingPriority.ImmediateNormal :
                                                         ItemListData.ProcessingPriority.Normal) :
                                                     ItemListData.ProcessingPriority.Immediate);
                         }

@@ -133,7 +133,7 @@ namespace com.belrenex.diskspectra
 
             // The product version of this assembly is placed inside the doubly escaped query
             // string, so the activation page receives it.
-            TrialActivateWebLink.NavigateUri = new Uri(string.Format("http://www.software-vendor.example/products/prods.aspx?id=00000000-0000-0000-0000-000000000000&rteq=cont%3dactivate%26qry%3dprodver%253d{0}%2526prodid%253d00000000-0000-0000-0000-000000000000", System.IO.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ProductVersion.ToString()));
+            TrialActivateWebLink.NavigateUri = new Uri(string.Format("http://www.software-vendor.example/products/prods.aspx?id=00000000-0000-0000-0000-000000000000&rteq=cont%3dactivate%26qry%3dprodver%253d{0}%2526prodid%253d00000000-0000-0000-0000-000000000000", FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ProductVersion.ToString()));
         } // private void Window_Loaded(object sender, RoutedEventArgs e)
     } // public partial class TrialOnlineActivation : Window
 } // namespace com.belrenex.diskspectra

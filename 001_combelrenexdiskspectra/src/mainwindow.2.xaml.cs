@@ -309,10 +309,6 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private object m_LockObj = new object();
         /// <summary>
-        /// Set when the folder tree pane is visible.
-        /// </summary>
-        private bool m_FolderTreePaneVisible = true;
-        /// <summary>
         /// Cursor override ID values of cursors to be shown when a treeview is refreshing the selection path.
         /// </summary>
         private System.Collections.Generic.Stack<long> m_SelectedItemRefreshCursorIDs = new System.Collections.Generic.Stack<long>();
@@ -374,25 +370,9 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private System.Collections.Generic.List<System.Windows.Shapes.Rectangle> m_ClusterLayoutHighlights = new System.Collections.Generic.List<System.Windows.Shapes.Rectangle>();
         /// <summary>
-        /// Currently selected free space cluster value.
-        /// </summary>
-        private System.Nullable<ulong> m_SelectedFreeSpaceCluster = null;
-        /// <summary>
         /// Format to use when displaying free space cluster data.
         /// </summary>
         private DisplayContentFormat m_FreeSpaceDisplayContentMode = DisplayContentFormat.Byte;
-        /// <summary>
-        /// List of low-level contig space matching what was found in free space.
-        /// </summary>
-        private System.Collections.Generic.List<link.FreeSpaceMatch> m_FreeSpaceFindMatchInfo = new System.Collections.Generic.List<link.FreeSpaceMatch>();
-        /// <summary>
-        /// Index of the currently displayed free space find match.
-        /// </summary>
-        private int m_CurrentFreeSpaceMatchIndex = -1;
-        /// <summary>
-        /// The byte offset into the data being displayed that reflects the currently selected find match location.
-        /// </summary>
-        private int m_CurrentFreeFindSpaceByteOffset = -1;
 
         public MainWindow()
         {

@@ -638,7 +638,7 @@ namespace com.belrenex.web.service.link
 
     //------------------------------------------------------------------------------
 
-    public class SvcExchProductResp : SvcExchProcData
+    public partial class SvcExchProductResp : SvcExchProcData
     {
         internal unsafe SvcExchProductResp(WebSvcExchgProdResp* pRespData) : base(ProcDataType.ProdResp)
         {
@@ -817,7 +817,7 @@ namespace com.belrenex.web.service.link
     //------------------------------------------------------------------------------
     //------------------------------------------------------------------------------
 
-    public class SvcExchLink
+    public partial class SvcExchLink
     {
         /// <summary>
         /// The only constructor is private and nothing here calls it, so no instance can be created

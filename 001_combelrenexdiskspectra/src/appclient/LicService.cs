@@ -14,4 +14,26 @@ namespace com.belrenex.diskspectra.appclient {
         [System.ServiceModel.OperationContractAttribute(Action="com.belrenex.service.license/LicService/Conclude", ReplyAction="com.belrenex.service.license/LicService/ConcludeResponse")]
         string Conclude(string CloseData);
     }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    internal partial class LicServiceClient : System.ServiceModel.ClientBase<LicService>, LicService {
+        
+        public LicServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Init(string InitData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Process(string ProcData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Conclude(string CloseData) {
+            throw new System.NotImplementedException();
+        }
+    }
 }

@@ -97,7 +97,7 @@ namespace com.belrenex.diskspectra.data
                 foreach (FileObjDetailExtents ExtentRecord in DataExtents)
                 {
                     // Only extents with attribute type 0x80 are counted as data streams.
-                    if(ExtentRecord.AttrType == 0x80)
+                    if((uint)ExtentRecord.AttrType == 0x80)
                     {
                         // Data stream (attribute)
                         if (string.IsNullOrEmpty(ExtentRecord.AttrName))

@@ -14,7 +14,7 @@ namespace com.belrenex.diskspectra.data {
       /// Starts as -1 so an object is never mistaken for a real type before the constructor sets
       /// it.
       /// </summary>
-      private NTFSAttrType m_Type = (NTFSAttrType) (-1);
+      private NTFSAttrType m_Type = unchecked((NTFSAttrType) (-1));
       private List<FileObjDetailExtents> m_ExtentsInfoList = new List<FileObjDetailExtents>();
       private List<FileObjDetailExtentInfoType> m_ExtentList = new List<FileObjDetailExtentInfoType>();
       private Boolean m_Directory;

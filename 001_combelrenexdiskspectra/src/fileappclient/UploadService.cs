@@ -23,4 +23,38 @@ namespace com.belrenex.diskspectra.fileappclient {
         [System.ServiceModel.OperationContractAttribute(Action="com.belrenex.service.upload/UploadService/Conclude", ReplyAction="com.belrenex.service.upload/UploadService/ConcludeResponse")]
         string Conclude(string CloseData);
     }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    public partial class UploadServiceClient : System.ServiceModel.ClientBase<UploadService>, UploadService {
+        
+        public UploadServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Init(string InitData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Process(string ProcData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string PrepBatch(string PrepData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string PrepFile(string PrepData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string LoadData(string FileInfo, byte[] FileData) {
+            throw new System.NotImplementedException();
+        }
+        
+        public string Conclude(string CloseData) {
+            throw new System.NotImplementedException();
+        }
+    }
 }

@@ -137,7 +137,7 @@ namespace com.belrenex.web.service.client
             using (com.belrenex.diskspectra.fileappclient.UploadServiceClient WsProxy = new com.belrenex.diskspectra.fileappclient.UploadServiceClient(wsb, epa))
             {
                 if (null != InitStarting) { InitStarting(SrcData.DataType, DestAddress); }
-                using (SvcExchInitData SrcInitData = SvcExchLink.SetInitData(SvcClientFmtType.WSolFile, WsProxy.Init(SvcExchLink.GetInitData(SvcClientFmtType.WSolFile))))
+                using (SvcExchInitData SrcInitData = SvcExchLink.SetInitData(SvcClientFormatType.WSolFile, WsProxy.Init(SvcExchLink.GetInitData(SvcClientFormatType.WSolFile))))
                 {
                     if (null != InitDone) { InitDone(SrcData.DataType, DestAddress); }
                     if (null == SrcInitData) { throw new ApplicationException("Unable to establish communication with the web server"); }

@@ -59,7 +59,7 @@ namespace com.belrenex.web.service.client
             using (com.belrenex.diskspectra.appclient.LicServiceClient WsProxy = new com.belrenex.diskspectra.appclient.LicServiceClient(wsb, epa))
             {
                 if (null != InitStarting) { InitStarting(SrcData.DataType, DestAddress); }
-                using (SvcExchInitData SrcInitData = SvcExchLink.SetInitData(SvcClientFmtType.WSol, WsProxy.Init(SvcExchLink.GetInitData(SvcClientFmtType.WSol))))
+                using (SvcExchInitData SrcInitData = SvcExchLink.SetInitData(SvcClientFormatType.WSol, WsProxy.Init(SvcExchLink.GetInitData(SvcClientFormatType.WSol))))
                 {
                     if (null != InitDone) { InitDone(SrcData.DataType, DestAddress); }
                     // The InitDone event fires before this check, so listeners see it even when
