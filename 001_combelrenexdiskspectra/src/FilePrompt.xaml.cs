@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -65,17 +64,12 @@ namespace com.belrenex.diskspectra
 
         private void CheckOKButton()
         {
-            OKButton.IsEnabled = (!m_FileRequired || (SelectedFile.Length > 0 && SelectedFile.IndexOfAny(Path.GetInvalidPathChars()) < 0))
-                && (!m_NameRequired || (SelectedName.Length > 0 && SelectedName.IndexOfAny(Path.GetInvalidFileNameChars()) < 0));
+            OKButton.IsEnabled = (!m_FileRequired || (SelectedFile.Length > 0)) && (!m_NameRequired || (SelectedName.Length > 0));
         }
 
         private void Input_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // TextChanged fires while InitializeComponent builds the fields, before the OK button exists.
-            if (!ReferenceEquals(null, OKButton))
-            {
-                CheckOKButton();
-            }
+            CheckOKButton();
         }
 
         private void FileBrowseButton_Click(object sender, RoutedEventArgs e)

@@ -110,8 +110,9 @@ namespace com.belrenex.diskspectra
                 return;
             }
             DirItemsLabel.Text = SelectedFolder.DirInfo.FullName;
-            RefreshingDirData = true;
             ResetList.FillFragmentValueList(null, false, 0, 0, FragmentSearchSubMode.Disable, 0, true);
+            // A list that is filled again shows the refresh display until it reports it is updated.
+            RefreshingDirData = !ResetList.Updated;
         }
 
         /// <summary>
@@ -357,8 +358,8 @@ namespace com.belrenex.diskspectra
             }
             FileAttrInfo = null;
             SetItemDetailSizes();
+            DataStreams = null;
             FileRecordIDsList.Items.Clear();
-            ItemDetailStreamNameList.Items.Clear();
             ItemDetailHardLinkNameList.Items.Clear();
             ReparseNameList.Items.Clear();
             DetailItemTypeImage.Source = null;
