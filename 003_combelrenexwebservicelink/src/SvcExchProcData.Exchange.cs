@@ -115,48 +115,6 @@ namespace com.belrenex.web.service.link
             Module1.delete(Answer);
             return null;
         }
-
-        /// <summary>The text that carries a request of this exchange to the server.</summary>
-        public string GetProcData(SvcExchClientReq ReqData)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>The text that closes this exchange with the server.</summary>
-        public string GetConcludeData()
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    public partial class SvcExchLink
-    {
-        /// <summary>The text that opens an exchange in the client's format.</summary>
-        public static string GetInitData(SvcClientFormatType FormatType)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>Turns the server's answer to the opening text into the exchange it starts.</summary>
-        public static SvcExchInitData SetInitData(SvcClientFormatType FormatType, string Data)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    public partial class SvcExchProductResp
-    {
-        /// <summary>The response document of a product request.</summary>
-        public string ResponseText
-        {
-            get { throw new NotImplementedException(); }
-        }
-
-        /// <summary>The server's time of the response.</summary>
-        public DateTime ResponseTime
-        {
-            get { throw new NotImplementedException(); }
-        }
     }
 
     public partial class SvcExchPingReq

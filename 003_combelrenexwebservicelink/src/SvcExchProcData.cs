@@ -638,7 +638,7 @@ namespace com.belrenex.web.service.link
 
     //------------------------------------------------------------------------------
 
-    public partial class SvcExchProductResp : SvcExchProcData
+    public class SvcExchProductResp : SvcExchProcData
     {
         internal unsafe SvcExchProductResp(WebSvcExchgProdResp* pRespData) : base(ProcDataType.ProdResp)
         {
@@ -817,7 +817,7 @@ namespace com.belrenex.web.service.link
     //------------------------------------------------------------------------------
     //------------------------------------------------------------------------------
 
-    public partial class SvcExchLink
+    public class SvcExchLink
     {
         /// <summary>
         /// The only constructor is private and nothing here calls it, so no instance can be created
