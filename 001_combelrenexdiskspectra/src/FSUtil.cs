@@ -209,7 +209,7 @@ namespace com.belrenex.diskspectra
 		{
 			get
 			{
-				return new Uri("https://services.example/service/license/v1.0/LicService.svc/LicenseService");
+				return new Uri(Properties.Settings.Default.LicSvcAddress);
 			}
 		}
 
@@ -217,7 +217,7 @@ namespace com.belrenex.diskspectra
 		{
 			get
 			{
-				return new Uri("https://services.example/service/files/v1.0/FilesService.svc/FilesService");
+				return new Uri(Properties.Settings.Default.FilesSvcAddress);
 			}
 		}
 

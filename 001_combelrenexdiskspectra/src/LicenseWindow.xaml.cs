@@ -217,6 +217,7 @@ namespace com.belrenex.diskspectra
             switch (LocLicStat.StatusLevel)
             {
                 case AppLicenseStatus.Inactive:
+                case AppLicenseStatus.LicenseInvalid:
                     m_PromptType = (LicensePromptType.NewInstall);
                     GetTrialAllowed = true;
                     break;

@@ -210,5 +210,29 @@ namespace com.belrenex.diskspectra.Properties {
                 this["DefaultProxy"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://services.example/service/license/v1.0/LicService.svc/LicenseService")]
+        public string LicSvcAddress {
+            get {
+                return ((string)(this["LicSvcAddress"]));
+            }
+            set {
+                this["LicSvcAddress"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://services.example/service/files/v1.0/FilesService.svc/FilesService")]
+        public string FilesSvcAddress {
+            get {
+                return ((string)(this["FilesSvcAddress"]));
+            }
+            set {
+                this["FilesSvcAddress"] = value;
+            }
+        }
     }
 }

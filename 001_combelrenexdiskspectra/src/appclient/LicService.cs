@@ -21,19 +21,18 @@ namespace com.belrenex.diskspectra.appclient {
         
         public LicServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
-            throw new System.NotImplementedException();
         }
         
         public string Init(string InitData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Init(InitData);
         }
         
         public string Process(string ProcData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Process(ProcData);
         }
         
         public string Conclude(string CloseData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Conclude(CloseData);
         }
     }
 }

@@ -30,31 +30,30 @@ namespace com.belrenex.diskspectra.fileappclient {
         
         public UploadServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
-            throw new System.NotImplementedException();
         }
         
         public string Init(string InitData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Init(InitData);
         }
         
         public string Process(string ProcData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Process(ProcData);
         }
         
         public string PrepBatch(string PrepData) {
-            throw new System.NotImplementedException();
+            return base.Channel.PrepBatch(PrepData);
         }
         
         public string PrepFile(string PrepData) {
-            throw new System.NotImplementedException();
+            return base.Channel.PrepFile(PrepData);
         }
         
         public string LoadData(string FileInfo, byte[] FileData) {
-            throw new System.NotImplementedException();
+            return base.Channel.LoadData(FileInfo, FileData);
         }
         
         public string Conclude(string CloseData) {
-            throw new System.NotImplementedException();
+            return base.Channel.Conclude(CloseData);
         }
     }
 }
