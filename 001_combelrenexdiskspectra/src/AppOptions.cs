@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using com.belrenex.diskspectra.link;
+using static com.belrenex.diskspectra.AppOptions.WpfStatics;
 
 namespace com.belrenex.diskspectra
 {
@@ -50,7 +51,11 @@ namespace com.belrenex.diskspectra
 
         // Default FolderContent sort state
 
-        static GridViewColumn s_ActiveFolderContentColumn = null;
+        // The WPF-typed static stands apart, so that the console, which has no WPF, can load AppOptions.
+        internal static class WpfStatics
+        {
+            internal static GridViewColumn s_ActiveFolderContentColumn = null;
+        }
         static Dictionary<string, FolderContentOrder> s_ColumnAscNames = new Dictionary<string, FolderContentOrder>();
         static Dictionary<string, FolderContentOrder> s_ColumnDescNames = new Dictionary<string, FolderContentOrder>();
         static FolderContentOrder s_ActiveFolderSortOrder = FolderContentOrder.Default;

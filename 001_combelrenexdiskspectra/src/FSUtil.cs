@@ -15,6 +15,7 @@ using FLink = com.belrenex.diskspectra.link.FileSLink;
 using VFileSvc = com.belrenex.web.service.client.FilesSvc;
 using VFileSvcCommon = com.belrenex.web.comm.svc.common.FileSvcXferType;
 using System.Net.NetworkInformation;
+using static com.belrenex.diskspectra.FSUtil.WpfStatics;
 
 namespace com.belrenex.diskspectra
 {
@@ -40,8 +41,16 @@ namespace com.belrenex.diskspectra
 		private static Thread s_SendFileThread = null;
 		private static Mutex s_FileSendMutex = null;
 		
-		private static Dictionary<Cursor, int> s_CursorOverrides = new Dictionary<Cursor, int>();
-		private static Dictionary<long, Cursor> s_CursorOverrideIDs = new Dictionary<long, Cursor>();
+		// The WPF-typed statics stand apart, so that the console, which has no WPF, can load FSUtil.
+		internal static class WpfStatics
+		{
+			internal static Dictionary<Cursor, int> s_CursorOverrides = new Dictionary<Cursor, int>();
+			internal static Dictionary<long, Cursor> s_CursorOverrideIDs = new Dictionary<long, Cursor>();
+			internal static Dictionary<int, BitmapImage> s_DriveTypeBitmapList = new Dictionary<int,BitmapImage>();
+			internal static Dictionary<ItemImageInstanceType, BitmapImage> s_ItemTypeBitmapList = new Dictionary<ItemImageInstanceType,BitmapImage>();
+			internal static Dictionary<MsgIconType, BitmapImage> s_MsgIconBitmapList = new Dictionary<MsgIconType, BitmapImage>();
+		}
+
 		private static long s_NextCursorOverrideID = 0;
 		private static volatile bool m_ShutdownStarted = false;
 		private static object s_ClassLock = new object();
@@ -49,9 +58,6 @@ namespace com.belrenex.diskspectra
 		private static List<ulong> s_BaseBreakSizes = null;
 		private static List<string> s_BreakNames = null;
 
-		private static Dictionary<int, BitmapImage> s_DriveTypeBitmapList = new Dictionary<int,BitmapImage>();
-		private static Dictionary<ItemImageInstanceType, BitmapImage> s_ItemTypeBitmapList = new Dictionary<ItemImageInstanceType,BitmapImage>();
-		private static Dictionary<MsgIconType, BitmapImage> s_MsgIconBitmapList = new Dictionary<MsgIconType, BitmapImage>();
 		private static Dictionary<string, forms.FontGlyphSet> s_FontGlyphSets = new Dictionary<string, forms.FontGlyphSet>();
 		private static ulong s_ValidFileAttrFlags = 0;
 

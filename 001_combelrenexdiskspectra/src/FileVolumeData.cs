@@ -56,7 +56,8 @@ namespace com.belrenex.diskspectra
 
         private BackgroundWorker m_SectorLoadWorker;
 
-        private Dictionary<ulong, ApplySecurityUpdate> m_ApplySecWindows = null; 
+        // Holds ApplySecurityUpdate windows, typed object so that the console, which has no WPF, can load the class.
+        private Dictionary<ulong, object> m_ApplySecWindows = null; 
           
         internal static FileVolumeData ActiveVolumeData
         {
@@ -856,7 +857,7 @@ namespace com.belrenex.diskspectra
         public void UpdateApplySec(ApplySecUpdateUpdateEventArgs args)
         {
             if (object.ReferenceEquals(null, m_ApplySecWindows))
-                m_ApplySecWindows = new Dictionary<ulong, ApplySecurityUpdate>();
+                m_ApplySecWindows = new Dictionary<ulong, object>();
 
             if (!m_ApplySecWindows.ContainsKey(args.EditSecResults.SecEditID))
             {
@@ -866,7 +867,7 @@ namespace com.belrenex.diskspectra
 
             // Lookup uses SecEditID while insertion uses UpdateID. This relies on
             // ApplySecurityUpdate reporting the ID it was constructed with as UpdateID.
-            ApplySecurityUpdate XsecUpdate = m_ApplySecWindows[args.EditSecResults.SecEditID];
+            ApplySecurityUpdate XsecUpdate = (ApplySecurityUpdate)m_ApplySecWindows[args.EditSecResults.SecEditID];
 
             // A cancelled update is not fed further status. Instead, the cancel flag is passed
             // back through args, so the relay returns false to the link.

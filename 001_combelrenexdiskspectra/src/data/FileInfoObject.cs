@@ -131,8 +131,8 @@ namespace com.belrenex.diskspectra.data
 				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper()))
 				{
 					string tStr = childFullName.Substring(baseFullName.Length);
-					if ((tStr.Length > 0) && (tStr[0] != '\\'))
-						tStr = '\\'+tStr;
+					if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
+						tStr = Path.DirectorySeparatorChar+tStr;
 					childFullName = '.' + tStr;
 				}
 				return childFullName;

@@ -89,38 +89,3 @@ namespace com.belrenex.dscmd
         }
     }
 }
-
-namespace com.belrenex.diskspectra
-{
-    /// <summary>
-    /// Builds a WPF label whose text is FormatString applied to the detail value, for example
-    /// "{0:N0} files" with 1200 gives "1,200 files" under an en-US culture.
-    /// </summary>
-    public class ItemDetailStrFormatLabelUIGenerator : ItemDetailUIGenerator
-    {
-        private string m_FormatString;
-
-        public ItemDetailStrFormatLabelUIGenerator(string FormatString)
-        {
-            m_FormatString = FormatString;
-        }
-
-        public override System.Windows.Controls.Control GenerateDetailElement(ItemListData DataInstance, object DetailData, System.Windows.Style ApplyStyle)
-        {
-            System.Windows.Controls.Label Display = new System.Windows.Controls.Label();
-
-            // The app style is looked up first and then replaced by ApplyStyle when one is given;
-            // FindResource throws if the key is missing, even when ApplyStyle is supplied.
-            Display.Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("ItemDetailDataLabelStyle");
-            if (!object.ReferenceEquals(null, ApplyStyle))
-            {
-                Display.Style = ApplyStyle;
-            }
-
-            Display.Content = string.Format(m_FormatString, DetailData);
-
-            return Display;
-        }
-
-    }
-}

@@ -153,7 +153,7 @@ namespace com.belrenex.dscmd
 			{
 				// Blanks the current line with spaces one character short of the window width so
 				// it does not wrap, then returns the cursor.
-				Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+				Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 			}
 
 			WriteOutput.WriteLine();
@@ -174,7 +174,7 @@ namespace com.belrenex.dscmd
 
 					if (!RunQuiet)
 					{
-						Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+						Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 					}
 
 					// A scheduled defrag prints nothing here; only immediate runs report an
@@ -211,7 +211,7 @@ namespace com.belrenex.dscmd
 						{
 							WriteOutput.WriteLine("Defragmenting operation completed but was only able to eliminate some of the fragments");
 						}
-						else if ((Results.Results & DefragResults.ResultType.LockAlreadyExists) == DefragResults.ResultType.SomeMoved)
+						else if ((Results.Results & DefragResults.ResultType.LockAlreadyExists) == DefragResults.ResultType.LockAlreadyExists)
 						{
 							WriteOutput.WriteLine("Defragmenting operation could not run because another defragment operation is already running on this computer");
 						}
@@ -231,7 +231,7 @@ namespace com.belrenex.dscmd
 				{
 					if (!RunQuiet)
 					{
-						Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+						Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 					}
 
 					WriteOutput.WriteLine("ERROR Defragmenting Item {0}", m_FileObject.FullName);
@@ -284,7 +284,7 @@ namespace com.belrenex.dscmd
 			// FragmentIndex is stored times ten, so 153 displays as 15.3.
 			CurrentIndex /= (float)10.0;
 
-			Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+			Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 			Console.Write("  Index:{0:N1} - ", CurrentIndex);
 			// While no reduction has happened, the remaining count is shown; after that, the
 			// before and after counts are shown.
@@ -357,7 +357,7 @@ namespace com.belrenex.dscmd
 			return new DSCmdOpClearFree(VolumeName, (long)ClusterULong);
 		}
 
-		public DSCmdOpClearFree(string VolumeName, long ClusterNumber) : base((ClusterNumber < 0 ? ProcCmdType.ClearFreeAll : ProcCmdType.ClearFreeCluster))
+		public DSCmdOpClearFree(string VolumeName, long ClusterNumber) : base((ClusterNumber < 0 ? ProcCmdType.ClearAllSectors : ProcCmdType.ClearSector))
 		{
 			m_VolumeName = VolumeName;
 			m_ClusterNumber = ClusterNumber;
@@ -425,7 +425,7 @@ namespace com.belrenex.dscmd
 
 				if (!RunQuiet)
 				{
-					Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+					Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 				}
 
 				Console.WriteLine();
@@ -464,7 +464,7 @@ namespace com.belrenex.dscmd
 			{
 				if (!RunQuiet)
 				{
-					Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+					Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 				}
 
 				Console.WriteLine();
@@ -492,7 +492,7 @@ namespace com.belrenex.dscmd
 
 		private void WorkVolume_ClusterClearUpdate(object sender, ClusterClearUpdateEventArgs args)
 		{
-			Console.Write("\r{0}\r", new string(' ', (Console.WindowWidth - 2)));
+			Console.Write("\r{0}\r", new string(' ', (DSCmdProc.ConsoleWidth - 2)));
 
 			double PctComplete = args.UpdateClusterNumber;
 

@@ -524,7 +524,7 @@ namespace com.belrenex.dscmd
 					{
 						// The status line is blanked with carriage returns before results print,
 						// so matches never share a line with the progress text.
-						Console.Write("\r{0}\r", new string(' ', Console.WindowWidth - 2));
+						Console.Write("\r{0}\r", new string(' ', DSCmdProc.ConsoleWidth - 2));
 					}
 
 					// An inactive handle signals the enumeration is exhausted, and disposing and
@@ -609,9 +609,9 @@ namespace com.belrenex.dscmd
 
 							// The message is cut to width minus five plus three dots, keeping it
 							// two columns short of the window width so the cursor does not wrap.
-							if (CurrStatusMsg.Length > (Console.WindowWidth - 2))
+							if (CurrStatusMsg.Length > (DSCmdProc.ConsoleWidth - 2))
 							{
-								CurrStatusMsg = CurrStatusMsg.Substring(0, Console.WindowWidth - 5) + "...";
+								CurrStatusMsg = CurrStatusMsg.Substring(0, DSCmdProc.ConsoleWidth - 5) + "...";
 							}
 
 							Console.Write(CurrStatusMsg);

@@ -186,7 +186,7 @@ namespace com.belrenex.dscmd
 					displayItems.Add(dfItem.ToLower());
 			}
 			if (RunQuiet == false)
-				Console.Write("\r{0}\r", new string(' ', Console.WindowWidth - 2));
+				Console.Write("\r{0}\r", new string(' ', DSCmdProc.ConsoleWidth - 2));
 			WriteOutput.WriteLine("{0} Detail - {1}", ((isFile == true) ? "File" : "Folder"), m_FileObject.FullName);
 
 			// Attributes
@@ -405,7 +405,7 @@ namespace com.belrenex.dscmd
 					if (string.IsNullOrEmpty(reparseName) == true)
 						WriteOutput.WriteLine("    Soft Links: {0}", "<none>");
 					else
-						WriteOutput.WriteLine("{1}{0}: {2}", reparseName, new string(' ', 14 - reparseName.Length), FSUtil.FormatVolumeDisplay(fod.ReparseNames[0]));
+						WriteOutput.WriteLine("{1}{0}: {2}", reparseName, new string(' ', Math.Max(0, 14 - reparseName.Length)), FSUtil.FormatVolumeDisplay(fod.ReparseNames[0]));
 					WriteOutput.WriteLine();
 				}
 

@@ -107,6 +107,15 @@ namespace com.belrenex.dscmd
         }
 
         /// <summary>
+        /// Gets the console window width; Mono gives 0 when the output is redirected, which counts
+        /// as 80 columns
+        /// </summary>
+        static internal int ConsoleWidth
+        {
+            get { return (Console.WindowWidth > 5) ? Console.WindowWidth : 80; }
+        }
+
+        /// <summary>
         /// Provides for display of the header line if valid support
         /// </summary>
         static internal void DisplayHeaderLine()
@@ -364,7 +373,7 @@ namespace com.belrenex.dscmd
                 {
                     // The console border is two characters narrower than the window so it does not
                     // wrap; the file uses a fixed 79 so it does not depend on the console size.
-                    WriteSummaryInfo(StdOutWriter, new string('-', Console.WindowWidth - 2), WorkOp);
+                    WriteSummaryInfo(StdOutWriter, new string('-', ConsoleWidth - 2), WorkOp);
                     // Flushed before the priority change and the op so the summary appears ahead
                     // of any op output written by other means.
                     StdOutWriter.Flush();                  
