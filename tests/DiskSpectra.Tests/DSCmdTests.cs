@@ -176,6 +176,9 @@ namespace DiskSpectra.Tests
                 "File Detail - " + Name + Environment.NewLine + "         Owner: " + Environment.UserName })
                 Assert.Contains(Line, Written);
             Assert.Equal(ProcessPriorityClass.Idle, Process.GetCurrentProcess().PriorityClass);
+            // The tests that follow run in this same process, at its usual priority where the
+            // user may raise it again.
+            try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal; } catch (Exception) { }
             Assert.DoesNotContain("Command Line Utility", m_Console.ToString());
             Assert.DoesNotContain("Collecting information", m_Console.ToString());
         }
