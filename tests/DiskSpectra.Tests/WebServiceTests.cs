@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using com.belrenex.diskspectra;
 using com.belrenex.diskspectra.link;
+using Microsoft.Win32;
 using com.belrenex.web.comm.svc.common;
 using com.belrenex.web.service.client;
 using Xunit;
@@ -79,22 +81,36 @@ namespace DiskSpectra.Tests
         }
 
         [Fact]
-        public void ErrorFilesAreUploadedWhole()
+        public void ACrashRecordIsUploadedWholeAtTheNextStartAndCleared()
         {
-            string Dump = Path.Combine(m_Folder, "crash.dmp"), Record = Path.Combine(m_Folder, "crash.excerr");
+            string ErrorID;
+            FileSLink.RecordAppException(new InvalidOperationException("disk went away"), out ErrorID);
+            FileSLink.RecordAppExcOperation("Clearing free space", ref ErrorID);
+            string ValueName = "AppErr_" + ErrorID;
+            RegistryKey ErrKey = Registry.LocalMachine.OpenSubKey(FileSLink.ErrFilesKeyName.Substring(5), true);
+            // A dump of the crash, listed with the record's files.
+            string Dump = Path.Combine(m_Folder, ErrorID + ".dmp");
             byte[] DumpBytes = new byte[150 * 1024];
             new Random(7).NextBytes(DumpBytes);
             File.WriteAllBytes(Dump, DumpBytes);
-            File.WriteAllText(Record, "System.InvalidOperationException: disk went away");
+            ErrKey.SetValue(ValueName, ErrKey.GetValue(ValueName) + "|" + Dump);
 
-            FilesSvc.FileXFerResults Results = FilesSvc.SendFiles(new List<FileInfo> { new FileInfo(Dump), new FileInfo(Record) },
-                new List<FileSvcXferType> { FileSvcXferType.FileXferAppDump, FileSvcXferType.FileXferAppException }, m_FilesAddress, null, true);
+            // What the start-up offers to send: the listed files of the known kinds.
+            List<FileInfo> Listed = new List<string>(((string)ErrKey.GetValue(ValueName)).Split('|')).ConvertAll(f => new FileInfo(f));
+            Assert.True(Listed.TrueForAll(f => FSUtil.KnownErrFileTypes.ContainsKey(f.Extension.TrimStart('.'))));
+            string[] Texts = Array.ConvertAll(Listed.ToArray(), f => f.Extension == ".dmp" ? null : File.ReadAllText(f.FullName));
+            Assert.True(FSUtil.SendErrFiles(ErrKey, new Dictionary<string, List<FileInfo>> { { ValueName, Listed } }));
 
-            Assert.Equal(0, Results.ResultCode);
-            Assert.Equal(2, Results.SuccessCount);
+            DateTime GiveUp = DateTime.Now.AddSeconds(30);
+            while (ErrKey.GetValue(ValueName) != null && DateTime.Now < GiveUp)
+                System.Threading.Thread.Sleep(100);
+            Assert.Null(ErrKey.GetValue(ValueName));
+            Assert.True(Listed.TrueForAll(f => !File.Exists(f.FullName)));
             string[] Stored = Directory.GetFiles(Path.Combine(m_Folder, "Uploads"), "*", SearchOption.AllDirectories);
-            Assert.Equal(DumpBytes, File.ReadAllBytes(Array.Find(Stored, f => f.EndsWith("crash.dmp"))));
-            Assert.Equal(File.ReadAllText(Record), File.ReadAllText(Array.Find(Stored, f => f.EndsWith("crash.excerr"))));
+            Assert.Equal(DumpBytes, File.ReadAllBytes(Array.Find(Stored, f => f.EndsWith(".dmp"))));
+            for (int i = 0; i < Listed.Count; i++)
+                if (Texts[i] != null)
+                    Assert.Equal(Texts[i], File.ReadAllText(Array.Find(Stored, f => f.EndsWith(Listed[i].Name))));
         }
     }
 }
