@@ -19,6 +19,12 @@ namespace DiskSpectra.Tests
             FileSLink.ApplyLicense(null);
         }
 
+        // A user who is not an administrator is denied before the licence is looked at.
+        private static AppLicenseStatus ForThisUser(AppLicenseStatus Status)
+        {
+            return FileSLink.IsAdministrator ? Status : AppLicenseStatus.LicenseDenied;
+        }
+
         private static bool AnyFeature()
         {
             foreach (AppFeature Feature in Enum.GetValues(typeof(AppFeature)))
@@ -34,7 +40,7 @@ namespace DiskSpectra.Tests
             LicenseStatus Status = FileSLink.AppLicenseStatus;
             Assert.Equal(AppLicenseLevel.NoLicense, FileSLink.LicenseLevel);
             Assert.Equal(AppLicenseLevel.NoLicense, FileSLink.EffectiveLicenseLevel);
-            Assert.Equal(FileSLink.IsAdministrator ? AppLicenseStatus.LicenseInvalid : AppLicenseStatus.LicenseDenied, Status.StatusLevel);
+            Assert.Equal(ForThisUser(AppLicenseStatus.LicenseInvalid), Status.StatusLevel);
             Assert.False(Status.IsTmpWebActivation);
             Assert.False(AnyFeature());
         }
@@ -74,7 +80,7 @@ namespace DiskSpectra.Tests
             LicenseStatus Status = FileSLink.AppLicenseStatus;
             Assert.Equal(AppLicenseLevel.TrialUltimateExpired, FileSLink.LicenseLevel);
             Assert.Equal(AppLicenseLevel.Demo_Expired, FileSLink.EffectiveLicenseLevel);
-            Assert.Equal(AppLicenseStatus.Upgradable, Status.StatusLevel);
+            Assert.Equal(ForThisUser(AppLicenseStatus.Upgradable), Status.StatusLevel);
             Assert.True(FileSLink.AppFeatureSupported(AppFeature.DiskSpaceVolumes));
             Assert.False(FileSLink.AppFeatureSupported(AppFeature.DefragFile));
         }
@@ -88,7 +94,7 @@ namespace DiskSpectra.Tests
             try
             {
                 InForce(AppLicenseLevel.DemoFree, DateTime.Now.AddDays(7));
-                Assert.Equal(AppLicenseStatus.TrialLicense, FileSLink.AppLicenseStatus.StatusLevel);
+                Assert.Equal(ForThisUser(AppLicenseStatus.TrialLicense), FileSLink.AppLicenseStatus.StatusLevel);
                 FileSLink.DemoLicenseLevel = AppLicenseLevel.DemoPro;
                 Assert.Equal(AppLicenseLevel.DemoPro, FileSLink.LicenseLevel);
                 Assert.True(FileSLink.AppFeatureSupported(AppFeature.DefragFile));

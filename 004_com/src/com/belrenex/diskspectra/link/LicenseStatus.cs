@@ -31,24 +31,25 @@ namespace com.belrenex.diskspectra.link
             m_LicInstInfo = null;
             m_Expires = null;
             m_Level = (Record == null) ? AppLicenseLevel.NoLicense : Record.LevelAt(Now);
+            if (Record != null)
+            {
+                m_LicInstInfo = (FileInfoLicInfo*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(FileInfoLicInfo));
+                m_LicInstInfo->ActivationKind = Record.ActivationKind;
+                m_LicInstInfo->RevisionLevel = Record.RevisionLevel;
+                if (Record.IsTrial)
+                    m_Expires = Record.Expires.Value;
+            }
             if (!FileSLink.IsAdministrator)
             {
                 m_Status = AppLicenseStatus.LicenseDenied;
                 m_StatusMsg = "Disk Spectra must be run by an administrator account.";
-                return;
             }
-            if (Record == null)
+            else if (Record == null)
             {
                 m_Status = AppLicenseStatus.LicenseInvalid;
                 m_StatusMsg = "Disk Spectra is not licensed on this computer.";
-                return;
             }
-            m_LicInstInfo = (FileInfoLicInfo*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(FileInfoLicInfo));
-            m_LicInstInfo->ActivationKind = Record.ActivationKind;
-            m_LicInstInfo->RevisionLevel = Record.RevisionLevel;
-            if (Record.IsTrial)
-                m_Expires = Record.Expires.Value;
-            if (Record.IsExpiredAt(Now))
+            else if (Record.IsExpiredAt(Now))
             {
                 m_Status = AppLicenseStatus.Upgradable;
                 m_StatusMsg = string.Format("The trial license expired on {0:d}.", Record.Expires.Value);
