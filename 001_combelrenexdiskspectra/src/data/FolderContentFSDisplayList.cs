@@ -559,13 +559,13 @@ namespace com.belrenex.diskspectra.data
                     {
                         switch (m_FilterSearchMode)
                         {
-                            // Keeps items that have fragments and whose FragmentIndex times 10
-                            // reaches the threshold. With a threshold of 25, an index of 2 (20) is
-                            // removed and an index of 3 (30) is kept.
+                            // Keeps items that have fragments and whose FragmentIndex (already
+                            // times 10) reaches the threshold. With a threshold of 25, an index of
+                            // 2.0 (20) is removed and an index of 3.0 (30) is kept.
                             case FragmentSearchSubMode.FragmentIndex:
                                 if (UpdateObj.FragmentCount == null || (UpdateObj.FragmentCount == 0))
                                     RemoveObj = true;
-                                else if ((UpdateObj.FragmentIndex * 10U) < m_SearchFragmentIndex)
+                                else if (UpdateObj.FragmentIndex < m_SearchFragmentIndex)
                                     RemoveObj = true;
                                 break;
                             // The scaled size ratio must exceed the threshold. With a threshold of
