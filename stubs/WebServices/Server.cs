@@ -225,6 +225,11 @@ namespace WebServices
                 new XElement("ValidFileNames", ValidNames), new XElement("FileIDs", IDs))).ToString(SaveOptions.DisableFormatting);
         }
 
+        private static int ChunkCount(long Length)
+        {
+            return (int)((Length + c_IntervalSize - 1) / c_IntervalSize);
+        }
+
         /// <summary>One file of a batch: the chunk size and how many chunks it takes.</summary>
         private string PrepFile(XElement FileExch)
         {
@@ -232,7 +237,7 @@ namespace WebServices
             UploadFile Upload;
             lock (m_Lock)
                 Upload = m_Uploads[FileID];
-            int Count = (int)((Upload.Length + c_IntervalSize - 1) / c_IntervalSize);
+            int Count = ChunkCount(Upload.Length);
             return new XElement("FileExch", new XElement("FileReqFilePrepResp",
                 new XElement("InitLoadSequence", 0), new XElement("IntervalSize", c_IntervalSize), new XElement("SequenceCount", Count)))
                 .ToString(SaveOptions.DisableFormatting);
@@ -259,7 +264,7 @@ namespace WebServices
                 }
             }
             long Remaining = Upload.Length - new FileInfo(Upload.Path).Length;
-            int Count = (int)((Upload.Length + c_IntervalSize - 1) / c_IntervalSize);
+            int Count = ChunkCount(Upload.Length);
             return new XElement("FileExch", new XElement("FileReqFileLoadResp",
                 new XElement("LoadResult", Result), new XElement("SequenceRemainingCount", Count - Upload.NextSequence),
                 new XElement("SizeRemaining", (int)Remaining))).ToString(SaveOptions.DisableFormatting);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -282,12 +283,7 @@ namespace com.belrenex.diskspectra.link
         /// <summary>True when the folder holds any file or folder.</summary>
         public static bool FolderHasAnyChildObj(string FolderName)
         {
-            if (!Directory.Exists(FolderName))
-                return false;
-            using (IEnumerator<string> Entries = Directory.EnumerateFileSystemEntries(FolderName).GetEnumerator())
-            {
-                return Entries.MoveNext();
-            }
+            return Directory.Exists(FolderName) && Directory.EnumerateFileSystemEntries(FolderName).Any();
         }
 
         /// <summary>
@@ -297,12 +293,7 @@ namespace com.belrenex.diskspectra.link
         public static bool FolderHasChildObj(string FolderName, out string MountPointName, out string JunctionName)
         {
             GetReparseNames(FolderName, out MountPointName, out JunctionName);
-            if (!Directory.Exists(FolderName))
-                return false;
-            using (IEnumerator<string> Entries = Directory.EnumerateDirectories(FolderName).GetEnumerator())
-            {
-                return Entries.MoveNext();
-            }
+            return Directory.Exists(FolderName) && Directory.EnumerateDirectories(FolderName).Any();
         }
 
         /// <summary>

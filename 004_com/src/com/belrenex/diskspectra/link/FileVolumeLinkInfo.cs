@@ -209,9 +209,7 @@ namespace com.belrenex.diskspectra.link
         /// </summary>
         private FileObjDetail GetDetail(string FullName, bool ComputeDirEntriesSize)
         {
-            string ItemName = Path.GetFullPath(FullName);
-            if (ItemName.Length > 1)
-                ItemName = ItemName.TrimEnd(Path.DirectorySeparatorChar);
+            string ItemName = ItemPath(FullName);
             FileRecord Record = m_Device.GetNtfsFileRecord(ItemName);
             SecurityInfo Security = m_Device.GetSecurityInfo(ItemName);
             ReparsePoint Reparse = VolumeDevice.GetReparsePoint(ItemName);
@@ -273,6 +271,13 @@ namespace com.belrenex.diskspectra.link
             return Detail;
         }
 
+        /// <summary>The full name of an item, with no separator at its end (but for the root).</summary>
+        private static string ItemPath(string Name)
+        {
+            string FullName = Path.GetFullPath(Name);
+            return (FullName.Length > 1) ? FullName.TrimEnd(Path.DirectorySeparatorChar) : FullName;
+        }
+
         /// <summary>The cluster that holds a record, found through the runs of the $MFT (record 0).</summary>
         private List<ClusterExtentInfo> GetRecordClusters(ulong RecordNumber)
         {
@@ -304,9 +309,7 @@ namespace com.belrenex.diskspectra.link
             {
                 if (ReadHandle == 0)
                 {
-                    string Folder = Path.GetFullPath(FolderName);
-                    if (Folder.Length > 1)
-                        Folder = Folder.TrimEnd(Path.DirectorySeparatorChar);
+                    string Folder = ItemPath(FolderName);
                     if (!Directory.Exists(Folder))
                         throw new DirectoryNotFoundException(string.Format("Folder '{0}' can not be found", Folder));
                     Read = new FolderContentsRead(Folder, IncludeBaseFolder, ComputeFolderDirEntriesSize, IncludeSubDirs, MinFragIndex, FilterMode, MinFilterClusterUse);
