@@ -4,8 +4,9 @@
 // names, named data streams, object ids, owner and security id, quotas, the recycle bin and the
 // security editor). Each method is named after the call it replaces. The link library holds the
 // logic; this only answers the calls, over the allocation table of VolumeState. Hard links,
-// symbolic links and owners are the real file system's (Mono.Posix); named streams and object
-// ids, which it lacks, live in the state folder. On Linux every path's root is "/".
+// symbolic links and owners are the real file system's (Mono.Posix); named streams, object ids
+// and volume mount points (symbolic links to the volume's root), which it lacks, live in the
+// state folder. On Linux every path's root is "/".
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -172,7 +173,12 @@ namespace WindowsVolume
             }
         }
 
-        /// <summary>FindFirstFileNameW/FindNextFileNameW: every name of the file that the volume knows or that its folders show.</summary>
+        /// <summary>
+        /// FindFirstFileNameW/FindNextFileNameW: every name of the file that the volume knows or
+        /// that its folders show. While its link count is above the names found, the file system
+        /// is searched for the others by inode: the folder of its first name, then each folder
+        /// above it, not into other file systems or through links.
+        /// </summary>
         public List<string> FindFileNames(string FullName)
         {
             lock (m_State)
@@ -186,6 +192,37 @@ namespace WindowsVolume
                         Stat St;
                         if (!Entry.Names.Contains(Name) && Syscall.lstat(Name, out St) == 0 && (long)St.st_ino == Entry.Inode)
                             Entry.Names.Add(Name);
+                    }
+                }
+                Stat FileStat;
+                if (Syscall.lstat(Entry.Names[0], out FileStat) == 0)
+                {
+                    string Searched = null;
+                    for (string Top = Path.GetDirectoryName(Entry.Names[0]); Top != null && (ulong)Entry.Names.Count < FileStat.st_nlink; Searched = Top, Top = Path.GetDirectoryName(Top))
+                    {
+                        Stack<string> Folders = new Stack<string>(new[] { Top });
+                        while (Folders.Count > 0 && (ulong)Entry.Names.Count < FileStat.st_nlink)
+                        {
+                            string[] Items;
+                            try
+                            {
+                                Items = Directory.GetFileSystemEntries(Folders.Pop());
+                            }
+                            catch (Exception)
+                            {
+                                continue;
+                            }
+                            foreach (string Name in Items)
+                            {
+                                Stat St;
+                                if (Name == Searched || Syscall.lstat(Name, out St) != 0 || St.st_dev != FileStat.st_dev)
+                                    continue;
+                                if ((long)St.st_ino == Entry.Inode && !Entry.Names.Contains(Name))
+                                    Entry.Names.Add(Name);
+                                else if ((St.st_mode & FilePermissions.S_IFMT) == FilePermissions.S_IFDIR)
+                                    Folders.Push(Name);
+                            }
+                        }
                     }
                 }
                 m_State.Journal("R", Entry);
@@ -229,7 +266,37 @@ namespace WindowsVolume
             return Syscall.symlink(TargetName, LinkName) == 0;
         }
 
-        /// <summary>FSCTL_GET_REPARSE_POINT: a symbolic link, or a folder another file system is mounted on; null for neither.</summary>
+        /// <summary>
+        /// SetVolumeMountPointW: the volume VolumeName (its device, as GetVolumeInformation names
+        /// it, or its root) is mounted on the empty folder MountPoint. Here the folder becomes a
+        /// symbolic link to the volume's root, which this volume records as a mount point.
+        /// </summary>
+        public bool SetVolumeMountPoint(string MountPoint, string VolumeName)
+        {
+            string Device = null, Root = null;
+            foreach (string[] Parts in File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).Where(p => p.Length > 1))
+            {
+                if (Parts[0] == VolumeName || Parts[1] == VolumeName.TrimEnd('/').PadRight(1, '/'))
+                {
+                    Device = Parts[0];
+                    Root = Parts[1];
+                }
+            }
+            if (Root == null || !CreateSymbolicLink(MountPoint, Root, true))
+                return false;
+            lock (m_State)
+            {
+                VolumeEntry Entry = m_State.Lookup(MountPoint);
+                Entry.MountVolume = Device;
+                m_State.Journal("R", Entry);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// FSCTL_GET_REPARSE_POINT: a symbolic link, a mount point made by SetVolumeMountPoint
+        /// (naming the volume), or a folder another file system is mounted on; null for none.
+        /// </summary>
         public static ReparsePoint GetReparsePoint(string FullName)
         {
             Stat St, ParentSt;
@@ -238,6 +305,9 @@ namespace WindowsVolume
             if ((St.st_mode & FilePermissions.S_IFMT) == FilePermissions.S_IFLNK)
             {
                 string Target = new UnixSymbolicLinkInfo(FullName).ContentsPath;
+                string Volume = VolumeState.MountVolumeOf((long)St.st_ino);
+                if (Volume != null)
+                    return new ReparsePoint { Tag = ReparsePoint.IO_REPARSE_TAG_MOUNT_POINT, PrintName = Volume, SubstituteName = Target };
                 return new ReparsePoint { Tag = ReparsePoint.IO_REPARSE_TAG_SYMLINK, PrintName = Target, SubstituteName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(FullName), Target)) };
             }
             string Parent = Path.GetDirectoryName(FullName.TrimEnd('/'));

@@ -21,6 +21,8 @@ namespace WindowsVolume
         public bool IsSymLink;
         public long ModifyTime = long.MinValue;
         public Guid ObjectId;
+        /// <summary>The volume mounted on this folder link (SetVolumeMountPoint), else null.</summary>
+        public string MountVolume;
         public List<string> Names = new List<string>();
         /// <summary>Non-resident attributes, by type and name.</summary>
         public Dictionary<string, FileAttribute> Attrs = new Dictionary<string, FileAttribute>();
@@ -294,6 +296,24 @@ namespace WindowsVolume
             Journal("D", Entry);
         }
 
+        /// <summary>The volume mounted on the folder link with this inode, as an open volume knows it; else null.</summary>
+        public static string MountVolumeOf(long Inode)
+        {
+            lock (s_Open)
+            {
+                foreach (VolumeState State in s_Open.Values)
+                {
+                    lock (State)
+                    {
+                        VolumeEntry Entry;
+                        if (State.m_ByInode.TryGetValue(Inode, out Entry) && Entry.MountVolume != null && Entry.Names.Any(n => Alive(n, Inode)))
+                            return Entry.MountVolume;
+                    }
+                }
+            }
+            return null;
+        }
+
         public string StreamFolder(VolumeEntry Entry)
         {
             return Path.Combine(Folder, "streams", Entry.Record.ToString());
@@ -322,8 +342,9 @@ namespace WindowsVolume
                 GrowMft();
             }
             FilePermissions Kind = St.st_mode & FilePermissions.S_IFMT;
-            Entry.IsDirectory = Kind == FilePermissions.S_IFDIR;
             Entry.IsSymLink = Kind == FilePermissions.S_IFLNK;
+            // A link to a folder is a folder, as a junction is on NTFS; its index is its target's.
+            Entry.IsDirectory = Kind == FilePermissions.S_IFDIR || (Entry.IsSymLink && Directory.Exists(FullName));
             long ModifyTime = St.st_mtime * 1000000000L + St.st_mtime_nsec;
             bool Changed = !Entry.Names.Contains(FullName) || ModifyTime != Entry.ModifyTime;
             if (!Entry.Names.Contains(FullName))
@@ -331,7 +352,7 @@ namespace WindowsVolume
             if (ModifyTime != Entry.ModifyTime)
             {
                 Entry.ModifyTime = ModifyTime;
-                if (Entry.IsDirectory)
+                if (Entry.IsDirectory && !Entry.IsSymLink)
                 {
                     byte[] Index = new byte[0];
                     try
@@ -487,7 +508,7 @@ namespace WindowsVolume
             {
                 case "R":
                     WriteLine(string.Join("\t", "R", Entry.Record, Entry.Inode, (Entry.IsDirectory ? "d" : "") + (Entry.IsSymLink ? "l" : "") + "-",
-                        Entry.ModifyTime, Entry.ObjectId, string.Join(" ", Entry.Names.Select(Uri.EscapeDataString))));
+                        Entry.ModifyTime, Entry.ObjectId, string.Join(" ", Entry.Names.Select(Uri.EscapeDataString)), Uri.EscapeDataString(Entry.MountVolume ?? "")));
                     break;
                 case "A":
                     WriteLine(string.Join("\t", "A", Entry.Record, Attr.Type, Uri.EscapeDataString(Attr.Name), Attr.Size, Runs(Attr.Runs)));
@@ -553,6 +574,7 @@ namespace WindowsVolume
                         Entry.ModifyTime = long.Parse(F[4]);
                         Entry.ObjectId = Guid.Parse(F[5]);
                         Entry.Names = F[6].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToList();
+                        Entry.MountVolume = F.Length > 7 && F[7].Length > 0 ? Uri.UnescapeDataString(F[7]) : null;
                     }
                     else if (F[0] == "A")
                     {

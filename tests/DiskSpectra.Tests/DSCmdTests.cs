@@ -99,6 +99,19 @@ namespace DiskSpectra.Tests
         }
 
         [Fact]
+        public void ItemDetailNamesHardLinksInOtherFoldersAndAMountPointsVolume()
+        {
+            string Name = WriteFile(Path.Combine(Directory.CreateDirectory(Path.Combine(Data, "x")).Name, "n1"), 10);
+            Process.Start("ln", Name + " " + Path.Combine(Data, "n2")).WaitForExit();
+            string Device = FileSLink.Volumes.Single(v => v.Path == "/").Name;
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+                Assert.True(Volume.CreateSoftLink(Path.Combine(Data, "m"), Device, LinkType.FolderMount));
+
+            Assert.Contains("    Hard Links: 1 Link" + Environment.NewLine + new string(' ', 16) + Path.Combine(Data, "n2"), Run("x/n1", "hard links"));
+            Assert.Contains("   Mount Point: [/] " + Device, Run("m", "soft links"));
+        }
+
+        [Fact]
         public void DefragLeavesAFragmentedFileInOnePiece()
         {
             string Name;

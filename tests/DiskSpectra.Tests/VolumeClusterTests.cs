@@ -97,7 +97,8 @@ namespace DiskSpectra.Tests
                 Assert.NotNull(Find(Volume, null, 0, Text, out Matches));
 
                 Volume.ClearFreeSpace((ulong)Kept.DataExtentsList[0].ExtentList[0].VolumeLCN, 2, 0);
-                Volume.ClearFreeSpace(0, -1, 0);
+                // All the free space, from a cluster after the deleted file's on and round.
+                Volume.ClearFreeSpace((ulong)Lcn + 2, -1, 0);
                 Assert.Null(Find(Volume, null, 0, Text, out Matches));
                 Assert.Equal((ulong)Lcn, Find(Volume, (ulong)Lcn - 1, ClusterSearchOptionFlags.SEARCH_FOR_MATCHES, null, out Matches));
                 Assert.Equal(ClusterBytes(Kept), File.ReadAllBytes(Kept.FullName).Concat(new byte[2 * Volume.ClusterSize - 5000]));
@@ -128,7 +129,7 @@ namespace DiskSpectra.Tests
         }
 
         [Fact]
-        public void TheClusterMapReadReportsEachKnownFilesClustersAndTheFreeOnes()
+        public void TheClusterMapReadReportsEachClusterOnceByTheTypeOfWhatHoldsIt()
         {
             using (FileVolumeLinkInfo Volume = OpenVolume())
             {
@@ -147,9 +148,26 @@ namespace DiskSpectra.Tests
                 FileObjDetailExtentInfo Index = Folder.SystemExtentsList.Single(x => x.AttrType == NTFSAttrType.ATTR_TYPE_INDEX_ALLOCATION).ExtentList.Single();
                 Assert.Contains(Extents, x => x.FileClusterType == ClusterType.FolderData && x.VolumeLCN == Index.VolumeLCN);
                 Assert.Contains(Extents, x => x.FileClusterType == ClusterType.System && x.VolumeLCN == File1.FileRecordClusterExtentsList[0].VolumeLCN);
-                long Free = Extents.Where(x => x.FileClusterType == ClusterType.Free).Sum(x => x.ClusterCount);
-                Assert.Equal((long)Volume.FreeClusters, Free);
-                Assert.Equal((long)Volume.ClusterCount - Free, Extents.Where(x => x.FileClusterType == ClusterType.Used).Sum(x => x.ClusterCount));
+                Assert.Equal((long)Volume.FreeClusters, Extents.Where(x => x.FileClusterType == ClusterType.Free).Sum(x => x.ClusterCount));
+                Assert.Equal((long)Volume.ClusterCount, Extents.Sum(x => x.ClusterCount));
+                Assert.DoesNotContain(Extents, x => x.FileClusterType == ClusterType.Used && x.VolumeLCN <= Run.VolumeLCN && x.VolumeLCN + x.ClusterCount > Run.VolumeLCN);
+            }
+        }
+
+        [Fact]
+        public void AStoppedClusterMapReadEndsWithItsOwnTick()
+        {
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                long Started = 0, Ended = 0, Updates = 0;
+                Volume.MappingStart += (s, Tick) => { Started = Tick; Volume.IsActive = false; };
+                Volume.MappingUpdate += (s, Tick, List, Last, Max) => Updates++;
+                ManualResetEvent End = new ManualResetEvent(false);
+                Volume.MappingEnd += (s, Tick) => { Ended = Tick; End.Set(); };
+                Volume.IsActive = true;
+                Assert.True(End.WaitOne(10000));
+                Assert.Equal(Started, Ended);
+                Assert.Equal(0, Updates);
             }
         }
 
@@ -179,10 +197,21 @@ namespace DiskSpectra.Tests
                 Assert.True(Volume.CreateFileLink(Big, Path.Combine(Data, "sub", "link")));
                 double Share;
                 Assert.Equal(10100ul, TreeSize(Volume, Data, SizeUseProcessType.FileUse, out Share));
-                Assert.Equal(5100.0 / 10100, Share);
+                Assert.Equal(100.0 * 5100 / 10100, Share, 10);
                 Assert.Equal(5100ul, TreeSize(Volume, Data, SizeUseProcessType.FileUseWithoutSharedLink, out Share));
                 ulong Cluster = Volume.ClusterSize, Record = Volume.FileSystemRecordSize;
                 Assert.Equal(2 * (Cluster + Record) + 2 * Cluster + Record + Cluster + Record, TreeSize(Volume, Data, SizeUseProcessType.VolumeUse, out Share));
+
+                // A folder link is sized as an item of its own (as the GUI does): it counts as itself only.
+                string Link = Path.Combine(Data, "sub", "up");
+                Assert.True(Volume.CreateSoftLink(Link, Data, LinkType.FolderSoft));
+                using (VolumeSpaceProcessor Processor = Volume.GetSpaceProcessor(false))
+                {
+                    ProcessVolumeSizeProcessItem Item = new ProcessVolumeSizeProcessItem(null, Processor, new DirectoryInfo(Link), true);
+                    Assert.True(Item.DoProcessing(null, SizeUseProcessType.VolumeUse));
+                    Assert.Equal((ulong)Record, Item.ProcessingResult.UsageSize);
+                }
+                Assert.Equal(10100ul, TreeSize(Volume, Data, SizeUseProcessType.FileUse, out Share));
 
                 VolumeSpaceProcessor Stopped = Volume.GetSpaceProcessor(false);
                 Stopped.IsActive = false;

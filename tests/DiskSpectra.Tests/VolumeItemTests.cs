@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using com.belrenex.diskspectra.link;
@@ -117,6 +118,52 @@ namespace DiskSpectra.Tests
                 Assert.DoesNotContain(Volume.GetFSDetailObj(Name, false).DataExtentsList, x => x.AttrName == "notes");
                 Assert.False(Volume.DeleteFileDataStream(Name, "notes"));
             }
+        }
+
+        [Fact]
+        public void AFolderLinkAndAMountPointAreFoldersThatReadsDoNotEnterAndDeleteLeavesEmpty()
+        {
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+            {
+                string Target = Path.Combine(Data, "target"), Link = Path.Combine(Data, "link"), Mount = Path.Combine(Data, "mount");
+                WriteFile(Path.Combine(Directory.CreateDirectory(Target).Name, "inside"), 10);
+                string Device = FileSLink.Volumes.Single(v => v.Path == "/").Name;
+                Directory.CreateDirectory(Mount);
+                Assert.True(Volume.CreateSoftLink(Link, Target, LinkType.FolderSoft));
+                Assert.True(Volume.CreateSoftLink(Mount, Device, LinkType.FolderMount));
+
+                FileObjDetail LinkDetail = Volume.GetFSDetailObj(Link, true), MountDetail = Volume.GetFSDetailObj(Mount, true);
+                Assert.True(LinkDetail.IsDirectory && MountDetail.IsDirectory);
+                Assert.Equal(ReparseType.SymbolicLink, LinkDetail.ParseType);
+                Assert.Equal(ReparseType.MountPoint, MountDetail.ParseType);
+                Assert.Equal(Device, MountDetail.ReparseNames[0]);
+                string MountName, JunctionName;
+                FileSLink.GetReparseNames(Mount, out MountName, out JunctionName);
+                Assert.Equal(Device, MountName);
+                Assert.Contains("etc", Directory.GetDirectories(Mount).Select(Path.GetFileName));
+
+                List<string> All = ReadPages(Volume, Data, FragmentSearchSubMode.Disable, 0).SelectMany(p => p).Select(d => d.FullName).ToList();
+                Assert.Equal(new[] { Data }.Concat(new[] { "link", "mount", "target", "target/inside" }.Select(n => Path.Combine(Data, n))), All);
+
+                foreach (FileObjDetail Detail in new[] { LinkDetail, MountDetail })
+                {
+                    Assert.True(Volume.DeleteSoftLink(Detail.FullName, Detail.ReparseNames[0], Detail.ParseType));
+                    Assert.Empty(Directory.GetFileSystemEntries(Detail.FullName));
+                    Assert.Equal(ReparseType.NoReparse, Volume.GetFSDetailObj(Detail.FullName, true).ParseType);
+                }
+            }
+        }
+
+        [Fact]
+        public void HardLinkNamesInOtherFoldersAreFound()
+        {
+            string Name = WriteFile(Path.Combine(Directory.CreateDirectory(Path.Combine(Data, "x")).Name, "n1"), 10);
+            Directory.CreateDirectory(Path.Combine(Data, "y"));
+            // The other names are made outside the programs, so the volume has not seen them.
+            foreach (string Other in new[] { "y/n2", "n3" })
+                Process.Start("ln", Name + " " + Path.Combine(Data, Other)).WaitForExit();
+            using (FileVolumeLinkInfo Volume = OpenVolume())
+                Assert.Equal(new[] { "n3", "x/n1", "y/n2" }.Select(n => Path.Combine(Data, n)), Volume.GetFileLinkNames(Volume.GetFSDetailObj(Name, false)));
         }
     }
 }

@@ -146,29 +146,42 @@ namespace com.belrenex.diskspectra.link
             return m_IsActive && Interlocked.Read(ref m_ActiveTickTime) == Tick;
         }
 
-        /// <summary>
-        /// The cluster-map read: the used and free runs of the volume bitmap, then the runs of each
-        /// record in use (the $MFT as system clusters, folder indexes as folder data, the rest as
-        /// file data), in batches with the record reached and the highest record.
-        /// </summary>
+        /// <summary>The cluster-map read, from its start to its end; a read that is stopped ends too, with its own tick.</summary>
         private void ReadClusterMap(long Tick)
         {
             MapReadEventFunc Start = MappingStart;
             if (Start != null)
                 Start(this, Tick);
+            try
+            {
+                SendClusterMap(Tick);
+            }
+            finally
+            {
+                MapReadEventFunc End = MappingEnd;
+                if (End != null)
+                    End(this, Tick);
+            }
+        }
+
+        /// <summary>
+        /// Each cluster once: the free runs of the volume bitmap, then the runs of each record in
+        /// use (the $MFT as system clusters, folder indexes as folder data, the rest as file data),
+        /// then as used the clusters in use that no record claims; in batches with the record
+        /// reached and the highest record.
+        /// </summary>
+        private void SendClusterMap(long Tick)
+        {
             ClusterBitmap Bitmap = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount);
             ulong MaxRecord = m_Device.GetNtfsVolumeData().RecordCount - 1;
             List<ClusterExtentInfo> Batch = new List<ClusterExtentInfo>();
-            foreach (bool Used in new[] { true, false })
+            foreach (KeyValuePair<long, long> Run in Bitmap.Runs(false))
             {
-                foreach (KeyValuePair<long, long> Run in Bitmap.Runs(Used))
-                {
-                    if (!MapReadGoesOn(Tick))
-                        return;
-                    Batch.Add(new ClusterExtentInfo(Used ? ClusterType.Used : ClusterType.Free, Run.Key, Run.Value));
-                    if (Batch.Count >= MapBatchSize)
-                        Batch = SendMapBatch(Tick, Batch, 0, MaxRecord);
-                }
+                if (!MapReadGoesOn(Tick))
+                    return;
+                Batch.Add(new ClusterExtentInfo(ClusterType.Free, Run.Key, Run.Value));
+                if (Batch.Count >= MapBatchSize)
+                    Batch = SendMapBatch(Tick, Batch, 0, MaxRecord);
             }
             for (ulong RecordNumber = 0; RecordNumber <= MaxRecord; RecordNumber++)
             {
@@ -179,15 +192,23 @@ namespace com.belrenex.diskspectra.link
                 {
                     ClusterType Type = Record.IsSystem ? ClusterType.System : (Attr.Type == WindowsVolume.FileAttribute.IndexAllocation ? ClusterType.FolderData : ClusterType.FileData);
                     foreach (ClusterRun Run in Attr.Runs)
+                    {
                         Batch.Add(new ClusterExtentInfo(Type, Run.Lcn, Run.Count));
+                        Bitmap.Set(Run.Lcn, Run.Count, false);
+                    }
                 }
                 if (Batch.Count >= MapBatchSize)
                     Batch = SendMapBatch(Tick, Batch, RecordNumber, MaxRecord);
             }
+            foreach (KeyValuePair<long, long> Run in Bitmap.Runs(true))
+            {
+                if (!MapReadGoesOn(Tick))
+                    return;
+                Batch.Add(new ClusterExtentInfo(ClusterType.Used, Run.Key, Run.Value));
+                if (Batch.Count >= MapBatchSize)
+                    Batch = SendMapBatch(Tick, Batch, MaxRecord, MaxRecord);
+            }
             SendMapBatch(Tick, Batch, MaxRecord, MaxRecord);
-            MapReadEventFunc End = MappingEnd;
-            if (End != null && MapReadGoesOn(Tick))
-                End(this, Tick);
         }
 
         private List<ClusterExtentInfo> SendMapBatch(long Tick, List<ClusterExtentInfo> Batch, ulong LastRecord, ulong MaxRecord)
@@ -443,24 +464,29 @@ namespace com.belrenex.diskspectra.link
 
         /// <summary>
         /// Writes zeros over the free clusters from ClusterNumber on: NumberOfClusters of them, or
-        /// to the end of the volume when it is negative. A used cluster is never written, and a
-        /// cluster that no bytes were ever written to already reads as zeros. ClusterClearUpdate is
-        /// raised every UpdateEveryCount clusters; false from it stops the clear.
+        /// when it is negative every free cluster of the volume, going on from cluster 0 after the
+        /// end. A used cluster is never written, and a cluster that no bytes were ever written to
+        /// already reads as zeros. ClusterClearUpdate is raised every UpdateEveryCount clusters;
+        /// false from it stops the clear.
         /// </summary>
         public void ClearFreeSpace(ulong ClusterNumber, long NumberOfClusters, uint UpdateEveryCount)
         {
-            long From = (long)ClusterNumber;
-            long To = NumberOfClusters < 0 ? (long)ClusterCount : Math.Min((long)ClusterCount, From + NumberOfClusters);
-            List<KeyValuePair<long, long>> Free = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList();
-            long LastUpdate = From - UpdateEveryCount;
-            foreach (KeyValuePair<long, long> Run in Intersect(Free, m_Device.QueryAllocatedRanges()))
+            long From = (long)ClusterNumber, Count = (long)ClusterCount;
+            long To = NumberOfClusters < 0 ? Count : Math.Min(Count, From + NumberOfClusters);
+            List<KeyValuePair<long, long>> Free = Intersect(new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList(), m_Device.QueryAllocatedRanges());
+            List<KeyValuePair<long, long>> Order = Intersect(Free, new List<ClusterRun> { new ClusterRun(0, From, To - From) });
+            if (NumberOfClusters < 0)
+                Order.AddRange(Intersect(Free, new List<ClusterRun> { new ClusterRun(0, 0, From) }));
+            long LastUpdate = -UpdateEveryCount;
+            foreach (KeyValuePair<long, long> Run in Order)
             {
-                for (long Lcn = Math.Max(Run.Key, From); Lcn < Math.Min(Run.Key + Run.Value, To); Lcn++)
+                for (long Lcn = Run.Key; Lcn < Run.Key + Run.Value; Lcn++)
                 {
                     ClusterClearUpdateEventFunc Update = ClusterClearUpdate;
-                    if (UpdateEveryCount > 0 && Lcn - LastUpdate >= UpdateEveryCount && Update != null)
+                    long Done = (Lcn - From + Count) % Count;
+                    if (UpdateEveryCount > 0 && Done - LastUpdate >= UpdateEveryCount && Update != null)
                     {
-                        LastUpdate = Lcn;
+                        LastUpdate = Done;
                         if (!Update(this, (ulong)Lcn))
                             return;
                     }
@@ -609,8 +635,9 @@ namespace com.belrenex.diskspectra.link
             switch (SetType)
             {
                 case LinkType.FolderSoft:
-                case LinkType.FolderMount:
                     return m_Device.CreateSymbolicLink(Path.GetFullPath(SourceName), TargetName, true);
+                case LinkType.FolderMount:
+                    return m_Device.SetVolumeMountPoint(Path.GetFullPath(SourceName), TargetName);
                 case LinkType.FileSoft:
                     return m_Device.CreateSymbolicLink(Path.GetFullPath(SourceName), TargetName, false);
                 default:

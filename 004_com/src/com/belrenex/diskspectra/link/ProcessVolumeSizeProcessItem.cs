@@ -730,8 +730,9 @@ namespace com.belrenex.diskspectra.link
         }
         /// <summary>
         /// The result of this folder: its full usage, the alternative usage when one is counted,
-        /// its share of its parent and where that share lies between the smallest and largest of
-        /// its siblings (double.MinValue when they are all alike or there is no parent).
+        /// its share of its parent as a percent (GetHighLowPercentSpace gives a fraction) and where
+        /// that share lies between the smallest and largest of its siblings (double.MinValue when
+        /// they are all alike or there is no parent).
         /// </summary>
         private VolumeSizeProcessingResult MakeResult()
         {
@@ -744,7 +745,7 @@ namespace com.belrenex.diskspectra.link
             {
                 UsageOffset = (PercentUsed - LowPercentUsed) / (HighPercentUsed - LowPercentUsed);
             }
-            return new VolumeSizeProcessingResult(FullSpaceUsed, m_AltSpaceSet ? FullAltSpaceUsed : (ulong?)null, PercentUsed, UsageOffset);
+            return new VolumeSizeProcessingResult(FullSpaceUsed, m_AltSpaceSet ? FullAltSpaceUsed : (ulong?)null, PercentUsed * 100, UsageOffset);
         }
         #endregion
         #region Public Properties

@@ -65,7 +65,9 @@ namespace com.belrenex.diskspectra.link
                     List<string> Items = new List<string> { Name };
                     try
                     {
-                        Items.AddRange(Directory.GetFileSystemEntries(Name));
+                        // A folder link or mount point counts as itself; what it leads to is not listed.
+                        if (WindowsVolume.VolumeDevice.GetReparsePoint(Name) == null)
+                            Items.AddRange(Directory.GetFileSystemEntries(Name));
                     }
                     catch (Exception) when (!First) { }
                     First = false;
