@@ -340,6 +340,9 @@ namespace com.belrenex.diskspectra
             // Clear the worker reference before anything else so a new defragment can start.
             // StartDefragment refuses to run while this field is set.
             this.m_DefragItemWorker = null;
+            // The defragment is over, so its status line and item info go too.
+            this.m_DefragInfo = null;
+            this.ClearStatusText(StatusMsgType.ItemSelectOperation);
             this.DefragProgressFragIndexText.Text = string.Empty;
             this.DefragFragmentIndexPanel.Visibility = this.DefragUnfragProgressBar.Visibility = Visibility.Collapsed;
             this.DefragProgressBaseText.Text = string.Empty;

@@ -103,6 +103,10 @@ namespace com.belrenex.diskspectra {
                   DefragItemButton.Visibility = Visibility.Visible;
                   DefragItemButton.IsEnabled = true;
                }
+               // The VCN-order toggle, hidden there too, comes back for an item with clusters to order.
+               if (m_FileAttrInfo.ClustersUsed > 0) {
+                  DisplayVCNOrderButton.Visibility = Visibility.Visible;
+               }
             }
          }
       }

@@ -49,7 +49,7 @@ namespace com.belrenex.diskspectra
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // Unlicensed columns get no list row, so list indexes only match m_ColumnList indexes
-            // while every column is licensed.
+            // while every column is licensed; the Move buttons go by the column each row holds.
             foreach (GridViewColumnInfo currInfo in m_ColumnList)
             {
                 if (currInfo.IsLicenseEnabled == false)
@@ -108,12 +108,13 @@ namespace com.belrenex.diskspectra
             // happens.
             if (CurrentIndex < 0 || CurrentIndex >= ColumnSelectList.Items.Count - 1)
                 return;
-            GridViewColumnInfo currInfoItem = m_ColumnList[CurrentIndex];
+            int CurrentColumn = ColumnIndex(CurrentIndex), NewColumn = ColumnIndex(NewIndex);
+            GridViewColumnInfo currInfoItem = m_ColumnList[CurrentColumn];
             object currItem = ColumnSelectList.Items[CurrentIndex];
             // The backing list and the list box rows are swapped together so the order saved on OK
             // matches what the user sees.
-            m_ColumnList[CurrentIndex] = m_ColumnList[NewIndex];
-            m_ColumnList[NewIndex] = currInfoItem;
+            m_ColumnList[CurrentColumn] = m_ColumnList[NewColumn];
+            m_ColumnList[NewColumn] = currInfoItem;
             ColumnSelectList.Items.RemoveAt(CurrentIndex);
             ColumnSelectList.Items.Insert(NewIndex, currItem);
             // Setting the selection again raises SelectionChanged, which updates the Move buttons
@@ -129,14 +130,21 @@ namespace com.belrenex.diskspectra
             // Row 0 cannot move up; the same index limits as Move Down apply one place earlier.
             if (CurrentIndex < 1 || CurrentIndex >= ColumnSelectList.Items.Count)
                 return;
-            GridViewColumnInfo currInfoItem = m_ColumnList[CurrentIndex];
+            int CurrentColumn = ColumnIndex(CurrentIndex), NewColumn = ColumnIndex(NewIndex);
+            GridViewColumnInfo currInfoItem = m_ColumnList[CurrentColumn];
             object currItem = ColumnSelectList.Items[CurrentIndex];
-            m_ColumnList[CurrentIndex] = m_ColumnList[NewIndex];
-            m_ColumnList[NewIndex] = currInfoItem;
+            m_ColumnList[CurrentColumn] = m_ColumnList[NewColumn];
+            m_ColumnList[NewColumn] = currInfoItem;
             ColumnSelectList.Items.RemoveAt(CurrentIndex);
             ColumnSelectList.Items.Insert(NewIndex, currItem);
             ColumnSelectList.SelectedIndex = NewIndex;
             ColumnSelectList.UpdateLayout();
+        }
+
+        /// <summary>Where the column that a row holds (its Tag) stands in m_ColumnList.</summary>
+        private int ColumnIndex(int Row)
+        {
+            return m_ColumnList.IndexOf((GridViewColumnInfo)((StackPanel)ColumnSelectList.Items[Row]).Tag);
         }
 
         private void ColumnSelectList_SelectionChanged(object sender, SelectionChangedEventArgs e)
