@@ -55,14 +55,16 @@ namespace WindowsVolume
                 throw new IOException(string.Format("Volume '{0}' can not be opened", RootPath));
             SerialNumber = Info.f_fsid;
             DeviceName = RootPath;
-            foreach (string Line in File.ReadAllLines("/proc/self/mounts"))
-            {
-                string[] Parts = Line.Split(' ');
-                if (Parts.Length > 1 && Parts[1] == RootPath.TrimEnd('/').PadRight(1, '/'))
-                    DeviceName = Parts[0];
-            }
+            foreach (string[] Parts in Mounts().Where(p => p[1] == RootPath.TrimEnd('/').PadRight(1, '/')))
+                DeviceName = Parts[0];
             FileSystemFlags = FILE_CASE_SENSITIVE_SEARCH | FILE_CASE_PRESERVED_NAMES | FILE_UNICODE_ON_DISK | FILE_PERSISTENT_ACLS | FILE_VOLUME_QUOTAS
                 | FILE_SUPPORTS_REPARSE_POINTS | FILE_SUPPORTS_OBJECT_IDS | FILE_NAMED_STREAMS | FILE_SUPPORTS_HARD_LINKS;
+        }
+
+        /// <summary>The mounted file systems: device, mount folder, type, options.</summary>
+        private static IEnumerable<string[]> Mounts()
+        {
+            return File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).Where(p => p.Length > 1);
         }
 
         /// <summary>FSCTL_GET_NTFS_VOLUME_DATA; files that are gone lose their clusters first.</summary>
@@ -274,7 +276,7 @@ namespace WindowsVolume
         public bool SetVolumeMountPoint(string MountPoint, string VolumeName)
         {
             string Device = null, Root = null;
-            foreach (string[] Parts in File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).Where(p => p.Length > 1))
+            foreach (string[] Parts in Mounts())
             {
                 if (Parts[0] == VolumeName || Parts[1] == VolumeName.TrimEnd('/').PadRight(1, '/'))
                 {

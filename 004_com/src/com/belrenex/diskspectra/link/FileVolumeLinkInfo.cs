@@ -411,15 +411,11 @@ namespace com.belrenex.diskspectra.link
             List<KeyValuePair<long, long>> Candidates = new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList();
             if (!ZeroMatches)
                 Candidates = Intersect(Candidates, Stored);
-            // The candidate runs before and after the split, in the order the search meets them.
-            List<KeyValuePair<long, long>> Low = Intersect(Candidates, new List<ClusterRun> { new ClusterRun(0, 0, Split) });
-            List<KeyValuePair<long, long>> High = Intersect(Candidates, new List<ClusterRun> { new ClusterRun(0, Split, Count - Split) });
+            // The candidate runs in the order the search meets them: from the split round to it,
+            // backward the other way round.
+            List<KeyValuePair<long, long>> Order = RoundFrom(Candidates, Split);
             if (!Forward)
-            {
-                Low.Reverse();
-                High.Reverse();
-            }
-            List<KeyValuePair<long, long>> Order = Forward ? High.Concat(Low).ToList() : Low.Concat(High).ToList();
+                Order.Reverse();
             long Checked = 0;
             foreach (KeyValuePair<long, long> Run in Order)
             {
@@ -442,6 +438,14 @@ namespace com.belrenex.diskspectra.link
                 }
             }
             return false;
+        }
+
+        /// <summary>The parts of the runs from cluster Split to the end of the volume, then those from cluster 0 up to Split.</summary>
+        private List<KeyValuePair<long, long>> RoundFrom(List<KeyValuePair<long, long>> Runs, long Split)
+        {
+            List<KeyValuePair<long, long>> Order = Intersect(Runs, new List<ClusterRun> { new ClusterRun(0, Split, (long)ClusterCount - Split) });
+            Order.AddRange(Intersect(Runs, new List<ClusterRun> { new ClusterRun(0, 0, Split) }));
+            return Order;
         }
 
         /// <summary>The parts of the runs A that lie in the runs B (both in cluster order).</summary>
@@ -472,11 +476,9 @@ namespace com.belrenex.diskspectra.link
         public void ClearFreeSpace(ulong ClusterNumber, long NumberOfClusters, uint UpdateEveryCount)
         {
             long From = (long)ClusterNumber, Count = (long)ClusterCount;
-            long To = NumberOfClusters < 0 ? Count : Math.Min(Count, From + NumberOfClusters);
             List<KeyValuePair<long, long>> Free = Intersect(new ClusterBitmap(m_Device.GetVolumeBitmap(), ClusterCount).Runs(false).ToList(), m_Device.QueryAllocatedRanges());
-            List<KeyValuePair<long, long>> Order = Intersect(Free, new List<ClusterRun> { new ClusterRun(0, From, To - From) });
-            if (NumberOfClusters < 0)
-                Order.AddRange(Intersect(Free, new List<ClusterRun> { new ClusterRun(0, 0, From) }));
+            List<KeyValuePair<long, long>> Order = NumberOfClusters < 0 ? RoundFrom(Free, From)
+                : Intersect(Free, new List<ClusterRun> { new ClusterRun(0, From, Math.Min(Count, From + NumberOfClusters) - From) });
             long LastUpdate = -UpdateEveryCount;
             foreach (KeyValuePair<long, long> Run in Order)
             {
