@@ -1148,6 +1148,7 @@ namespace com.belrenex.diskspectra
 							m_LinkType = (m_LinkToIsMountPoint ? LinkTypeSelected.MountTo : LinkTypeSelected.LinkTo);
 						}
 
+						SetElementEnabled(LinkToGrid, true);
 						FocusItem(LinkToItemInput);
 					}
 
@@ -1196,6 +1197,7 @@ namespace com.belrenex.diskspectra
 							m_LinkType = LinkTypeSelected.LinkFrom;
 						}
 
+						SetElementEnabled(LinkToOtherGrid, true);
 						FocusItem(LinkFromItemInput);
 					}
 				}
@@ -1224,6 +1226,7 @@ namespace com.belrenex.diskspectra
 							m_LinkType = LinkTypeSelected.CreateNew;
 						}
 
+						SetElementEnabled(LinkNewGrid, true);
 						FocusItem(LinkNewItemInput);
 					}
 
@@ -1271,6 +1274,7 @@ namespace com.belrenex.diskspectra
 						{
 							CreateLinkVolumeText.Text = ("Link new child folder to a _volume mount point");
 						}
+						SetElementEnabled(LinkToVolumeGrid, true);
 						FocusItem(LinkToVolumeItemSelect);
 					}
 
