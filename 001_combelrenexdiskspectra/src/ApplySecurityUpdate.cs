@@ -42,7 +42,7 @@ namespace com.belrenex.diskspectra {
         public bool UpdateStatus(ApplyEditSecResults UpdateResults) {
             // Once done, further results are ignored, so a late report cannot reopen or change a
             // finished window.
-            if (!this.IsDone) {
+            if (!this.IsDone && !this.IsCancelled) {
                 if(!object.ReferenceEquals(null,UpdateResults.StatusList) && UpdateResults.StatusList.Count > 0) {
                     foreach ( string s in UpdateResults.StatusList ) {
                         if ( !string.IsNullOrEmpty(s) ) {
@@ -119,7 +119,7 @@ namespace com.belrenex.diskspectra {
             if (!this.IsCancelled && !this.IsDone && MessageBox.Show(string.Format("Are you sure you want to cancel applying the security settings to the descendent items?{0}{0}Stopping the propagation of security settings leads to an inconsistent state in which some objects have the settings but others don't.", Environment.NewLine), "Confirm Cancel", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes) {
                 e.Cancel = true;
             }
-            if(!e.Cancel) { m_SelfRef = null; }
+            if(!e.Cancel) { m_SelfRef = null; if(!this.IsDone) { m_Cancelled = true; } }
         }
 
         private void Window_Closed(object sender, EventArgs e) {
