@@ -317,6 +317,7 @@ namespace com.belrenex.diskspectra
             public bool m_UpdatesSuspended;
             public bool m_DataUpdatesPending;
             public bool m_LabelUpdatesPending;
+            private bool m_CollectionResetPending;
 
             public event EventHandler ChartRendered;
 
@@ -556,6 +557,11 @@ namespace com.belrenex.diskspectra
                 {
                     DeleteSlices();
                     DeleteLegendItems();
+                    foreach (IPieSliceData OldDataObj in m_DataElements.Keys)
+                    {
+                        OldDataObj.DataValueChanged -= new EventHandler(DataObj_DataValueChanged);
+                        OldDataObj.LabelChanged -= new EventHandler(DataObj_LabelChanged);
+                    }
                     m_DataElements.Clear();
                 }
                 if (!object.ReferenceEquals(null, m_CurrentData))
@@ -579,7 +585,7 @@ namespace com.belrenex.diskspectra
             {
                 if (m_UpdatesSuspended)
                 {
-                    m_DataUpdatesPending = m_LabelUpdatesPending = true;
+                    m_DataUpdatesPending = m_LabelUpdatesPending = m_CollectionResetPending = true;
                     return;
                 }
                 DataSourceReset(m_CurrentData);
@@ -597,6 +603,11 @@ namespace com.belrenex.diskspectra
             public void EndUpdate()
             {
                 m_UpdatesSuspended = false;
+                if (m_CollectionResetPending)
+                {
+                    m_CollectionResetPending = m_DataUpdatesPending = m_LabelUpdatesPending = false;
+                    DataSourceReset(m_CurrentData);
+                }
                 if (m_DataUpdatesPending)
                 {
                     UpdateSlices();
