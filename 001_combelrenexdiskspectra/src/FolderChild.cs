@@ -160,7 +160,7 @@ namespace com.belrenex.diskspectra
               ResetData (false);
             // We only reset the actual object data, not the child object data
             // The idea is that we want to get the new object data ASAP
-            if (!Dispatcher.CurrentDispatcher.CheckAccess()) // If we are not on the current dispatcher
+            if (!Application.Current.Dispatcher.CheckAccess()) // If we are not on the UI dispatcher
               LoadProcessingResult (false);
             // The timestamp is recorded before notifications go out, so anything reacting to them
             // already sees the new LastPropsUpdated. Environment.TickCount wraps roughly every
@@ -290,14 +290,13 @@ namespace com.belrenex.diskspectra
       }
 
     /// <summary>
-    /// The handler is called directly only on the calling thread's own dispatcher when asynchrony
+    /// The handler is called directly only on the application dispatcher's thread when asynchrony
     /// is not forced. Otherwise it is queued to the application dispatcher.
-    /// Dispatcher.CurrentDispatcher creates a dispatcher for a worker thread, so the direct path is
-    /// taken whenever that thread matches itself.
+    /// Worker threads therefore always take the queued path.
     /// </summary>
     protected void OnPropertyChanged (string propertyName, bool ForceAsynchNotify)
       {
-        if (!ForceAsynchNotify && Dispatcher.CurrentDispatcher.CheckAccess()) // If we are on the appropriate dispatcher
+        if (!ForceAsynchNotify && Application.Current.Dispatcher.CheckAccess()) // If we are on the appropriate dispatcher
           NotifyPropertyChanged (propertyName);
         else
           {
