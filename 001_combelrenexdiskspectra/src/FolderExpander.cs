@@ -97,6 +97,10 @@ namespace com.belrenex.diskspectra
     protected override void Dispose (bool disposing)
       {
         UpdatedExpanders (false);
+        // Releases the pause if the expand results were never computed.
+        var Pauser = System.Threading.Interlocked.Exchange (ref m_Pauser, null);
+        if (!ReferenceEquals (null, Pauser))
+          Pauser.Dispose();
         base.Dispose (disposing);
       }
 
