@@ -493,7 +493,8 @@ namespace com.belrenex.diskspectra
              m_PendingSortItems = new List<ItemListData> ( );
             }
            // An item already queued is neither added nor counted again.
-           if ( !m_PendingSortItems.Contains ( ItemInstance ) )
+           if ( ( null != m_Updater ) &&
+                !m_PendingSortItems.Exists ( CurItem => object.ReferenceEquals ( CurItem, ItemInstance ) ) )
             {
              m_Updater.IncGUIUpdatePendingSorts ( );
              m_PendingSortItems.Add ( ItemInstance );

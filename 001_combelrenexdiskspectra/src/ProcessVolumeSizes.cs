@@ -1864,7 +1864,7 @@ namespace com.belrenex.diskspectra
                 {
                     // Items that are already waiting, or that are being sorted internally, are not
                     // added again.
-                    if ((!this.m_PendingChildSortItems.Contains(ItemInstance)) &&
+                    if ((!this.m_PendingChildSortItems.Exists(CurItem => object.ReferenceEquals(CurItem, ItemInstance))) &&
                         (! IsItemDataSortPending(ItemInstance.FullPathName)))
                     {
                         this.m_PendingChildSortItems.Add(ItemInstance);
