@@ -200,6 +200,7 @@ namespace com.belrenex.diskspectra
                 m_TreeView.SelectedItemChanged -= TreeView_SelectedItemChanged;
             }
             AppOptions.ShowVolumeUseTreeChanged	-= AppOptions_ShowVolumeUseTreeChanged;
+            ItemListData.ItemReplacement                -= ItemListData_ItemReplacement;
             base.DoDisposeWork(Disposing);
         }
         //---------------------------------------------------------------------------------------------------------------------------
@@ -347,7 +348,7 @@ namespace com.belrenex.diskspectra
         {
             if (ReferenceEquals(null, Item))
                 return null;
-            return GetItemDataTreeItem(Item.DataContext as ItemListData);
+            return GetItemDataTreeItem(Item.DataContext is ItemListData ? ((ItemListData)Item.DataContext).ParentItem : null);
         }
         //---------------------------------------------------------------------------------------------------------------------------
         private static bool GetTreeViewItemDepObjChildren(DependencyObject ChkObj, List<TreeViewItem> FillList)
@@ -666,7 +667,7 @@ namespace com.belrenex.diskspectra
                 }
 
                 // The root containers are taken before collapsing, then all roots are collapsed.
-                // The replay then reopens the tree from the first root along the saved path.
+                // The replay then reopens the tree from the path's root along the saved path.
                 List<TreeViewItem> RootItems                = GetTreeViewRootItems(m_TreeView);
 
                 m_TreeView.UpdateLayout();
@@ -684,9 +685,12 @@ namespace com.belrenex.diskspectra
                 if (RootItems.Count > 0)
                 {
                     TreeViewItem SendItem = RootItems[0];
+                    foreach (TreeViewItem Root in RootItems)
+                        if (AutoExpandList[0].Equals(Root.DataContext))
+                            SendItem = Root;
 
                     // Expansion is deferred to ContextIdle so the collapse layout finishes first.
-                    // The replay expects the path to start at RootItems[0].
+                    // The replay expects the path to start at the root expanded here.
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle,
                             new System.Threading.ThreadStart(() =>
                     {
@@ -845,6 +849,8 @@ namespace com.belrenex.diskspectra
                 return;
 
             DiskFolder ParentFolder                     = Folder.ParentItem as DiskFolder;
+            if (ReferenceEquals(null, ParentFolder))
+                return;
 
             TreeViewItem TreeFolder                     = GetItemDataTreeItem(Folder);
             TreeViewItem ParentTreeFolder               = GetItemDataTreeItem(ParentFolder);
