@@ -387,11 +387,11 @@ using com.belrenex.diskspectra.forms;
 
 		void UpdateSummaryGridWidth()
 		{
-			// The summary grid fills the space left beside VolumeInfoDisplay, minus the scroll bar
+			// The summary grid fills the width of VolumeInfoDisplay, minus the scroll bar
 			// width plus 2 when the scroll bar shows. It never shrinks below the widest volume bar
 			// plus every column except the last. For example, a 300 bar with columns of 40 and 60
 			// gives a minimum of 400.
-			double ExpectedWidth = VolumeSummaryGrid.Width - VolumeInfoDisplay.ActualWidth - (VolumeInfoDisplay.ComputedVerticalScrollBarVisibility == System.Windows.Visibility.Visible ? (SystemParameters.VerticalScrollBarWidth + 2) : 0);
+			double ExpectedWidth = VolumeInfoDisplay.ActualWidth - (VolumeInfoDisplay.ComputedVerticalScrollBarVisibility == System.Windows.Visibility.Visible ? (SystemParameters.VerticalScrollBarWidth + 2) : 0);
 			double MinWidth = 0;
 			if (!ReferenceEquals(null, m_DriveVolumes))
 			{
@@ -651,6 +651,8 @@ using com.belrenex.diskspectra.forms;
 				VolumeScanStartText.Text = "Pending...";
 				VolumeScanEndText.Text = string.Empty;
 				ClusterMapScanStatus.Text = string.Empty;
+				// Clearing the flag with no scan running makes its setter activate the pending
+				// volume, which starts the new scan.
 				if (DirectRestartVolumeScanning) VolumeScanActive = false;
 			}
 		}
