@@ -30,6 +30,7 @@ namespace com.belrenex.diskspectra {
             m_FileAttrInfo = value;
 
             ItemDetailContentsGrid.Children.Clear();
+            FileRecordIDsList.Items.Clear();
 
             DefragItemButton.Visibility = DisplayVCNOrderButton.Visibility = Visibility.Hidden;
             if (!object.ReferenceEquals(null, m_FileAttrInfo)) {
@@ -591,13 +592,13 @@ namespace com.belrenex.diskspectra {
                   _DataArea = new Rect(_Left, _Top, _Highlighter.Width, _Highlighter.Height);
                } else {
                   Rect _NextDataArea = new Rect(_Left, _Top, _Highlighter.Width, _Highlighter.Height);
-                  _Left = Math.Min(_DataArea.Left, _Left);
-                  _Top = Math.Min(_DataArea.Top, _Top);
+                  double _UnionLeft = Math.Min(_DataArea.Left, _Left);
+                  double _UnionTop = Math.Min(_DataArea.Top, _Top);
                   _DataArea = new Rect(
-                     _Left
-                     , _Top
-                     , Math.Max(_DataArea.Right, _NextDataArea.Right) - _Left + 1
-                     , Math.Max(_DataArea.Bottom, _NextDataArea.Bottom) - _Top + 1
+                     _UnionLeft
+                     , _UnionTop
+                     , Math.Max(_DataArea.Right, _NextDataArea.Right) - _UnionLeft + 1
+                     , Math.Max(_DataArea.Bottom, _NextDataArea.Bottom) - _UnionTop + 1
                   );
                }
                FreeSpaceContentsHighlightCanvas.BringIntoView(new Rect(_Left, _Top, _Highlighter.Width, _Highlighter.Height));
