@@ -381,10 +381,13 @@ namespace com.belrenex.diskspectra
         GC.Collect();
 
         // clear containing information
-        ItemDetailRecordContentsLayoutGrid.Children.Clear();
-        ItemDetailRecordContentsLayoutGrid.RowDefinitions.Clear();
         ClearClusterLayoutHighlights();
-        m_ClusterLayoutRecordIDMap = new Dictionary<int,Canvas>();
+        if (!ForUpdate)
+        {
+          ItemDetailRecordContentsLayoutGrid.Children.Clear();
+          ItemDetailRecordContentsLayoutGrid.RowDefinitions.Clear();
+          m_ClusterLayoutRecordIDMap = new Dictionary<int,Canvas>();
+        }
         m_ClusterLayoutDetailAttrMap = new Dictionary<ClusterRange,ClusterLayoutLocate>();
 
         // compute canvas width
@@ -397,7 +400,7 @@ namespace com.belrenex.diskspectra
           m_LayoutCanvasWidth = m_LayoutCanvasWidth + m_FileRecordsPerCluster;
         }
         // clean up left over layout canvas
-        while (m_LayoutCanvasWidth > 50)
+        while ((m_LayoutCanvasWidth > 50) && (m_LayoutCanvasWidth > m_FileRecordsPerCluster))
         {
           m_LayoutCanvasWidth = m_LayoutCanvasWidth - m_FileRecordsPerCluster;
         }
