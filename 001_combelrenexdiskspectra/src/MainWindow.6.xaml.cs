@@ -537,14 +537,19 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private void SelectedFolder_ItemRenamed(object sender, RenamedEventArgs e)
         {
+            DiskFolder WatchedFolder = SelectedFolder;
+            if (null == WatchedFolder)
+            {
+                return;
+            }
             // Whether the item is a folder is judged by the new path, since the old path no longer
             // exists after the rename.
             if (Directory.Exists(e.FullPath))
             {
                 DirectoryInfo ExistDirItem = new DirectoryInfo(e.OldFullPath);
-                if (ExistDirItem.Parent.FullName == SelectedFolder.FullPathName)
+                if (ExistDirItem.Parent.FullName == WatchedFolder.FullPathName)
                 {
-                    DiskFolder UpdateTreeItem = new DiskFolder(SelectedFolder, ExistDirItem);
+                    DiskFolder UpdateTreeItem = new DiskFolder(WatchedFolder, ExistDirItem);
                     this.Dispatcher.BeginInvoke(new ThreadStart(() =>
                                 {
                                     CheckFolderItemExistsCallback(e.OldFullPath);
@@ -555,9 +560,9 @@ namespace com.belrenex.diskspectra
                                 }), System.Windows.Threading.DispatcherPriority.Background);
                 }
                 DirectoryInfo AddDirItem = new DirectoryInfo(e.FullPath);
-                if (AddDirItem.Parent.FullName == SelectedFolder.FullPathName)
+                if (AddDirItem.Parent.FullName == WatchedFolder.FullPathName)
                 {
-                    DiskFolder UpdateTreeItem = new DiskFolder(SelectedFolder, AddDirItem);
+                    DiskFolder UpdateTreeItem = new DiskFolder(WatchedFolder, AddDirItem);
                     this.Dispatcher.BeginInvoke(new ThreadStart(() =>
                                 {
                                     CheckFolderItemExistsCallback(e.FullPath);
@@ -571,7 +576,7 @@ namespace com.belrenex.diskspectra
             else if (File.Exists(e.FullPath))
             {
                 FileInfo CheckFileItem = new FileInfo(e.OldFullPath);
-                if (CheckFileItem.Directory.FullName == SelectedFolder.FullPathName)
+                if (CheckFileItem.Directory.FullName == WatchedFolder.FullPathName)
                 {
                     this.Dispatcher.BeginInvoke(new ThreadStart(() =>
                                 {
@@ -579,7 +584,7 @@ namespace com.belrenex.diskspectra
                                 }), System.Windows.Threading.DispatcherPriority.Background);
                 }
                 FileInfo AddFileItem = new FileInfo(e.FullPath);
-                if (AddFileItem.Directory.FullName == SelectedFolder.FullPathName)
+                if (AddFileItem.Directory.FullName == WatchedFolder.FullPathName)
                 {
                     this.Dispatcher.BeginInvoke(new ThreadStart(() =>
                                 {
@@ -595,10 +600,15 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private void SelectedFolder_ItemDeleted(object sender, FileSystemEventArgs e)
         {
-            DirectoryInfo TargetDirItem = new DirectoryInfo(e.FullPath);
-            if (TargetDirItem.Parent.FullName == SelectedFolder.FullPathName)
+            DiskFolder WatchedFolder = SelectedFolder;
+            if (null == WatchedFolder)
             {
-                DiskFolder UpdateTreeItem = new DiskFolder(SelectedFolder, TargetDirItem);
+                return;
+            }
+            DirectoryInfo TargetDirItem = new DirectoryInfo(e.FullPath);
+            if (TargetDirItem.Parent.FullName == WatchedFolder.FullPathName)
+            {
+                DiskFolder UpdateTreeItem = new DiskFolder(WatchedFolder, TargetDirItem);
                 this.Dispatcher.BeginInvoke(new ThreadStart(() =>
                             {
                                 CheckFolderItemExistsCallback(e.FullPath);
@@ -616,7 +626,7 @@ namespace com.belrenex.diskspectra
         /// </summary>
         private void SelectedFolder_FolderCreatedCallback(DirectoryInfo NewFolder)
         {
-            if (NewFolder.Parent.FullName == SelectedFolder.FullPathName)
+            if ((null != SelectedFolder) && (NewFolder.Parent.FullName == SelectedFolder.FullPathName))
             {
                 DiskFolder UpdateTreeParent =
                             new DiskFolder(SelectedFolder.ParentItem, SelectedFolder.DirInfo);
