@@ -165,7 +165,10 @@ namespace com.belrenex.diskspectra
                             // Only this branch creates a HighlightBorder, so only NTFS volumes
                             // that are not network, unknown or rootless can be highlighted or
                             // selected.
-                            dde.FreeSpaceBar.Fill = (System.Windows.Media.SolidColorBrush)this.FindResource("VolumeNTFSUsedSpaceBarFillBrush");
+                            if (!object.ReferenceEquals(null, dde.FreeSpaceBar))
+                            {
+                                dde.FreeSpaceBar.Fill = (System.Windows.Media.SolidColorBrush)this.FindResource("VolumeNTFSUsedSpaceBarFillBrush");
+                            }
 
                             dde.HighlightBorder = new System.Windows.Controls.Border();
                             dde.HighlightBorder.Tag = dde;
@@ -195,7 +198,10 @@ namespace com.belrenex.diskspectra
                         {
                             // FAT volumes get their own bar and text colours but no highlight
                             // border, so they cannot be selected.
-                            dde.FreeSpaceBar.Fill = (System.Windows.Media.SolidColorBrush)this.FindResource("VolumeFATUsedSpaceBarFillBrush");
+                            if (!object.ReferenceEquals(null, dde.FreeSpaceBar))
+                            {
+                                dde.FreeSpaceBar.Fill = (System.Windows.Media.SolidColorBrush)this.FindResource("VolumeFATUsedSpaceBarFillBrush");
+                            }
                             dde.NameText.Foreground = dde.LabelText.Foreground = dde.FmtText.Foreground = dde.SizeText.Foreground =
                                 sr ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black) :
                                 (System.Windows.Media.SolidColorBrush)this.FindResource("VolumeSummaryFutureUsableColorBrush");
@@ -429,12 +435,12 @@ namespace com.belrenex.diskspectra
                 else
                 {
                     // The lists are compared by position, which relies on both being sorted the
-                    // same way. A not-ready drive's name is not compared, so renaming it alone
-                    // does not force a rebuild.
+                    // same way. Names are compared for every drive, since the display rows are
+                    // keyed by name.
                     for (int i = 0; i < NewInfo.Count; i++)
                     {
                         if (NewInfo[i].IsReady != m_DriveVolumes[i].IsReady ||
-                            (NewInfo[i].IsReady && (NewInfo[i].Name != m_DriveVolumes[i].Name)))
+                            NewInfo[i].Name != m_DriveVolumes[i].Name)
                         {
                             m_NewVolumeList = true;
                             break;
