@@ -386,11 +386,15 @@ namespace com.belrenex.diskspectra
         }
 
       // A 9pt Segoe UI sample line measures the text height used to size the layout images.
-      var Probe = new FormattedText(new string('X', 100), CultureInfo.CurrentUICulture,
-        FlowDirection.LeftToRight, new Typeface("Segoe UI"), 9, (Brush)FindResource("ClusterLayoutTextForegroundBrush"));
-      SetupClusterLayoutImages(new FileAttrContents(args.ProgressResults.FileObj), (int)Math.Ceiling(Probe.Height));
+      ThreadStart SetupLayout = delegate
+        {
+        var Probe = new FormattedText(new string('X', 100), CultureInfo.CurrentUICulture,
+          FlowDirection.LeftToRight, new Typeface("Segoe UI"), 9, (Brush)FindResource("ClusterLayoutTextForegroundBrush"));
+        SetupClusterLayoutImages(new FileAttrContents(args.ProgressResults.FileObj), (int)Math.Ceiling(Probe.Height));
+        };
       if (Dispatcher.CheckAccess())
         {
+        SetupLayout();
         DisplayDefragItemClusterGroups(GetFileDetailClusterGroups(args.ProgressResults.FileObj,
                                                                   m_ClusterMapClustersPerGroup));
         DisplayDefragProgress(args.ProgressResults, false);
@@ -400,6 +404,7 @@ namespace com.belrenex.diskspectra
         // The groups are computed on the worker thread, and only the results are queued to the UI.
         var FileDetailClusterGroups = GetFileDetailClusterGroups(args.ProgressResults.FileObj,
                                                                  m_ClusterMapClustersPerGroup);
+        Dispatcher.BeginInvoke(SetupLayout);
         Dispatcher.BeginInvoke((ThreadStart)delegate
                                                  {
                                                  DisplayDefragItemClusterGroups(FileDetailClusterGroups);
@@ -508,6 +513,7 @@ namespace com.belrenex.diskspectra
     private List<Dictionary<ClusterType, ulong>> GetClusterGroups(int FirstIndex, int Count)
       {
       List<Dictionary<ClusterType, ulong>> NewClusterGroups = null;
+      lock (ObjLock)
       lock (ClusterDataLock)
         {
         if (ReferenceEquals(null, m_ClusterGroupCounts))
@@ -550,6 +556,7 @@ namespace com.belrenex.diskspectra
       {
       int FirstIndex;
       int DrawGroupIndex;
+      lock (ObjLock)
       lock (ClusterDataLock)
         {
         FirstIndex       = (int)((ulong)UpdateInfo.VolumeLCN / m_ClusterMapClustersPerGroup);
