@@ -260,16 +260,16 @@ namespace com.belrenex.diskspectra
 			} // private static ModelVisual3D CreateSlice(double Percent, double CurrentAngle, Brush ColorBrush)
 
 			/// <summary>
-			/// Turns byte counts into 0-1 fractions of the total. With a TotalPieSize of 0 the
-			/// double division gives NaN or Infinity rather than an exception.
+			/// Turns byte counts into 0-1 fractions of the total. With a TotalPieSize of 0 both
+			/// fractions are 0.
 			/// </summary>
 			private static void ComputeDoubleVals(ulong DataValue, ulong TotalPieSize, ulong CurrentPieOffset, out double PiePercent, out double PieOffset)
 			{
 				PiePercent = (double)DataValue;
 				PieOffset = (double)CurrentPieOffset;
 
-                PiePercent = PiePercent / (double)TotalPieSize;
-				PieOffset = PieOffset / (double)TotalPieSize;
+                PiePercent = (0 == TotalPieSize) ? 0 : PiePercent / (double)TotalPieSize;
+				PieOffset = (0 == TotalPieSize) ? 0 : PieOffset / (double)TotalPieSize;
 			} // private static void ComputeDoubleVals(ulong DataValue, out double PiePercent, out double PieOffset)
 
 			/// <summary>
@@ -558,8 +558,8 @@ namespace com.belrenex.diskspectra
 					} // if (!object.ReferenceEquals(null, m_DisplayGrid))
 
 					m_DataElements.Add(DataObj, elem);
-					// Subscribes once per new element; a reset clears the map but does not
-					// unsubscribe these handlers.
+					// Subscribes once per new element; a reset unsubscribes these handlers
+					// before clearing the map.
 					DataObj.DataValueChanged += DataObj_DataValueChanged;
 					DataObj.LabelChanged += DataObj_LabelChanged;
 				} // else if (m_DataElements.ContainsKey(DataObj)) else
@@ -719,6 +719,11 @@ namespace com.belrenex.diskspectra
 				// only after that.
 				DeleteSlices();
 				DeleteLegendItems();
+				foreach (IPieSliceData Data in m_DataElements.Keys)
+				{
+					Data.DataValueChanged -= DataObj_DataValueChanged;
+					Data.LabelChanged -= DataObj_LabelChanged;
+				} // foreach (IPieSliceData Data in m_DataElements.Keys)
 				m_DataElements.Clear();
 			} // if (!object.ReferenceEquals(null, m_DataElements))
 
@@ -788,7 +793,7 @@ namespace com.belrenex.diskspectra
 			{
 				// Slices are rebuilt before labels, so UpdateLabels finds every new element in the
 				// map.
-				UpdateSlices();
+				DataSourceReset(m_CurrentData);
 				m_DataUpdatesPending = false;
 			} // if (m_DataUpdatesPending)
 
