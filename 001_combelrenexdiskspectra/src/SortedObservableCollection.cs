@@ -481,11 +481,11 @@ namespace com.belrenex.diskspectra
                     {
                         continue;
                     }
-                    // When the search runs past the original top bound, the result is clamped so
-                    // that no index beyond the searched range is returned.
+                    // When the search runs past the original top bound, an item already above the
+                    // range stays where it is. Otherwise the result is clamped to the top bound.
                     if (LowIndex > SaveHighIndex)
                     {
-                        return SaveHighIndex;
+                        return InsertIndex > SaveHighIndex ? InsertIndex : SaveHighIndex;
                     }
                     return LowIndex;
                 }
@@ -1238,9 +1238,7 @@ namespace com.belrenex.diskspectra
             {
                 return false;
             }
-            // Moves raise collection change events, so reentrant changes from handlers are blocked
-            // while the list is reordered.
-            using (this.BlockReentrancy())
+            // Moves raise collection change events while the list is reordered.
             {
                 // Items is the underlying list. Sorting it directly raises no events, and only
                 // Move and the indexer raise them.
