@@ -132,6 +132,7 @@ namespace com.belrenex.diskspectra
                     }
                     if (!(CountValid))
                     {
+                        SubfolderCount = 0;
                         SubfolderCountErrorDisplay.Visibility = Visibility.Visible;
                         SubfolderCountErrorDisplay.Foreground = (Brush)FindResource("ErrorBrush");
                         SubfolderCountErrorDisplay.Text = "Please enter a valid numeric value greater than 0";
