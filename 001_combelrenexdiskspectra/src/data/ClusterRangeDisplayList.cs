@@ -10,9 +10,10 @@ namespace com.belrenex.diskspectra.data {
    /// </summary>
    internal class ClusterRangeDisplayList : ObservableCollection<ClusterRange> {
       public ClusterRangeDisplayList(List<ClusterRange> SourceList) {
-         AppOptions.ShowHexClusterCountsChanged += AppOptions_ValueDisplayOptionsChanged;
-         AppOptions.ShowHexClustersChanged += AppOptions_ValueDisplayOptionsChanged;
-         AppOptions.ShowHexSizesChanged += AppOptions_ValueDisplayOptionsChanged;
+         WeakOptionsListener Listener = new WeakOptionsListener(this);
+         AppOptions.ShowHexClusterCountsChanged += Listener.OnChanged;
+         AppOptions.ShowHexClustersChanged += Listener.OnChanged;
+         AppOptions.ShowHexSizesChanged += Listener.OnChanged;
 
          // Sorting a copy leaves the caller's list in its order.
          List<ClusterRange> LocalSourceList = new List<ClusterRange>(SourceList);
@@ -31,6 +32,26 @@ namespace com.belrenex.diskspectra.data {
          // Reset makes bound views re-read every item, so values are reformatted in hex or decimal
          // without the collection changing.
          OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+      }
+
+      // Forwards option changes without keeping the list alive; detaches once the list is collected.
+      private sealed class WeakOptionsListener {
+         private readonly WeakReference<ClusterRangeDisplayList> Target;
+
+         public WeakOptionsListener(ClusterRangeDisplayList target) {
+            Target = new WeakReference<ClusterRangeDisplayList>(target);
+         }
+
+         public void OnChanged(object sender, EventArgs e) {
+            ClusterRangeDisplayList list;
+            if (Target.TryGetTarget(out list)) {
+               list.AppOptions_ValueDisplayOptionsChanged(sender, e);
+            } else {
+               AppOptions.ShowHexClusterCountsChanged -= OnChanged;
+               AppOptions.ShowHexClustersChanged -= OnChanged;
+               AppOptions.ShowHexSizesChanged -= OnChanged;
+            }
+         }
       }
    }
 
