@@ -262,16 +262,17 @@ namespace com.belrenex.diskspectra.data {
       }
 
       /// <summary>
-      /// These sizes are read without UpdateInternalCounts, so they stay 0 until a getter that
-      /// refreshes has run.
+      /// These sizes call UpdateInternalCounts first, so they reflect every extent added so far.
       /// </summary>
       public UInt32 ResidentDataSize {
          get {
+            UpdateInternalCounts();
             return m_ResidentDataSize;
          }
       }
       public UInt64 FileSize {
          get {
+            UpdateInternalCounts();
             return m_FileSize;
          }
       }
@@ -321,12 +322,14 @@ namespace com.belrenex.diskspectra.data {
             SystemExtents = true;
          }
 
-         // Cleared before the lists change, so the next getter rebuilds the totals.
-         m_CountsUpdated = false;
+         lock (LockObj) {
+            // Cleared before the lists change, so the next getter rebuilds the totals.
+            m_CountsUpdated = false;
 
-         m_ExtentsInfoList.Add(NewExtents);
-         foreach (FileObjDetailExtentInfo item in NewExtents.ExtentList) {
-            m_ExtentList.Add(new FileObjDetailExtentInfoType(item, SystemExtents));
+            m_ExtentsInfoList.Add(NewExtents);
+            foreach (FileObjDetailExtentInfo item in NewExtents.ExtentList) {
+               m_ExtentList.Add(new FileObjDetailExtentInfoType(item, SystemExtents));
+            }
          }
       }
 
