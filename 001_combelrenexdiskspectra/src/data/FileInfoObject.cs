@@ -128,7 +128,8 @@ namespace com.belrenex.diskspectra.data
 				
 				// Case-insensitive prefix match that turns a path under the base folder into a
 				// ".\" relative name. Any other path is shown in full.
-				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper()))
+				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper())
+				    && ((baseFullName.Length == childFullName.Length) || baseFullName.EndsWith(Path.DirectorySeparatorChar.ToString()) || (childFullName[baseFullName.Length] == Path.DirectorySeparatorChar)))
 				{
 					string tStr = childFullName.Substring(baseFullName.Length);
 					if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
@@ -242,7 +243,7 @@ namespace com.belrenex.diskspectra.data
 		}
 		public override int GetHashCode()
 		{
-			return m_FileInfo.GetHashCode();
+			return this.DispName.GetHashCode();
 		}
 		#endregion
 
