@@ -143,7 +143,10 @@ namespace com.belrenex.diskspectra.data
 				this.m_OwnerText = String.Empty;
 				this.m_SecurityIntegrityText = String.Empty;
 				this.m_SizeRatioText = String.Empty;
-				this.m_SizeRatioText = String.Empty;
+				this.m_VolumeUsedText = String.Empty;
+				this.m_SecurityIDText = String.Empty;
+				this.m_ClusterCountText = String.Empty;
+				this.m_FragmentCountText = String.Empty;
 				this.m_QuotaChargeText = String.Empty;
 				this.m_QuotaRatioText = String.Empty;
 				this.m_RatioBrush = null;
@@ -207,9 +210,9 @@ namespace com.belrenex.diskspectra.data
 
 			if (HaveChange)
 			{
-				this.NotifyPropertyChanged("FileSizeText");
 				// Clearing the cached size text makes FileSizeText rebuild it on the next read.
 				this.m_SizeRatioText = this.m_SizeText = String.Empty;
+				this.NotifyPropertyChanged("FileSizeText");
 			}
 
 			if (this.m_Info.ImageType != OldInfo.ImageType)
@@ -280,6 +283,7 @@ namespace com.belrenex.diskspectra.data
 				this.NotifyPropertyChanged("FileSizeText");
 
 				this.m_SizeRatioText = String.Empty;
+				this.m_QuotaRatioText = String.Empty;
 				this.m_RatioBrush = null;
 				this.m_QuotaRatioBrush = null;
 				this.m_QuotaRatioBackground = null;
@@ -375,6 +379,12 @@ namespace com.belrenex.diskspectra.data
 						this.NotifyPropertyChanged("QuotaChargedText");
 						HaveChange = true;
 					}
+				}
+				else
+				{
+					this.m_QuotaChargeText = String.Empty;
+					this.NotifyPropertyChanged("QuotaChargedText");
+					HaveChange = true;
 				}
 			}
 			else if (!String.IsNullOrEmpty(this.m_QuotaChargeText))
