@@ -202,13 +202,19 @@ namespace com.belrenex.diskspectra.data
         }
         void AppOptions_ShowHexSizesChanged(object sender, EventArgs e)
         {
-            foreach (var Item in this)
-                Item.ResetSizesOptionDisplay();
+            lock (ObjLock)
+            {
+                foreach (var Item in this)
+                    Item.ResetSizesOptionDisplay();
+            }
         }
         void AppOptions_ShowHexClusterCountsChanged(object sender, EventArgs e)
         {
-            foreach (var Item in this)
-                Item.ResetClusterCountOptionDisplay();
+            lock (ObjLock)
+            {
+                foreach (var Item in this)
+                    Item.ResetClusterCountOptionDisplay();
+            }
         }
 
         public FolderContentFSDisplayList(ListView DisplayView)
@@ -459,7 +465,7 @@ namespace com.belrenex.diskspectra.data
             {
                 if (!InFragmentSearchMode)
                     SearchReset = true;
-                else if ((object)FragmentBaseFolder == (object)m_FragmentBaseFolder)
+                else if ((object)FragmentBaseFolder == (object)m_FragmentBaseFolder && m_FragmentSearchSubfolders == IncludeSubfolders && m_SearchFragmentIndex == FindIndexValue && m_FilterMinClusterUse == MinFilterClusterUse && m_FilterSearchMode == SearchMode)
                 {
                     OnListUpdateComplete();
                     return;
