@@ -153,8 +153,10 @@ namespace com.belrenex.diskspectra.data
 				string baseFullName = m_FullNameBase.FullName;
 				
 				// Case-insensitive prefix match. For example, base "C:\Data" and child "C:\data\x"
-				// display as ".\x". A path equal to the base displays as ".".
-				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper()))
+				// display as ".\x". A path equal to the base displays as ".". A sibling such as
+				// "C:\Data2" is shown in full.
+				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper())
+				    && ((baseFullName.Length == childFullName.Length) || baseFullName.EndsWith(Path.DirectorySeparatorChar.ToString()) || (childFullName[baseFullName.Length] == Path.DirectorySeparatorChar)))
 				{
 					string tStr = childFullName.Substring(baseFullName.Length);
 					if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
@@ -262,7 +264,7 @@ namespace com.belrenex.diskspectra.data
 		}
 		public override int GetHashCode()
 		{
-			return m_DirInfo.GetHashCode();
+			return this.DispName.GetHashCode();
 		}
 		#endregion
 
