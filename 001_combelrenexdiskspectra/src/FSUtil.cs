@@ -1267,15 +1267,16 @@ namespace com.belrenex.diskspectra
 					{
 						if (null == s_SpecialFolderList)
 						{
-							s_SpecialFolderList = new List<string>();
+							List<string> BuildList = new List<string>();
 							foreach(Environment.SpecialFolder SpecFolder in Enum.GetValues(typeof(Environment.SpecialFolder)))
 							{
 								try
 								{
-									s_SpecialFolderList.Add(Environment.GetFolderPath(SpecFolder).ToUpper());
+									BuildList.Add(Environment.GetFolderPath(SpecFolder).ToUpper());
 								}
 								catch { }
 							}
+							s_SpecialFolderList = BuildList;
 						}
 					}
 				}
@@ -1878,8 +1879,9 @@ namespace com.belrenex.diskspectra
 					}
 					else
 					{
-						// Date range from Dec 31(full year) - days in month with the year adjustment [334 + Leap Day(31)=365] - MonthTime
-						TimeInfo = GetTimeInYear(WrkPass) + ((new TimeSpan(337 + DateTime.DaysInMonth(WrkBase.Year, WrkBase.Month), 0, 0, 0))
+						// The rest of the base year (365 or 366 days less its time in the year) plus the time
+						// into the passing year
+						TimeInfo = GetTimeInYear(WrkPass) + ((new TimeSpan((DateTime.IsLeapYear(WrkBase.Year) ? 366 : 365), 0, 0, 0))
 														- GetTimeInYear(WrkBase));
 					}
 					Days = TimeInfo.Days;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -10,6 +11,14 @@ namespace DiskSpectra.Tests
     /// <summary>Volumes and items through the link (issue 4).</summary>
     public class VolumeItemTests : VolumeTestBase
     {
+        [Fact]
+        public void AnItemsAgeCountsTheDaysOverTheNewYear()
+        {
+            TimeSpan Granularity;
+            Assert.Equal("2 yrs, 21 days ago", com.belrenex.diskspectra.FSUtil.TimeAgoString(new DateTime(2023, 12, 20, 12, 0, 0, DateTimeKind.Utc),
+                new DateTime(2026, 1, 10, 12, 0, 0, DateTimeKind.Utc), "ago", "from now", out Granularity));
+        }
+
         [Fact]
         public void DetailOfAFileInTheHoleOfADeletedOneHasTwoFragments()
         {

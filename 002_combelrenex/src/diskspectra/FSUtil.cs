@@ -1044,18 +1044,20 @@ namespace com.belrenex.diskspectra
           {
             if (object.ReferenceEquals(null, s_SpecialFolderList))
             {
-              s_SpecialFolderList = new List<string>();
+              List<string> BuildList = new List<string>();
 
               foreach (Environment.SpecialFolder CheckItem in Enum.GetValues(typeof(Environment.SpecialFolder)))
               {
                 try
                 {
-                  s_SpecialFolderList.Add(System.Environment.GetFolderPath(CheckItem).ToUpper());
+                  BuildList.Add(System.Environment.GetFolderPath(CheckItem).ToUpper());
                 }
                 catch
                 {
                 }
               }
+
+              s_SpecialFolderList = BuildList;
             }
           }
         }
@@ -1731,7 +1733,7 @@ namespace com.belrenex.diskspectra
 
           if (TimeBase.Year < TimeCompare.Year)
           {
-            DeltaTime = GetTimeInYear(TimeCompare) + (new TimeSpan((337 + DateTime.DaysInMonth(TimeBase.Year, TimeBase.Month)), 0, 0, 0) - GetTimeInYear(TimeBase));
+            DeltaTime = GetTimeInYear(TimeCompare) + (new TimeSpan((DateTime.IsLeapYear(TimeBase.Year) ? 366 : 365), 0, 0, 0) - GetTimeInYear(TimeBase));
           }
           else
           {
