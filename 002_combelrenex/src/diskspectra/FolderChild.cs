@@ -130,7 +130,7 @@ namespace com.belrenex.diskspectra
                 if (DoResetData)
                     ResetData(false);
 
-                if (!Dispatcher.CurrentDispatcher.CheckAccess())
+                if (Application.Current != null && !Application.Current.Dispatcher.CheckAccess())
                     LoadProcessingResult(false);
 
                 // The stamp is taken before the notices go out. Environment.TickCount wraps, so
@@ -268,10 +268,15 @@ namespace com.belrenex.diskspectra
 
         protected void OnPropertyChanged(string propertyName, bool ForceAsynchNotify)
         {
-            // When ForceAsynchNotify is true, nothing is raised by this method.
+            // When ForceAsynchNotify is true, the notice is queued on the UI dispatcher.
             if (!ForceAsynchNotify && Dispatcher.CurrentDispatcher.CheckAccess())
             {
                 NotifyPropertyChanged(propertyName);
+            }
+            else
+            {
+                Dispatcher uiDispatcher = Application.Current != null ? Application.Current.Dispatcher : Dispatcher.CurrentDispatcher;
+                uiDispatcher.BeginInvoke(new Action(() => NotifyPropertyChanged(propertyName)));
             }
         }
     }
