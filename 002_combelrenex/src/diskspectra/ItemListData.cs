@@ -549,9 +549,12 @@ namespace com.belrenex.diskspectra
                     }
                     // Each item is queued and counted only once, so the count given back in
                     // DecUpdateItem matches what was added here.
-                    if (!m_PendingSortItems.Contains(ItemInstance))
+                    if (!m_PendingSortItems.Exists(delegate(ItemListData Queued) { return object.ReferenceEquals(Queued, ItemInstance); }))
                     {
-                        m_Updater.IncGUIUpdatePendingSorts();
+                        if (!object.ReferenceEquals(null, m_Updater))
+                        {
+                            m_Updater.IncGUIUpdatePendingSorts();
+                        }
                         m_PendingSortItems.Add(ItemInstance);
                     }
                 }
