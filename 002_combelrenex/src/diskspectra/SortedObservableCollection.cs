@@ -874,7 +874,7 @@ namespace com.belrenex.diskspectra
                     LowIndexSort = 0;
                 }
 
-                int InsertLocation = FindInsertLocation(WorkList, UpdateIndex, LowIndexSort, UpdateIndex - 1);
+                int InsertLocation = FindInsertLocation(WorkList, UpdateIndex, LowIndexSort, UpdateIndex);
                 if (InsertLocation != UpdateIndex)
                 {
                     //Move into correct position as needed
