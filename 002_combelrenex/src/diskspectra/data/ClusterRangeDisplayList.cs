@@ -21,14 +21,27 @@ namespace com.belrenex.diskspectra.data
 		/// -------------------------------------------------------
 		public ClusterRangeDisplayList(List<ClusterRange> SourceList)
 		{
-			// Handlers are added on the static AppOptions events, which then keep a reference to
-			// this list.
-			AppOptions.ShowHexClusterCountsChanged +=
-				new EventHandler(AppOptions_ValueDisplayOptionsChanged) ;
-			AppOptions.ShowHexClustersChanged +=
-				new EventHandler(AppOptions_ValueDisplayOptionsChanged) ;
-			AppOptions.ShowHexSizesChanged +=
-				new EventHandler(AppOptions_ValueDisplayOptionsChanged) ;
+			// Handlers are added on the static AppOptions events, which hold this list only
+			// weakly and remove themselves once the list has been collected.
+			WeakReference WeakSelf = new WeakReference(this) ;
+			EventHandler Handler = null ;
+			Handler = delegate(object sender, EventArgs e)
+			{
+				ClusterRangeDisplayList Target = WeakSelf.Target as ClusterRangeDisplayList ;
+				if(Target != null)
+				{
+					Target.AppOptions_ValueDisplayOptionsChanged(sender, e) ;
+				}
+				else
+				{
+					AppOptions.ShowHexClusterCountsChanged -= Handler ;
+					AppOptions.ShowHexClustersChanged -= Handler ;
+					AppOptions.ShowHexSizesChanged -= Handler ;
+				}
+			} ;
+			AppOptions.ShowHexClusterCountsChanged += Handler ;
+			AppOptions.ShowHexClustersChanged += Handler ;
+			AppOptions.ShowHexSizesChanged += Handler ;
 			List<ClusterRange> SortedList = new List<ClusterRange>(SourceList) ;
 
 			// Sorting reads AppOptions.DisplayVCNOrderedClusters in every compare, so the lock
