@@ -344,6 +344,7 @@ namespace com.belrenex.diskspectra.data
 		{
 			get
 			{
+				UpdateInternalCounts();
 				return m_ResidentDataSize ;
 			}
 		}
@@ -357,6 +358,7 @@ namespace com.belrenex.diskspectra.data
 		{
 			get
 			{
+				UpdateInternalCounts();
 				return m_FileSize ;
 			}
 		}
