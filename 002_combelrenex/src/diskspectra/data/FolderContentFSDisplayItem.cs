@@ -44,7 +44,7 @@ namespace com.belrenex.diskspectra.data
         {
             if (AppOptions.DisplayHexSizes)
             {
-                return string.Format("0x{0} B", SizeValue);
+                return string.Format("0x{0:X} B", SizeValue);
             }
             else
             {
@@ -185,7 +185,10 @@ namespace com.belrenex.diskspectra.data
                 this.m_OwnerText = string.Empty;
                 this.m_SecurityIntegrityText = string.Empty;
                 this.m_SizeRatioText = string.Empty;
-                this.m_SizeRatioText = string.Empty;
+                this.m_VolumeUsedText = string.Empty;
+                this.m_SecurityIDText = string.Empty;
+                this.m_ClusterCountText = string.Empty;
+                this.m_FragmentCountText = string.Empty;
                 this.m_QuotaChargeText = string.Empty;
                 this.m_QuotaRatioText = string.Empty;
                 this.m_RatioBrush = null;
@@ -322,6 +325,7 @@ namespace com.belrenex.diskspectra.data
                 NotifyPropertyChanged("FileSizeText");
 
                 this.m_SizeRatioText = string.Empty;
+                this.m_QuotaRatioText = string.Empty;
                 m_RatioBrush = null;
                 m_QuotaRatioBrush = null;
                 m_QuotaRatioBackground = null;
@@ -412,10 +416,9 @@ namespace com.belrenex.diskspectra.data
 
             if (NewUpdateInfo.QuotaCharge > 0)
             {
-                // The charge text is only dropped when a previous charge was known and differs. A
-                // first charge arriving with no old value keeps whatever text exists. An empty
-                // text is rebuilt on read by QuotaChargedText.
-                if (OldQuotaCharge != null && OldQuotaCharge.Value != NewUpdateInfo.QuotaCharge)
+                // The charge text is dropped when no previous charge was known or it differs. An
+                // empty text is rebuilt on read by QuotaChargedText.
+                if (OldQuotaCharge == null || OldQuotaCharge.Value != NewUpdateInfo.QuotaCharge)
                 {
                     this.m_QuotaChargeText = string.Empty;
                     NotifyPropertyChanged("QuotaChargedText");
