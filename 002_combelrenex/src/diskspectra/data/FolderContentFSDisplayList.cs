@@ -202,7 +202,7 @@ namespace com.belrenex.diskspectra.data
         /// </summary>
         private void AppOptions_ShowHexSizesChanged(object sender, EventArgs e)
         {
-            foreach (FolderContentFSDisplayItem Item in this)
+            lock (this.ObjLock) foreach (FolderContentFSDisplayItem Item in this)
             {
                 Item.ResetSizesOptionDisplay();
             }
@@ -210,7 +210,7 @@ namespace com.belrenex.diskspectra.data
         }
         private void AppOptions_ShowHexClusterCountsChanged(object sender, EventArgs e)
         {
-            foreach (FolderContentFSDisplayItem Item in this)
+            lock (this.ObjLock) foreach (FolderContentFSDisplayItem Item in this)
             {
                 Item.ResetClusterCountOptionDisplay();
             }
@@ -492,7 +492,7 @@ namespace com.belrenex.diskspectra.data
                 NeedsReset = true;
             }
             else if (!InFragmentSearchMode) NeedsReset = true;
-            else if (object.ReferenceEquals(FragmentBaseFolder, m_FragmentBaseFolder))
+            else if (object.ReferenceEquals(FragmentBaseFolder, m_FragmentBaseFolder) && m_FragmentSearchSubfolders == IncludeSubfolders && m_SearchFragmentIndex == FindIndexValue && m_FilterMinClusterUse == MinFilterClusterUse && m_FilterSearchMode == SearchMode)
             {
                 // No Reset Required
                 this.OnListUpdateComplete();
