@@ -348,7 +348,13 @@ namespace com.belrenex.dscmd
             {
                 // Clearing the console only happens with the header; /Nohead leaves earlier
                 // console text in place.
-                Console.Clear();
+                try
+                {
+                    Console.Clear();
+                }
+                catch (IOException)
+                {
+                }
                 DisplayHeaderLine();
             }
 
