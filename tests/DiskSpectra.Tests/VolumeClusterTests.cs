@@ -216,6 +216,21 @@ namespace DiskSpectra.Tests
                 VolumeSpaceProcessor Stopped = Volume.GetSpaceProcessor(false);
                 Stopped.IsActive = false;
                 Assert.False(new ProcessVolumeSizeProcessItem(null, Stopped, new DirectoryInfo(Data), true).DoProcessing(null, SizeUseProcessType.FileUse));
+
+                // A sub-folder queued and sized again after the totals were read changes its parent's total.
+                using (VolumeSpaceProcessor Processor = Volume.GetSpaceProcessor(false))
+                {
+                    ProcessVolumeSizeProcessItem Root = new ProcessVolumeSizeProcessItem(null, Processor, new DirectoryInfo(Data), false);
+                    ProcessVolumeSizeProcessItem Child = new ProcessVolumeSizeProcessItem(Root, Processor, new DirectoryInfo(Path.Combine(Data, "sub")), false);
+                    Root.AddChild(Child);
+                    Assert.True(Root.DoProcessing(null, SizeUseProcessType.FileUse) && Child.DoProcessing(null, SizeUseProcessType.FileUse));
+                    Assert.Equal(10100ul, Root.ProcessingResult.UsageSize);
+                    WriteFile(Path.Combine("sub", "small"), 300);
+                    Child.Queued = false;
+                    Child.Queued = true;
+                    Assert.True(Child.DoProcessing(null, SizeUseProcessType.FileUse));
+                    Assert.Equal(10300ul, Root.ProcessingResult.UsageSize);
+                }
             }
         }
     }

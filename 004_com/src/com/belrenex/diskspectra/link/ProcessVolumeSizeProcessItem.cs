@@ -506,6 +506,8 @@ namespace com.belrenex.diskspectra.link
                 else
                 {
                     m_DoneProcessing = false;
+                    m_TotalSpaceUsed = 0;
+                    m_TotalAltSpaceUsed = 0;
                     m_Updated = System.Environment.TickCount;
                     ParentItem = m_ParentItem;
                     // A negative delta is added through unchecked ulong wrap-around. Example:
