@@ -11,7 +11,7 @@ using Xunit;
 namespace DiskSpectra.Tests
 {
     /// <summary>
-    /// The console program's jobs (issue 7), as Main joins them: the arguments go to DSCmdProc and
+    /// The console program's jobs, as Main joins them: the arguments go to DSCmdProc and
     /// the DSCmdOp that they make, whose output is written to a TextWriter. Items are named
     /// relative to the data folder, which is the current folder, since a leading '/' marks a
     /// switch.

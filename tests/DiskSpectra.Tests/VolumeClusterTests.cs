@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DiskSpectra.Tests
 {
-    /// <summary>Cluster map, defragmenting, free space and size processing through the link (issue 5).</summary>
+    /// <summary>Cluster map, defragmenting, free space and size processing through the link.</summary>
     public class VolumeClusterTests : VolumeTestBase
     {
         /// <summary>The bytes of a file's clusters as the volume holds them, in file order.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DiskSpectra.Tests
 {
-    /// <summary>Volumes and items through the link (issue 4).</summary>
+    /// <summary>Volumes and items through the link.</summary>
     public class VolumeItemTests : VolumeTestBase
     {
         [Fact]
