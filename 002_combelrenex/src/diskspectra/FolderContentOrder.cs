@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using com.belrenex.vzfi;
 
 namespace com.belrenex.diskspectra
 {
