@@ -31,6 +31,25 @@ namespace com.belrenex.diskspectra.data
         public abstract int CompareTo(Object obj);
         #endregion
 
+        /// <summary>
+        /// Case-insensitive prefix match that turns a path under the base folder into a ".\"
+        /// relative name. For example, base "C:\Data" and child "C:\data\x" give ".\x", and a path
+        /// equal to the base gives ".". Any other path, such as the sibling "C:\Data2", is shown in
+        /// full.
+        /// </summary>
+        protected static string BaseRelativeName(string childFullName, string baseFullName)
+        {
+            if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper())
+                && ((baseFullName.Length == childFullName.Length) || baseFullName.EndsWith(Path.DirectorySeparatorChar.ToString()) || (childFullName[baseFullName.Length] == Path.DirectorySeparatorChar)))
+            {
+                string tStr = childFullName.Substring(baseFullName.Length);
+                if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
+                    tStr = Path.DirectorySeparatorChar+tStr;
+                childFullName = '.' + tStr;
+            }
+            return childFullName;
+        }
+
         #region Member variables 'n setters/getters
 
         FSUpdateObject m_UpdateInfo = null;

@@ -123,20 +123,7 @@ namespace com.belrenex.diskspectra.data
 				if (object.ReferenceEquals(null,m_FullNameBase))
 					return m_FileInfo.Name;
 				
-				string childFullName = m_FileInfo.FullName;
-				string baseFullName = m_FullNameBase.FullName;
-				
-				// Case-insensitive prefix match that turns a path under the base folder into a
-				// ".\" relative name. Any other path is shown in full.
-				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper())
-				    && ((baseFullName.Length == childFullName.Length) || baseFullName.EndsWith(Path.DirectorySeparatorChar.ToString()) || (childFullName[baseFullName.Length] == Path.DirectorySeparatorChar)))
-				{
-					string tStr = childFullName.Substring(baseFullName.Length);
-					if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
-						tStr = Path.DirectorySeparatorChar+tStr;
-					childFullName = '.' + tStr;
-				}
-				return childFullName;
+				return BaseRelativeName(m_FileInfo.FullName, m_FullNameBase.FullName);
 			}
 		}
 

@@ -149,21 +149,7 @@ namespace com.belrenex.diskspectra.data
 				if (object.ReferenceEquals(null, m_FullNameBase))
 					return m_DirInfo.Name;
 				
-				string childFullName = m_DirInfo.FullName;
-				string baseFullName = m_FullNameBase.FullName;
-				
-				// Case-insensitive prefix match. For example, base "C:\Data" and child "C:\data\x"
-				// display as ".\x". A path equal to the base displays as ".". A sibling such as
-				// "C:\Data2" is shown in full.
-				if ((baseFullName.Length <= childFullName.Length) && (baseFullName.ToUpper() == childFullName.Substring(0,baseFullName.Length).ToUpper())
-				    && ((baseFullName.Length == childFullName.Length) || baseFullName.EndsWith(Path.DirectorySeparatorChar.ToString()) || (childFullName[baseFullName.Length] == Path.DirectorySeparatorChar)))
-				{
-					string tStr = childFullName.Substring(baseFullName.Length);
-					if ((tStr.Length > 0) && (tStr[0] != Path.DirectorySeparatorChar))
-						tStr = Path.DirectorySeparatorChar+tStr;
-					childFullName = '.' + tStr;
-				}
-				return childFullName;
+				return BaseRelativeName(m_DirInfo.FullName, m_FullNameBase.FullName);
 			}
 		}
 		#endregion
