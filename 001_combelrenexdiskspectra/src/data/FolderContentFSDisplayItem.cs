@@ -371,16 +371,7 @@ namespace com.belrenex.diskspectra.data
 
 			if (NewUpdateInfo.QuotaCharge > 0)
 			{
-				if (OldQuotaCharge.HasValue)
-				{
-					if (OldQuotaCharge.Value != NewUpdateInfo.QuotaCharge)
-					{
-						this.m_QuotaChargeText = String.Empty;
-						this.NotifyPropertyChanged("QuotaChargedText");
-						HaveChange = true;
-					}
-				}
-				else
+				if (!OldQuotaCharge.HasValue || (OldQuotaCharge.Value != NewUpdateInfo.QuotaCharge))
 				{
 					this.m_QuotaChargeText = String.Empty;
 					this.NotifyPropertyChanged("QuotaChargedText");
