@@ -98,10 +98,16 @@ namespace com.belrenex.diskspectra
       {
         UpdatedExpanders (false);
         // Releases the pause if the expand results were never computed.
+        ReleasePauser ();
+        base.Dispose (disposing);
+      }
+
+    // The pauser is taken out of the field first, so the expand and Dispose never both release it.
+    private void ReleasePauser ()
+      {
         var Pauser = System.Threading.Interlocked.Exchange (ref m_Pauser, null);
         if (!ReferenceEquals (null, Pauser))
           Pauser.Dispose();
-        base.Dispose (disposing);
       }
 
     /// <summary>
@@ -150,12 +156,7 @@ namespace com.belrenex.diskspectra
           }
         finally
           {
-            if (!ReferenceEquals (null, m_Pauser))
-              {
-                m_Pauser.Dispose();
-                // Cleared so a later call or Dispose path never releases the same pauser twice.
-                m_Pauser = null;
-              }
+            ReleasePauser ();
           }
       }
   } // End of class FolderExpander
