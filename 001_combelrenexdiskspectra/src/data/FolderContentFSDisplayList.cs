@@ -852,7 +852,7 @@ namespace com.belrenex.diskspectra.data
                                 // the base folder ends the whole fill.
                                 if (!Object.ReferenceEquals(null, WorkFolder))
                                     OverlapFolderPath = WorkFolder.FullName;
-                                if (WorkItem.IsFragmentSearch && WorkItem.IncludeSubDirs && (object)WorkFolder != (object)WorkItem.BaseFolder)
+                                if (WorkItem.IsFragmentSearch && WorkItem.IncludeSubDirs && !FilterExhaust)
                                     CurFragmentScan = null;  //skip to next folder
                                 else
                                     throw;  //windows bug

@@ -506,9 +506,9 @@ namespace com.belrenex.dscmd
 					catch
 					{
 						// A failed read is swallowed only when subfolders are searched and the
-						// folder is not the requested starting folder; a failure on the starting
-						// folder itself always propagates to the caller.
-						if (m_Subfolders && !object.ReferenceEquals(CurrInfo, m_BaseFolder))
+						// link last reported reading past the requested starting folder; a failure
+						// on the starting folder itself always propagates to the caller.
+						if (m_Subfolders && !NextFolder)
 						{
 							//  Often a subfolder read will fail due to security rights
 							//  Make sure this isn't the top folder explicity requested before skipping

@@ -872,7 +872,7 @@ namespace com.belrenex.diskspectra.data
                                 if (!object.ReferenceEquals(null, CurDir)) ResultFullName = CurDir.FullName;
                                 if (DoAdds.IsFragmentSearch && DoAdds.IncludeSubDirs)
                                 {
-                                    if (!object.ReferenceEquals(CurDir, DoAdds.BaseFolder))
+                                    if (!NoErrorSkip)
                                     {
                                         // IO Exception Reported by DeviceIoCtrl subsystem(e.g. Invalid Handle), But I don't know why. Long File Names, ReadOnly Directories
                                         // Closed/Reset above, but continue (set 'RefObjList' to null), and go to the next lower node.
